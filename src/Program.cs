@@ -1,0 +1,41 @@
+using System;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+
+namespace Packeis
+{
+    /// <summary>
+    /// The main class.
+    /// </summary>
+    internal static class Program
+    {
+        #region Main
+
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        static void Main(string[] args)
+        {
+            PEGame pEGame = null;
+
+            try
+            {
+                pEGame = new PEGame();
+                pEGame.Run();
+            }
+            catch (Exception ex)
+            {
+                // The game's graphics device is released before the viewer, a second Game, creates
+                // its own.
+                if (pEGame != null && pEGame.GraphicsDevice != null && !pEGame.GraphicsDevice.IsDisposed)
+                    pEGame.GraphicsDevice.Dispose();
+
+                // Hands over the game's GamerServices component and its initialized flag so the
+                // viewer does not build a second one.
+                ExceptionViewer exceptionViewer = new ExceptionViewer(PEGame.GamerServices, PEGame.GamerServicesIsInitialized, ex);
+                exceptionViewer.Run();
+            }
+        }
+        #endregion
+    }
+}
