@@ -32,18 +32,19 @@ namespace Packeis
         public ExceptionViewer(GamerServicesComponent gamerServices, bool gamerServicesIsInitialized, Exception exception)
         {
             string messageDefault = "No exception given!";
+            new GraphicsDeviceManager(this);
             this.gamerServices = gamerServices;
             this.gamerServicesIsInitialized = gamerServicesIsInitialized;
 
             if(exception != null)
                 messageDefault = exception.ToString();
 
-            // Example: a 600 character text gives 600 / 255 + 1 = 3 pages of 255, 255 and 90
+            // Example: a 600 character text gives (600 + 254) / 255 = 3 pages of 255, 255 and 90
             // characters.
-            messages = new string[(messageDefault.Length / 255) + 1];
+            messages = new string[(messageDefault.Length + 254) / 255];
 
             for (int i = 0; i < messages.Length; i++)
-                messages[i] = messageDefault.Substring(i * 255, (i == messages.Length - 1) ? (messageDefault.Length % 255) : 255);
+                messages[i] = messageDefault.Substring(i * 255, Math.Min(255, messageDefault.Length - i * 255));
         }
         #endregion
 

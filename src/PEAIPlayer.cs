@@ -8,6 +8,14 @@ namespace Packeis
     /// </summary>
     public class PEAIPlayer : PEPlayer
     {
+        /// <summary>
+        /// The values of Difficulty (Easy counts as level 1 in the turn request).
+        /// </summary>
+        public static class DifficultyType
+        {
+            public const ushort Easy = 0, SemiEasy = 1, Medium = 2, Hard = 3, Extra = 4;
+        }
+
         #region FIELDS
         /// <summary>
         /// Values above 3 are accepted and treated as very hard; the same value is passed straight

@@ -72,7 +72,9 @@ namespace Packeis
             threadTreeRoot = -1;
             threadWinningTurn = -1;
             threadSlaveCount = 2;
+#if XBOX
             Thread.CurrentThread.SetProcessorAffinity(new int[] { 4 });
+#endif
             this.memoryAllocationThread = new Thread(this.MemoryAllocationThreadFunction);
             this.memoryAllocationThread.IsBackground = true;
             this.memoryAllocationThread.Start();
@@ -87,7 +89,9 @@ namespace Packeis
         {
             try
             {
+#if XBOX
                 Thread.CurrentThread.SetProcessorAffinity(new int[] { 5 });
+#endif
                 Thread.CurrentThread.Name = "PEArtificialIntelligence::MemoryAllocationThreadFunction()";
                 // The delay postpones this allocation until after startup.
                 Thread.Sleep(5000);
@@ -361,15 +365,14 @@ namespace Packeis
         }
 
         /// <summary>
-        /// Aborts any running search and frees all trees. The short sleep gives the aborted thread
-        /// time to unwind before the field is cleared.
+        /// Interrupts any running search, waits until its thread has ended, and frees all trees.
         /// </summary>
         public void Reset()
         {
             if (thread != null)
             {
-                thread.Abort();
-                Thread.Sleep(5);
+                thread.Interrupt();
+                thread.Join();
                 thread = null;
                 PEGame.Trace("Killed an AI Thread due to a Reset request!");
             }
@@ -430,7 +433,9 @@ namespace Packeis
         {
             try
             {
+#if XBOX
                 Thread.CurrentThread.SetProcessorAffinity(new int[] { 5 });
+#endif
                 Thread.CurrentThread.Name = "PEArtificialIntelligence::MasterThreadFunction()";
                 Thread.Sleep(1);
                 PEGame.Trace("AI begins to think...");
@@ -541,7 +546,7 @@ namespace Packeis
             }
             catch (Exception e)
             {
-                if (e.GetType() != typeof(ThreadAbortException))
+                if (e.GetType() != typeof(ThreadInterruptedException))
                     game.exception = e;
             }
         }
@@ -560,10 +565,12 @@ namespace Packeis
                 int offset = 0;
                 int length = 0, index = 0;
                 // Even and odd slaves are pinned to different hardware threads.
+#if XBOX
                 if ((int)stateInfo % 2 == 0)
                     Thread.CurrentThread.SetProcessorAffinity(new int[] { 1 });
                 else
                     Thread.CurrentThread.SetProcessorAffinity(new int[] { 3 });
+#endif
                 Thread.CurrentThread.Name = "PEArtificialIntelligence::SlaveThreadFunction()";
                 Thread.Sleep(1);
                 while (index < threadSlaveCount)
@@ -1125,7 +1132,7 @@ namespace Packeis
                 if (template >= 0)
                 {
                     Buffer.BlockCopy(this.gsFishCountArray, template * 10 * 10, this.gsFishCountArray, returnValue * 10 * 10, this.treeArrayWidth * this.treeArrayHeight);
-                    Buffer.BlockCopy(this.gsScores, template * 4, this.gsScores, returnValue * 4, this.treePlayerCount);
+                    Buffer.BlockCopy(this.gsScores, template * 4 * 2, this.gsScores, returnValue * 4 * 2, this.treePlayerCount * 2);
                     Buffer.BlockCopy(this.gsPlayerStates, template * 4, this.gsPlayerStates, returnValue * 4, this.treePlayerCount);
                     this.gsTurningPlayer[returnValue] = this.gsTurningPlayer[template];
                 }
@@ -1177,7 +1184,9 @@ namespace Packeis
         {
             if (stateInfo == null || !(stateInfo is Int32))
                 throw new Exception("Invalid PEArtificialIntelligence::RecycleGameStateThreadFunction call!");
+#if XBOX
             Thread.CurrentThread.SetProcessorAffinity(new int[] { 5 });
+#endif
             Thread.CurrentThread.Name = "PEArtificialIntelligence::RecycleGameStateThreadFunction()";
             Thread.Sleep(1);
             RecycleInstantly((Int32)stateInfo);

@@ -120,7 +120,7 @@ namespace Packeis
 					else
 					{
 						// Polls until another thread assigns the description. If it never comes,
-						// this thread keeps spinning until Dispose aborts it.
+						// this thread keeps spinning until Dispose interrupts it.
 						while (this.owner.AvatarDescription == null)
 						{
 							Thread.Sleep(10);
@@ -148,9 +148,9 @@ namespace Packeis
 			}
 			catch (Exception exception)
 			{
-				// Abort from Dispose raises ThreadAbortException, which is expected. Any other
+				// Interrupt from Dispose raises ThreadInterruptedException, which is expected. Any other
 				// exception is handed to the game object.
-				if (exception.GetType() != typeof(ThreadAbortException))
+				if (exception.GetType() != typeof(ThreadInterruptedException))
 				{
 					this.game.exception = exception;
 				}
@@ -170,7 +170,7 @@ namespace Packeis
 		{
 			if (this.initializationThread != null && this.initializationThread.IsAlive)
 			{
-				this.initializationThread.Abort();
+				this.initializationThread.Interrupt();
 				this.initializationThread = null;
 			}
 

@@ -141,9 +141,9 @@ namespace Packeis {
         /// </summary>
         /// <param name="walkDistance">Number of steps walked between pack ice floes.</param>
         public void SetRandomCamera(ushort walkDistance) {
-            // Expectant flight never chases. It shows the turning player's favourite standard
+            // No flight never chases. It shows the turning player's favourite standard
             // view.
-            if (game.settings.general.cameraFlight == PESettings.General.CameraFlight.Expectant) {
+            if (game.settings.general.cameraFlight == PESettings.General.CameraFlight.None) {
                 if (game.playerManager.TurningPlayer.FavoriteView == PESettings.General.StandardView.Orthogonal) {
                     Sight = CameraSight.Orthogonal;
                 } else {
@@ -373,7 +373,7 @@ namespace Packeis {
 
             //Altering camera displacement
             if (game.logic != null && game.playerManager != null) {
-                if (game.logic.State == PELogic.GameState.MainMenu) {
+                if (game.logic.State == PELogic.GameState.Menu) {
                     // In the main menu every connected pad can steer. The summed sticks are
                     // clamped so two pads cannot push past ±1.
                     foreach (GamePadState i in game.guiManager.CurrentGamePadStates) {

@@ -193,7 +193,7 @@ namespace Packeis
             // full press and release just like select.
             nextButton.Update(gameTime, gridNavigation.HoveredControllable == nextButton || game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed || game.guiManager.PreviousUIButtonStates.cancel == ButtonState.Pressed, (game.guiManager.CurrentUIButtonStates.select == ButtonState.Pressed || game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed) ? ButtonState.Pressed : ButtonState.Released);
 
-            nextButtonFloe.Highlight = (nextButton.IsHovered) ? PEModel.HighlightType.Hovered : PEModel.HighlightType.None;
+            nextButtonFloe.Highlight = (nextButton.IsHovered) ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
             // Leaving the screen is triggered only by a completed press and release, never by the
             // press alone.
             if(nextButton.IsPressedAndReleased)

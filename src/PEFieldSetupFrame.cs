@@ -146,19 +146,19 @@ namespace Packeis
             this.leftButton.Update(gameTime, this.gridNavigation.HoveredControllable == this.leftButton || this.game.guiManager.CurrentUIButtonStates.previous == ButtonState.Pressed || this.game.guiManager.PreviousUIButtonStates.previous == ButtonState.Pressed, this.game.guiManager.CurrentUIButtonStates.select == ButtonState.Pressed || this.game.guiManager.CurrentUIButtonStates.previous == ButtonState.Pressed ? ButtonState.Pressed : ButtonState.Released);
             // While the network is busy a hovered button is shown in full negative highlight,
             // matching the click handling below that ignores it.
-            this.leftButtonFloe.Highlight = (this.leftButton.IsHovered ? (this.game.network.IsBusy ? PEModel.HighlightType.Entire_Negative : PEModel.HighlightType.Border_Positive) : PEModel.HighlightType.None);
+            this.leftButtonFloe.Highlight = (this.leftButton.IsHovered ? (this.game.network.IsBusy ? PEModel.HighlightType.EnlightedRed : PEModel.HighlightType.EnlightedGreen) : PEModel.HighlightType.Off);
 
             // Same as the left arrow, bound to the "next" UI button.
             this.rightButton.Update(gameTime, this.gridNavigation.HoveredControllable == this.rightButton || this.game.guiManager.CurrentUIButtonStates.next == ButtonState.Pressed || this.game.guiManager.PreviousUIButtonStates.next == ButtonState.Pressed, this.game.guiManager.CurrentUIButtonStates.select == ButtonState.Pressed || this.game.guiManager.CurrentUIButtonStates.next == ButtonState.Pressed ? ButtonState.Pressed : ButtonState.Released);
-            this.rightButtonFloe.Highlight = (this.rightButton.IsHovered ? (this.game.network.IsBusy ? PEModel.HighlightType.Entire_Negative : PEModel.HighlightType.Border_Positive) : PEModel.HighlightType.None);
+            this.rightButtonFloe.Highlight = (this.rightButton.IsHovered ? (this.game.network.IsBusy ? PEModel.HighlightType.EnlightedRed : PEModel.HighlightType.EnlightedGreen) : PEModel.HighlightType.Off);
 
             // Same as the arrows, bound to the "cancel" UI button so cancel always leads back.
             this.backButton.Update(gameTime, this.gridNavigation.HoveredControllable == this.backButton || this.game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed || this.game.guiManager.PreviousUIButtonStates.cancel == ButtonState.Pressed, this.game.guiManager.CurrentUIButtonStates.select == ButtonState.Pressed || this.game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed ? ButtonState.Pressed : ButtonState.Released);
-            this.backButtonFloe.Highlight = (this.backButton.IsHovered ? (this.game.network.IsBusy ? PEModel.HighlightType.Entire_Negative : PEModel.HighlightType.Border_Positive) : PEModel.HighlightType.None);
+            this.backButtonFloe.Highlight = (this.backButton.IsHovered ? (this.game.network.IsBusy ? PEModel.HighlightType.EnlightedRed : PEModel.HighlightType.EnlightedGreen) : PEModel.HighlightType.Off);
 
             // Next has no shortcut button and reacts only to select while hovered.
             this.nextButton.Update(gameTime, this.gridNavigation.HoveredControllable == this.nextButton, this.game.guiManager.CurrentUIButtonStates.select);
-            this.nextButtonFloe.Highlight = (this.nextButton.IsHovered ? (this.game.network.IsBusy ? PEModel.HighlightType.Entire_Negative : PEModel.HighlightType.Border_Positive) : PEModel.HighlightType.None);
+            this.nextButtonFloe.Highlight = (this.nextButton.IsHovered ? (this.game.network.IsBusy ? PEModel.HighlightType.EnlightedRed : PEModel.HighlightType.EnlightedGreen) : PEModel.HighlightType.Off);
 
             // GUI control logic
             if (this.leftButton.IsPressedAndReleased && !this.game.network.IsBusy)

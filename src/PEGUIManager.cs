@@ -435,7 +435,7 @@ namespace Packeis
 			
 			
 			// draw toasts
-			if(renderType == PEModel.RenderType.Normal && this.toasts.Count > 0) {
+			if(renderType == PEModel.RenderType.Scene && this.toasts.Count > 0) {
 				// SpriteBatch changes the device's depth and rasterizer states, so they are saved
 				// here and restored after drawing. Toasts are drawn only in the normal pass.
 				DepthStencilState depthState = this.game.GraphicsDevice.DepthStencilState;

@@ -358,7 +358,7 @@ namespace Packeis
         /// Settings are saved before network, sound and settings are disposed; the settings object
         /// must still be alive to save.
         /// </summary>
-        protected override void OnExiting(Object sender, EventArgs args)
+        protected override void OnExiting(Object sender, ExitingEventArgs args)
         {
             try
             {

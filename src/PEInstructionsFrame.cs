@@ -163,9 +163,9 @@ namespace Packeis
 			// it hovered on the frame the button is released, so the press-and-release is
 			// registered.
 			this.backButton.Update(gameTime, this.gridNavigation.HoveredControllable == this.backButton || this.game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed || this.game.guiManager.PreviousUIButtonStates.cancel == ButtonState.Pressed, (this.game.guiManager.CurrentUIButtonStates.select == ButtonState.Pressed || this.game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed ? ButtonState.Pressed : ButtonState.Released));
-			this.backButtonFloe.Highlight = (this.backButton.IsHovered ? PEModel.HighlightType.Full : PEModel.HighlightType.None);
+			this.backButtonFloe.Highlight = (this.backButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off);
 			this.nextButton.Update(gameTime, this.gridNavigation.HoveredControllable == this.nextButton, this.game.guiManager.CurrentUIButtonStates.select);
-			this.nextButtonFloe.Highlight = (this.nextButton.IsHovered ? PEModel.HighlightType.Full : PEModel.HighlightType.None);
+			this.nextButtonFloe.Highlight = (this.nextButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off);
 
 			// Check controllables for presses
 			if (this.backButton.IsPressedAndReleased)

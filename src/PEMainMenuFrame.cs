@@ -373,15 +373,15 @@ namespace Packeis
             // Hover comes from the grid rather than the button, so navigation and highlight stay
             // in sync; the floe glows while its button is hovered.
             creditsButton.Update(gameTime, gridNavigation.HoveredControllable == creditsButton, game.guiManager.CurrentUIButtonStates.select);
-            creditsButtonFloe.Highlight = creditsButton.IsHovered ? PEModel.HighlightType.Full : PEModel.HighlightType.None;
+            creditsButtonFloe.Highlight = creditsButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
             singleplayerButton.Update(gameTime, gridNavigation.HoveredControllable == singleplayerButton, game.guiManager.CurrentUIButtonStates.select);
-            singleplayerButtonFloe.Highlight = singleplayerButton.IsHovered ? PEModel.HighlightType.Full : PEModel.HighlightType.None;
+            singleplayerButtonFloe.Highlight = singleplayerButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
             multiplayerButton.Update(gameTime, gridNavigation.HoveredControllable == multiplayerButton, game.guiManager.CurrentUIButtonStates.select);
-            multiplayerButtonFloe.Highlight = multiplayerButton.IsHovered ? PEModel.HighlightType.Full : PEModel.HighlightType.None;
+            multiplayerButtonFloe.Highlight = multiplayerButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
             optionsButton.Update(gameTime, gridNavigation.HoveredControllable == optionsButton, game.guiManager.CurrentUIButtonStates.select);
-            optionsButtonFloe.Highlight = optionsButton.IsHovered ? PEModel.HighlightType.Full : PEModel.HighlightType.None;
+            optionsButtonFloe.Highlight = optionsButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
             exitButton.Update(gameTime, gridNavigation.HoveredControllable == exitButton, game.guiManager.CurrentUIButtonStates.select);
-            exitButtonFloe.Highlight = exitButton.IsHovered ? PEModel.HighlightType.Full : PEModel.HighlightType.None;
+            exitButtonFloe.Highlight = exitButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
             // Several presses could be handled in one frame, but each switches the frame; the last
             // to run wins.
             if (creditsButton.IsPressedAndReleased)

@@ -168,16 +168,16 @@ namespace Packeis
             backButtonFloe.Update(gameTime);
 
             createButton.Update(gameTime, gridNavigation.HoveredControllable == createButton, game.guiManager.CurrentUIButtonStates.select);
-            createButtonFloe.Highlight = createButton.IsHovered ? (game.network.IsBusy ? PEModel.HighlightType.Cyan : PEModel.HighlightType.Blue) : PEModel.HighlightType.Normal;
+            createButtonFloe.Highlight = createButton.IsHovered ? (game.network.IsBusy ? PEModel.HighlightType.Dimmed : PEModel.HighlightType.Enlighted) : PEModel.HighlightType.Off;
             refreshButton.Update(gameTime, gridNavigation.HoveredControllable == refreshButton, game.guiManager.CurrentUIButtonStates.select);
-            refreshButtonFloe.Highlight = refreshButton.IsHovered ? (game.network.IsBusy ? PEModel.HighlightType.Cyan : PEModel.HighlightType.Blue) : PEModel.HighlightType.Normal;
+            refreshButtonFloe.Highlight = refreshButton.IsHovered ? (game.network.IsBusy ? PEModel.HighlightType.Dimmed : PEModel.HighlightType.Enlighted) : PEModel.HighlightType.Off;
             // The back button also counts as hovered and pressed while cancel is held, so cancel
             // leaves the lobby like clicking back. The previous cancel state keeps it hovered for
             // one more frame after release, so the press and release can complete.
             backButton.Update(gameTime, gridNavigation.HoveredControllable == backButton
                 || game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed || game.guiManager.PreviousUIButtonStates.cancel == ButtonState.Pressed,
                 game.guiManager.CurrentUIButtonStates.select == ButtonState.Pressed || game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed ? ButtonState.Pressed : ButtonState.Released);
-            backButtonFloe.Highlight = backButton.IsHovered ? (game.network.IsBusy ? PEModel.HighlightType.Cyan : PEModel.HighlightType.Blue) : PEModel.HighlightType.Normal;
+            backButtonFloe.Highlight = backButton.IsHovered ? (game.network.IsBusy ? PEModel.HighlightType.Dimmed : PEModel.HighlightType.Enlighted) : PEModel.HighlightType.Off;
 
             #region Scroll-Bar
 

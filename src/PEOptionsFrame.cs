@@ -543,15 +543,15 @@ namespace Packeis
                 game.guiManager.CurrentUIButtonStates.select);
             // Hover highlighting is worked out before the topic highlight below, so a hovered
             // topic button shows as hovered, not green.
-            generalButtonFloe.Highlight = generalButton.IsHovered ? PEModel.HighlightType.Highlighted : PEModel.HighlightType.Usual;
+            generalButtonFloe.Highlight = generalButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
 
             videoButton.Update(gameTime, currentGridNavigation.HoveredControllable == videoButton,
                 game.guiManager.CurrentUIButtonStates.select);
-            videoButtonFloe.Highlight = videoButton.IsHovered ? PEModel.HighlightType.Highlighted : PEModel.HighlightType.Usual;
+            videoButtonFloe.Highlight = videoButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
 
             audioButton.Update(gameTime, currentGridNavigation.HoveredControllable == audioButton,
                 game.guiManager.CurrentUIButtonStates.select);
-            audioButtonFloe.Highlight = audioButton.IsHovered ? PEModel.HighlightType.Highlighted : PEModel.HighlightType.Usual;
+            audioButtonFloe.Highlight = audioButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
 
             // The back button also counts as hovered while cancel is down, in this frame or the
             // one before, and cancel presses it just as select does. Checking the previous frame
@@ -563,26 +563,26 @@ namespace Packeis
                 game.guiManager.CurrentUIButtonStates.select == ButtonState.Pressed
                     || game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed
                     ? ButtonState.Pressed : ButtonState.Released);
-            backButtonFloe.Highlight = backButton.IsHovered ? PEModel.HighlightType.Highlighted : PEModel.HighlightType.Usual;
+            backButtonFloe.Highlight = backButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
 
             acceptButton.Update(gameTime, currentGridNavigation.HoveredControllable == acceptButton,
                 game.guiManager.CurrentUIButtonStates.select);
-            acceptButtonFloe.Highlight = acceptButton.IsHovered ? PEModel.HighlightType.Highlighted : PEModel.HighlightType.Usual;
+            acceptButtonFloe.Highlight = acceptButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
 
             // The button of the open page turns green only while not hovered, which keeps the
             // hover highlight visible on it.
             switch (selectedOptionsTopic)
             {
                 case OptionsTopics.General:
-                    if (generalButtonFloe.Highlight == PEModel.HighlightType.Usual)
+                    if (generalButtonFloe.Highlight == PEModel.HighlightType.Off)
                         generalButtonFloe.Highlight = PEModel.HighlightType.EnlightedGreen;
                     break;
                 case OptionsTopics.Video:
-                    if (videoButtonFloe.Highlight == PEModel.HighlightType.Usual)
+                    if (videoButtonFloe.Highlight == PEModel.HighlightType.Off)
                         videoButtonFloe.Highlight = PEModel.HighlightType.EnlightedGreen;
                     break;
                 case OptionsTopics.Audio:
-                    if (audioButtonFloe.Highlight == PEModel.HighlightType.Usual)
+                    if (audioButtonFloe.Highlight == PEModel.HighlightType.Off)
                         audioButtonFloe.Highlight = PEModel.HighlightType.EnlightedGreen;
                     break;
             }

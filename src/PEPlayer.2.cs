@@ -229,6 +229,14 @@ namespace Packeis
 		private GamerProfile gamerProfile;
 		private LocalNetworkGamer localNetworkGamer;
 
+		public PESignedInPlayer(PEGame game, SignedInGamer gamer)
+			: base(game, gamer.Gamertag, gamer.PlayerIndex)
+		{
+			signedInGamer = gamer;
+			gamer.Tag = this;
+			gamer.BeginGetProfile(ProfileLoadingCompleted, null);
+		}
+
 		/// <summary>
 		/// An async callback. The inner catch only logs, so a failed profile leaves gamerPicture
 		/// unchanged and no avatar is requested. The outer catch hands anything else to the game

@@ -301,20 +301,20 @@ namespace Packeis
             backButton.Update(gameTime,
                 gridNavigation.HoveredControllable == backButton || game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed || game.guiManager.PreviousUIButtonStates.cancel == ButtonState.Pressed,
                 game.guiManager.CurrentUIButtonStates.select == ButtonState.Pressed || game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed ? ButtonState.Pressed : ButtonState.Released);
-            // Fog marks back as blocked: while the network is busy, or once an online session is
+            // Dimmed marks back as blocked: while the network is busy, or once an online session is
             // full and everyone is ready. This is the same condition that gates the back action
             // below.
-            backButtonFloe.Highlight = !backButton.IsHovered ? PEModel.HighlightType.None :
+            backButtonFloe.Highlight = !backButton.IsHovered ? PEModel.HighlightType.Off :
                 (!game.network.IsBusy && (!game.IsMultiplayerActive || game.network.Session == null || !game.network.Session.IsEveryoneReady || game.network.Session.AllGamers.Count != game.network.Session.MaxGamers) ?
-                PEModel.HighlightType.BasicAmbientDiffuseSpecularSmoothed : PEModel.HighlightType.Fog);
+                PEModel.HighlightType.Enlighted : PEModel.HighlightType.Dimmed);
 
             // Update next button
             nextButton.Update(gameTime, gridNavigation.HoveredControllable == nextButton, game.guiManager.CurrentUIButtonStates.select);
             readyCheckBox.Update(gameTime, gridNavigation.HoveredControllable == readyCheckBox, game.guiManager.CurrentUIButtonStates.select);
-            // Fog on the right-hand floe means pressing does nothing useful: the network is busy,
+            // Dimmed on the right-hand floe means pressing does nothing useful: the network is busy,
             // ReadyToPlay fails, or the full session is already all ready.
             nextButtonFloe.Highlight = (!game.IsMultiplayerActive && nextButton.IsHovered) || (game.IsMultiplayerActive && readyCheckBox.IsHovered) ?
-                (game.network.IsBusy || !ReadyToPlay() || (game.IsMultiplayerActive && game.network.Session != null && game.network.Session.IsEveryoneReady && game.network.Session.AllGamers.Count == game.network.Session.MaxGamers) ? PEModel.HighlightType.Fog : PEModel.HighlightType.BasicAmbientDiffuseSpecularSmoothed) : PEModel.HighlightType.None;
+                (game.network.IsBusy || !ReadyToPlay() || (game.IsMultiplayerActive && game.network.Session != null && game.network.Session.IsEveryoneReady && game.network.Session.AllGamers.Count == game.network.Session.MaxGamers) ? PEModel.HighlightType.Dimmed : PEModel.HighlightType.Enlighted) : PEModel.HighlightType.Off;
 
             // Update player GUI elements
             for (ushort i = 0; i < players.Length; i++)

@@ -522,12 +522,12 @@ namespace Packeis
                 // cancel.
                 questionYesButton.Update(gameTime, questionGridNavigation.HoveredControllable == questionYesButton,
                                          game.guiManager.CurrentUIButtonStates.select);
-                questionYesButtonFloe.Highlight = questionYesButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.None;
+                questionYesButtonFloe.Highlight = questionYesButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
                 // Cancel counts as hovering and pressing No. The previous cancel state keeps it
                 // hovered on the release frame, so press-and-release is detected there.
                 questionNoButton.Update(gameTime, questionGridNavigation.HoveredControllable == questionNoButton || game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed || game.guiManager.PreviousUIButtonStates.cancel == ButtonState.Pressed,
                                          game.guiManager.CurrentUIButtonStates.select == ButtonState.Pressed || game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed ? ButtonState.Pressed : ButtonState.Released);
-                questionNoButtonFloe.Highlight = questionNoButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.None;
+                questionNoButtonFloe.Highlight = questionNoButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
             }
 
             // update highlight status
@@ -766,7 +766,7 @@ namespace Packeis
             arrow.Draw(renderType, ref viewProjectionMatrix, ref cameraPosition, clipPlaneHeight);
 
             // if 3D sprites and actual game field should be drawn
-            if (renderType == PEModel.RenderType.Color)
+            if (renderType == PEModel.RenderType.Scene)
             {
                 // store current states of GPU pipeline for restore at the end
                 BlendState backupBlendState = game.GraphicsDevice.BlendState;
@@ -924,8 +924,8 @@ namespace Packeis
             questionYesButtonFloe.BlendOut();
             questionNoButtonFloe.BlendOut();
 
-            // At game start, the ice bar slides out together with the frame.
-            if (game.logic.State == PELogic.GameState.Start)
+            // Once the game is over, the ice bar slides out together with the frame.
+            if (game.logic.State == PELogic.GameState.Menu)
             {
                 iceBarVisible = false;
             }

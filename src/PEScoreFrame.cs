@@ -275,7 +275,7 @@ namespace Packeis
                 // the release frame and the press-and-release can register. Either select or
                 // cancel presses it.
                 nextButton.Update(gameTime, gridNavigation.HoveredControllable == nextButton || game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed || game.guiManager.PreviousUIButtonStates.cancel == ButtonState.Pressed, (game.guiManager.CurrentUIButtonStates.select == ButtonState.Pressed || game.guiManager.CurrentUIButtonStates.cancel == ButtonState.Pressed) ? ButtonState.Pressed : ButtonState.Released);
-                nextButtonFloe.Highlight = nextButton.IsHovered ? PEModel.HighlightType.Selected : PEModel.HighlightType.None;
+                nextButtonFloe.Highlight = nextButton.IsHovered ? PEModel.HighlightType.Enlighted : PEModel.HighlightType.Off;
             }
             if (nextButton.IsPressedAndReleased)
             {
