@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Threading.Tasks;
 
 namespace Microsoft.Xna.Framework.GamerServices
 {
@@ -13,18 +12,21 @@ namespace Microsoft.Xna.Framework.GamerServices
         public string Gamertag { get; protected internal set; }
         public bool IsDisposed { get; protected internal set; }
 
+        /// <summary>
+        /// The profiles signed in on this machine; ShowSignIn replaces the collection as a whole,
+        /// so an enumeration in progress is not disturbed.
+        /// </summary>
+        public static SignedInGamerCollection SignedInGamers { get; internal set; } = new SignedInGamerCollection(new SignedInGamer[0]);
+
         // Loads the profile on a worker thread, as XNA completes it off the game loop.
         public IAsyncResult BeginGetProfile(AsyncCallback callback, object asyncState)
         {
-            Task<GamerProfile> task = Task.Factory.StartNew(s => new GamerProfile(), asyncState);
-            if (callback != null)
-                task.ContinueWith(t => callback(t));
-            return task;
+            return AsyncCall.Begin(() => new GamerProfile(), callback, asyncState);
         }
 
         public GamerProfile EndGetProfile(IAsyncResult result)
         {
-            return ((Task<GamerProfile>)result).Result;
+            return AsyncCall.End<GamerProfile>(result);
         }
 
         public override string ToString()
