@@ -10,10 +10,12 @@ namespace Packeis.Tests
     [Collection("Game")]
     public class FloeFieldTests
     {
+        private readonly GameFixture fixture;
         private readonly PEGame game;
 
         public FloeFieldTests(GameFixture fixture)
         {
+            this.fixture = fixture;
             game = fixture.Game;
         }
 
@@ -26,7 +28,7 @@ namespace Packeis.Tests
         }
 
         [Fact]
-        public void NeighbourLinksFollowTheAIMoveRule()
+        public void NeighbourLinksFollowTheAIMoveRule() => fixture.Run(() =>
         {
             // The AI's own MovePosition, on an instance whose constructor (and memory allocation) never ran.
             PEArtificialIntelligence ai = (PEArtificialIntelligence)RuntimeHelpers.GetUninitializedObject(typeof(PEArtificialIntelligence));
@@ -56,10 +58,10 @@ namespace Packeis.Tests
                         }
                     }
             }
-        }
+        });
 
         [Fact]
-        public void EveryShapeIsSquareAndHasNineOneFishFloes()
+        public void EveryShapeIsSquareAndHasNineOneFishFloes() => fixture.Run(() =>
         {
             foreach (PEFloeField.FieldShape shape in Enum.GetValues(typeof(PEFloeField.FieldShape)))
             {
@@ -76,10 +78,10 @@ namespace Packeis.Tests
                 }
                 Assert.True(ones >= 9, shape + " has only " + ones + " one-fish floes");
             }
-        }
+        });
 
         [Fact]
-        public void FishCountArrayEncodesPenguinsAndEatenFish()
+        public void FishCountArrayEncodesPenguinsAndEatenFish() => fixture.Run(() =>
         {
             PEFloeField field = NewField(PEFloeField.FieldShape.Original);
             field.IsVisible = true;
@@ -104,10 +106,10 @@ namespace Packeis.Tests
             Assert.Equal(0, cells[0]);                  // left by the walker
             Assert.Equal(-(slot + 1), cells[3]);        // the walker's target
             Assert.Equal(0, cells[7 * 8 + 7]);          // water: shifted rows end one cell early
-        }
+        });
 
         [Fact]
-        public void ClientBoardMirrorsTheHostEncoding()
+        public void ClientBoardMirrorsTheHostEncoding() => fixture.Run(() =>
         {
             sbyte[] host = NewField(PEFloeField.FieldShape.Hexagon).GetFishCountArray();
             host[0] = -2;
@@ -124,10 +126,10 @@ namespace Packeis.Tests
             Assert.Equal(100, client.Array.Length);
             Assert.NotNull(client.GetFloe(new Point(1, 0)));
             Assert.Null(client.GetFloe(new Point(2, 0)));
-        }
+        });
 
         [Fact]
-        public void GetFloeAndGetCoordinateAtTheEdges()
+        public void GetFloeAndGetCoordinateAtTheEdges() => fixture.Run(() =>
         {
             PEFloeField field = NewField(PEFloeField.FieldShape.Original);
             int w = field.Width, h = field.Height;
@@ -141,6 +143,6 @@ namespace Packeis.Tests
             Assert.Equal(new Point(w - 1, h - 2), field.GetCoordinate(field.GetFloe(new Point(w - 1, h - 2))));
             Assert.Equal(new Point(-1, -1), field.GetCoordinate(null));
             Assert.Equal(new Point(-1, -1), field.GetCoordinate(new PEPlayableFloe(game)));
-        }
+        });
     }
 }

@@ -15,18 +15,20 @@ namespace Packeis.Tests
     public class PlayerManagerTests : IDisposable
     {
         private static TimeSpan time = TimeSpan.FromHours(1);
+        private readonly GameFixture fixture;
         private readonly PEGame game;
         private readonly PESettings.Player[] savedPlayers;
         private readonly bool savedWalkAnimation;
 
         public PlayerManagerTests(GameFixture fixture)
         {
+            this.fixture = fixture;
             game = fixture.Game;
             savedPlayers = (PESettings.Player[])game.settings.players.Clone();
             savedWalkAnimation = game.settings.general.walkAnimation;
         }
 
-        public void Dispose()
+        public void Dispose() => fixture.Run(() =>
         {
             WaitForAI();
             game.logic.State = PELogic.GameState.Menu;
@@ -35,10 +37,10 @@ namespace Packeis.Tests
             game.playerManager.RearrangePlayers();
             game.settings.players = savedPlayers;
             game.settings.general.walkAnimation = savedWalkAnimation;
-        }
+        });
 
         [Fact]
-        public void PlacingGoesRoundTheSeatsInSlotOrderThenPlayingStartsAtSlotZero()
+        public void PlacingGoesRoundTheSeatsInSlotOrderThenPlayingStartsAtSlotZero() => fixture.Run(() =>
         {
             PEPlayer[] seats = Begin(3, 6, Rows(6, 0, 6));
             Assert.Equal(3, game.playerManager.PenguinsPerPlayer);
@@ -57,10 +59,10 @@ namespace Packeis.Tests
             Assert.True(game.playerManager.IsAllPenguinsPlaced);
             Assert.Equal(PELogic.GameState.Playing, game.logic.State);
             Assert.Same(seats[0], game.playerManager.TurningPlayer);
-        }
+        });
 
         [Fact]
-        public void APlayerWhoCannotMoveIsSkipped()
+        public void APlayerWhoCannotMoveIsSkipped() => fixture.Run(() =>
         {
             // Slot 1's penguins stand on the three floes of row 0, which have no neighbours.
             Point[] floes = Rows(6, 2, 6);
@@ -82,10 +84,10 @@ namespace Packeis.Tests
             Move(new Point(0, 4), new Point(1, 4));
             Assert.Equal(1, game.playerManager.PlayedDistance);
             Assert.Same(seats[0], game.playerManager.TurningPlayer);
-        }
+        });
 
         [Fact]
-        public void TheGameEndsOnceNobodyCanMove()
+        public void TheGameEndsOnceNobodyCanMove() => fixture.Run(() =>
         {
             // Rows 0 and 1 are full of penguins; only (0,1) of slot 1 can step on to (0,2).
             Point[] floes = Rows(4, 0, 2);
@@ -111,7 +113,7 @@ namespace Packeis.Tests
             }
             Assert.Equal(PELogic.GameState.Menu, game.logic.State);
             Assert.Equal(PEGUIManager.Frame.Score, game.guiManager.CurrentFrame);
-        }
+        });
 
         /// <summary>
         /// Seats the keyboard player and playerCount - 1 further local players, builds a square
