@@ -188,12 +188,17 @@ namespace Microsoft.Xna.Framework.GamerServices
 
         /// <summary>
         /// Feeds one key of the game window's text input to the open box: Backspace deletes,
-        /// Enter accepts, Escape cancels.
+        /// Enter accepts, Escape cancels. The box has the keyboard, as the Guide has the pads on
+        /// the console: the key is taken out of MonoGame's keyboard state (SDL puts it there just
+        /// before this event), so the Enter that accepts a name does not also press the control
+        /// under the cursor, which would open the box again, nor Escape the frame's Back.
         /// </summary>
         internal static void TypeKey(TextInputEventArgs e)
         {
             if (keyboardInput == null)
                 return;
+
+            (typeof(Keyboard).GetField("_keys", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.GetValue(null) as List<Keys>)?.Remove(e.Key);
 
             if (e.Key == Keys.Back)
             {

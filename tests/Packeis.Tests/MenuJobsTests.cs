@@ -1,0 +1,238 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Packeis;
+using Xunit;
+
+namespace Packeis.Tests
+{
+    /// <summary>
+    /// The menu jobs: title screen, main menu, options, instructions, credits, and the
+    /// settings and statistics files behind them. Keys go into MonoGame's own keyboard state, which
+    /// PEGUIManager reads each frame.
+    /// </summary>
+    [Collection("Game")]
+    public class MenuJobsTests
+    {
+        private static readonly List<Keys> keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        private readonly GameFixture fixture;
+        private readonly PEGame game;
+
+        public MenuJobsTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+            game = fixture.Game;
+        }
+
+        /// <summary>
+        /// Holds each key for two frames, then lets go; after a frame switch it waits until the
+        /// old frame has blended out, since a frame that blends out still takes input.
+        /// </summary>
+        private void Press(params Keys[] sequence)
+        {
+            Assert.True(fixture.Run(() => game.IsActive), "the game window has no input focus");
+            foreach (Keys key in sequence)
+            {
+                PEGUIManager.Frame before = Frame;
+                fixture.Run(() => keys.Add(key));
+                fixture.Run(() => { });
+                fixture.Run(() => { keys.Remove(key); });
+                fixture.Run(() => { });
+                if (Frame != before)
+                    fixture.WaitUntil(() => !game.guiManager.GetFrame(before).Visible, 60);
+            }
+        }
+
+        private PEGUIManager.Frame Frame => fixture.Run(() => game.guiManager.CurrentFrame);
+
+        /// <summary>Main menu entry by row (0 Singleplayer .. 3 Exit, 4 Credits), from any entry.</summary>
+        private void MenuEntry(int row)
+        {
+            Press(Keys.Up, Keys.Up, Keys.Up, Keys.Up);
+            for (int i = 0; i < row; i++)
+                Press(Keys.Down);
+            Press(Keys.Enter);
+        }
+
+        private class Title : PETitleScreen
+        {
+            public Title(PEGame game) : base(game) { }
+            public string Page => textPlayerName == null ? null : textPlayerName + " " + textWinrate + " " + textGamesWonLostAborted + " " + textFavoriteColor;
+            public void Run(double seconds)
+            {
+                for (int ms = 100; ms <= seconds * 1000; ms += 100)
+                    Update(new GameTime(TimeSpan.FromMilliseconds(ms), TimeSpan.FromMilliseconds(100)));
+            }
+        }
+
+        [Fact]
+        public void TheTitleScreenShowsOnePageAPlayerMostPlayedFirstOrNoStatistics() => fixture.Run(() =>
+        {
+            Assert.True(game.IsInitialized && game.statistics.IsStatisticsLoaded);
+            List<PEStatistics.PlayerStatistic> saved = game.statistics.PlayerStatistics.ToList();
+            try
+            {
+                game.statistics.PlayerStatistics.Clear();
+                Title title = new Title(game);
+                title.Run(12);
+                Assert.Null(title.Page);
+
+                game.statistics.AddGame("Ann", true, 5, 9, PEGame.PlayerColor_Red, false);
+                game.statistics.AddGame("Bob", true, 5, 9, PEGame.PlayerColor_Yellow, true);
+                game.statistics.AddGame("Bob", false, 5, 9, PEGame.PlayerColor_Green, true);
+                game.statistics.AddGame("Bob", true, 5, 9, PEGame.PlayerColor_Green, true);
+                game.statistics.AddAbortedGame("Bob", false);
+                title = new Title(game);
+                title.Run(5.2);
+                Assert.Equal("Bob 50% 2 / 1 / 1 " + game.rm.GetString("TitleScreen_Green"), title.Page);
+                title.Run(5);
+                Assert.Equal("Ann 100% 1 / 0 / 0 " + game.rm.GetString("TitleScreen_Red"), title.Page);
+            }
+            finally
+            {
+                game.statistics.PlayerStatistics.Clear();
+                game.statistics.PlayerStatistics.AddRange(saved);
+            }
+        });
+
+        [Fact]
+        public void StatisticsAreSavedToStatisticsXmlAndLoadedBackAtTheNextStart() => fixture.Run(() =>
+        {
+            string file = Path.Combine(GameFixture.Storage, "Pingvinas", "Statistics.xml");
+            List<PEStatistics.PlayerStatistic> saved = game.statistics.PlayerStatistics.ToList();
+            try
+            {
+                game.statistics.AddGame("Tux", true, 12, 20, PEGame.PlayerColor_Blue, false);
+                game.statistics.AddGame("Tux", false, 3, 5, PEGame.PlayerColor_Blue, true);
+                game.statistics.AddAbortedGame("Tux", false);
+                game.statistics.AddGame("tux", true, 1, 1, PEGame.PlayerColor_Red, false);
+                game.statistics.Save();
+                Assert.True(File.Exists(file));
+
+                game.statistics.PlayerStatistics.Clear();
+                game.statistics.Load();
+                PEStatistics.PlayerStatistic tux = game.statistics.PlayerStatistics.Single(p => p.playerName == "Tux");
+                Assert.Equal(new[] { 1, 1, 1, 15, 25, 2, 1, 2 }, new[] { tux.wonGames, tux.lostGames, tux.abortedGames, tux.eatenFishes, tux.visitedFloes, tux.playedAgainstAI, tux.playedAgainstRealPlayer, tux.playedWithBlueColor });
+                Assert.Equal(1, game.statistics.PlayerStatistics.Single(p => p.playerName == "tux").wonGames);
+                Assert.Equal(saved.Count + 2, game.statistics.PlayerStatistics.Count);
+
+                // An unreadable file loads as no statistics at all.
+                File.WriteAllText(file, "<Statistics><PlayerCount");
+                game.statistics.Load();
+                Assert.Empty(game.statistics.PlayerStatistics);
+            }
+            finally
+            {
+                game.statistics.PlayerStatistics.Clear();
+                game.statistics.PlayerStatistics.AddRange(saved);
+                game.statistics.Save();
+            }
+        });
+
+        [Fact]
+        public void TheMainMenuReachesPlayerSetupOptionsAndCreditsByKeyboardAndEscapeComesBack()
+        {
+            MenuEntry(0);
+            Assert.Equal(PEGUIManager.Frame.PlayerSetup, Frame);
+            Press(Keys.Escape);
+            Assert.Equal(PEGUIManager.Frame.MainMenu, Frame);
+
+            MenuEntry(2);
+            Assert.Equal(PEGUIManager.Frame.Options, Frame);
+            Press(Keys.Escape);
+            Assert.Equal(PEGUIManager.Frame.MainMenu, Frame);
+
+            // Credits sit apart, below and right of Exit: Down from Exit finds them.
+            MenuEntry(4);
+            Assert.Equal(PEGUIManager.Frame.Credits, Frame);
+            Press(Keys.Enter);
+            Assert.Equal(PEGUIManager.Frame.MainMenu, Frame);
+        }
+
+        [Fact]
+        public void InstructionsComeBeforeTheFirstGameAndBackLeadsToTheMenu()
+        {
+            bool show = fixture.Run(() => game.settings.instructions.show);
+            fixture.Run(() => { game.settings.instructions.show = true; });
+            try
+            {
+                // Singleplayer, Next (player setup), Play (field setup).
+                MenuEntry(0);
+                Press(Keys.Enter);
+                Assert.Equal(PEGUIManager.Frame.FieldSetup, Frame);
+                Press(Keys.Enter);
+                Assert.Equal(PEGUIManager.Frame.Instructions, Frame);
+                Press(Keys.Escape);
+                Assert.Equal(PEGUIManager.Frame.FieldSetup, Frame);
+                Press(Keys.Escape);
+                Assert.Equal(PEGUIManager.Frame.PlayerSetup, Frame);
+                Press(Keys.Escape);
+                Assert.Equal(PEGUIManager.Frame.MainMenu, Frame);
+            }
+            finally
+            {
+                fixture.Run(() => { game.settings.instructions.show = show; });
+            }
+        }
+
+        [Fact]
+        public void SettingsAreSavedToSettingsXmlAndReadBackOrDefaulted() => fixture.Run(() =>
+        {
+            PESettings s = game.settings;
+            string file = Path.Combine(GameFixture.Storage, "Pingvinas", "Settings.xml");
+            PESettings.General general = s.general;
+            PESettings.Audio audio = s.audio;
+            PESettings.Player[] players = (PESettings.Player[])s.players.Clone();
+            PESettings.Instructions instructions = s.instructions;
+            try
+            {
+                s.general.cameraFlight = PESettings.General.CameraFlight.Distant;
+                s.audio.musicVolume = 0.35f;
+                s.players[2].name = "Pingu";
+                s.players[2].color = new Color(1, 2, 3, 4);
+                s.instructions.show = false;
+                s.Save();
+                s.general.cameraFlight = PESettings.General.CameraFlight.None;
+                s.audio.musicVolume = 0;
+                s.Load();
+                Assert.Equal(PESettings.General.CameraFlight.Distant, s.general.cameraFlight);
+                Assert.Equal(0.35f, s.audio.musicVolume);
+                Assert.Equal("Pingu", s.players[2].name);
+                Assert.Equal(new Color(1, 2, 3, 4), s.players[2].color);
+                Assert.False(s.instructions.show);
+
+                // An element under another type tag falls back to its default alone.
+                XDocument xml = XDocument.Load(file);
+                xml.Root.Element("General").Element("CameraFlight").Attribute("type").Value = "System.String";
+                xml.Save(file);
+                s.Load();
+                Assert.Equal(PESettings.General.CameraFlight.Near, s.general.cameraFlight);
+                Assert.Equal(0.35f, s.audio.musicVolume);
+
+                // A broken or missing file gives the defaults.
+                foreach (bool broken in new[] { true, false })
+                {
+                    if (broken) File.WriteAllText(file, "<Settings><Audio>"); else File.Delete(file);
+                    s.audio.musicVolume = 0;
+                    s.Load();
+                    Assert.Equal(0.8f, s.audio.musicVolume);
+                    Assert.True(s.instructions.show);
+                    Assert.Equal(game.rm.GetString("PlayerSetup_PlayerName") + " 3", s.players[2].name);
+                    Assert.Equal(PESettings.Player.Type.Artificial, s.players[1].type);
+                }
+            }
+            finally
+            {
+                s.general = general;
+                s.audio = audio;
+                s.players = players;
+                s.instructions = instructions;
+            }
+        });
+    }
+}
