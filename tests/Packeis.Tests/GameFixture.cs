@@ -95,8 +95,9 @@ namespace Packeis.Tests
 
             public override void Update(GameTime gameTime)
             {
+                // Only what was queued before this frame runs in it, so each Run is a frame.
                 Action action;
-                while (actions.TryDequeue(out action))
+                for (int count = actions.Count; count > 0 && actions.TryDequeue(out action); count--)
                     action();
             }
         }
