@@ -53,6 +53,8 @@ namespace Packeis.Tests
         /// <summary>Main menu entry by row (0 Singleplayer .. 3 Exit, 4 Credits), from any entry.</summary>
         private void MenuEntry(int row)
         {
+            // A frame that is still blending in after the last test takes no keys yet.
+            System.Threading.Thread.Sleep(1500);
             Press(Keys.Up, Keys.Up, Keys.Up, Keys.Up);
             for (int i = 0; i < row; i++)
                 Press(Keys.Down);
@@ -107,18 +109,18 @@ namespace Packeis.Tests
             List<PEStatistics.PlayerStatistic> saved = game.statistics.PlayerStatistics.ToList();
             try
             {
-                game.statistics.AddGame("Tux", true, 12, 20, PEGame.PlayerColor_Blue, false);
-                game.statistics.AddGame("Tux", false, 3, 5, PEGame.PlayerColor_Blue, true);
-                game.statistics.AddAbortedGame("Tux", false);
-                game.statistics.AddGame("tux", true, 1, 1, PEGame.PlayerColor_Red, false);
+                game.statistics.AddGame("Kiwi", true, 12, 20, PEGame.PlayerColor_Blue, false);
+                game.statistics.AddGame("Kiwi", false, 3, 5, PEGame.PlayerColor_Blue, true);
+                game.statistics.AddAbortedGame("Kiwi", false);
+                game.statistics.AddGame("kiwi", true, 1, 1, PEGame.PlayerColor_Red, false);
                 game.statistics.Save();
                 Assert.True(File.Exists(file));
 
                 game.statistics.PlayerStatistics.Clear();
                 game.statistics.Load();
-                PEStatistics.PlayerStatistic tux = game.statistics.PlayerStatistics.Single(p => p.playerName == "Tux");
+                PEStatistics.PlayerStatistic tux = game.statistics.PlayerStatistics.Single(p => p.playerName == "Kiwi");
                 Assert.Equal(new[] { 1, 1, 1, 15, 25, 2, 1, 2 }, new[] { tux.wonGames, tux.lostGames, tux.abortedGames, tux.eatenFishes, tux.visitedFloes, tux.playedAgainstAI, tux.playedAgainstRealPlayer, tux.playedWithBlueColor });
-                Assert.Equal(1, game.statistics.PlayerStatistics.Single(p => p.playerName == "tux").wonGames);
+                Assert.Equal(1, game.statistics.PlayerStatistics.Single(p => p.playerName == "kiwi").wonGames);
                 Assert.Equal(saved.Count + 2, game.statistics.PlayerStatistics.Count);
 
                 // An unreadable file loads as no statistics at all.
@@ -234,5 +236,43 @@ namespace Packeis.Tests
                 s.instructions = instructions;
             }
         });
+
+        [Fact]
+        public void OptionsAcceptAppliesTheEditsOfAllThreePagesAndBackDropsThem()
+        {
+            PESettings.General general = fixture.Run(() => game.settings.general);
+            PESettings.Video video = fixture.Run(() => game.settings.video);
+            PESettings.Audio audio = fixture.Run(() => game.settings.audio);
+            try
+            {
+                fixture.Run(() => { game.settings.audio.userInterfaceVolume = 1f; game.settings.Apply(); });
+                MenuEntry(2);
+                Assert.Equal(PEGUIManager.Frame.Options, Frame);
+                // General page: walk animation; Video page: blooming; Audio page: one step down
+                // on the user interface volume, whose next arrow is hidden at 100 %.
+                Press(Keys.Right, Keys.Enter, Keys.Left, Keys.Down, Keys.Enter);
+                Press(Keys.Down, Keys.Right, Keys.Enter, Keys.Left, Keys.Enter);
+                Press(Keys.Right, Keys.Enter, Keys.Down, Keys.Enter);
+                Assert.Equal(PEGUIManager.Frame.MainMenu, Frame);
+                fixture.Run(() =>
+                {
+                    Assert.Equal(!general.walkAnimation, game.settings.general.walkAnimation);
+                    Assert.Equal(!video.blooming, game.settings.video.blooming);
+                    Assert.Equal(0.95f, game.settings.audio.userInterfaceVolume, 3);
+                    Assert.Equal(0.95f, game.soundSystem.UserInterfaceVolume, 3);
+                });
+
+                // Back (Escape) drops an edit: the page opens on General, with the cursor on
+                // Video where it was left, next to automatic clean-up.
+                MenuEntry(2);
+                Press(Keys.Right, Keys.Enter, Keys.Escape);
+                Assert.Equal(PEGUIManager.Frame.MainMenu, Frame);
+                Assert.Equal(general.automaticCleanUp, fixture.Run(() => game.settings.general.automaticCleanUp));
+            }
+            finally
+            {
+                fixture.Run(() => { game.settings.general = general; game.settings.video = video; game.settings.audio = audio; game.settings.Apply(); });
+            }
+        }
     }
 }

@@ -47,10 +47,10 @@ namespace Packeis.Tests
         public void Dispose() => fixture.Run(() =>
         {
             keys.Clear();
+            game.logic.IsPaused = false;
+            game.logic.State = PELogic.GameState.Menu;
             if (game.guiManager.CurrentFrame != Frame.MainMenu)
             {
-                game.logic.IsPaused = false;
-                game.logic.State = PELogic.GameState.Menu;
                 game.guiManager.CurrentFrame = Frame.MainMenu;
                 game.camera.Sight = PECamera.CameraSight.MainMenu;
                 game.floeField.IsVisible = false;

@@ -32,6 +32,12 @@ namespace Packeis.Tests
         {
             WaitForAI();
             game.logic.State = PELogic.GameState.Menu;
+            if (game.guiManager.CurrentFrame != PEGUIManager.Frame.MainMenu)
+            {
+                game.guiManager.CurrentFrame = PEGUIManager.Frame.MainMenu;
+                game.camera.Sight = PECamera.CameraSight.MainMenu;
+                game.floeField.IsVisible = false;
+            }
             game.artificialIntelligence.Reset();
             game.playerManager.Reset();
             game.playerManager.RearrangePlayers();
