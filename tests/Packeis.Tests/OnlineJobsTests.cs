@@ -159,7 +159,8 @@ namespace Packeis.Tests
 
             // The client asks to place on one floe (message 6); the host confirms it for seat 1
             // (message 7) and places the penguin once the host's own penguin is down.
-            PEPlayableFloe[] floes = fixture.Run(() => Array.FindAll(game.floeField.Array, f => f != null && !f.IsSunken));
+            // Penguins are placed on one-fish floes only.
+            PEPlayableFloe[] floes = fixture.Run(() => Array.FindAll(game.floeField.Array, f => f != null && !f.IsSunken && f.LivingFishesCount == 1));
             Point wanted = fixture.Run(() => game.floeField.GetCoordinate(floes[1]));
             fixture.Run(() =>
             {
