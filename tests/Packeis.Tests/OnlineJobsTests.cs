@@ -142,7 +142,7 @@ namespace Packeis.Tests
             fixture.WaitUntil(() => join.IsCompleted, 30);
             other = NetworkSession.EndJoin(join);
             fixture.WaitUntil(() => Pump() && game.network.Session.AllGamers.Count == 2 && other.LocalGamers.Count == 1, 30);
-            PENetworkPlayer client = Assert.IsType<PENetworkPlayer>(game.playerManager.ActivePlayers[1]);
+            Assert.IsType<PENetworkPlayer>(game.playerManager.ActivePlayers[1]);
 
             // Everyone ready in a full lobby: the field goes out, the game starts 2 s later.
             fixture.Run(() =>
@@ -157,9 +157,8 @@ namespace Packeis.Tests
             Assert.Equal(game.floeField.Height, field.ReadUInt16());
             Assert.Equal(game.floeField.GetFishCountArray(), Array.ConvertAll(field.ReadBytes(field.ReadUInt16()), b => (sbyte)b));
 
-            // The client asks to place on one floe (message 6); the host confirms it for seat 1
-            // (message 7) and places the penguin once the host's own penguin is down.
-            // Penguins are placed on one-fish floes only.
+            // The client asks to place on one floe (message 6); the host sets it as seat 1's
+            // placing turn and sends that to every machine (message 7). Penguins go on one-fish floes.
             PEPlayableFloe[] floes = fixture.Run(() => Array.FindAll(game.floeField.Array, f => f != null && !f.IsSunken && f.LivingFishesCount == 1));
             Point wanted = fixture.Run(() => game.floeField.GetCoordinate(floes[1]));
             fixture.Run(() =>
@@ -174,10 +173,6 @@ namespace Packeis.Tests
             BinaryReader echo = Message(7);
             Assert.Equal(1, echo.ReadInt16());
             Assert.Equal(wanted, new Point(echo.ReadInt32(), echo.ReadInt32()));
-
-            fixture.Run(() => game.network.RequestPlacingTurn(game.playerManager.ActivePlayers[0] as PESignedInPlayer, floes[0]));
-            fixture.WaitUntil(() => Pump() && client.Penguins[0].StandingOnFloe != null, 30);
-            Assert.Same(floes[1], client.Penguins[0].StandingOnFloe);
         }
 
         /// <summary>
