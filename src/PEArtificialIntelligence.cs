@@ -728,6 +728,7 @@ namespace Packeis
                             gsFishCountArray[temp, i * treeArrayWidth + j] = gsTurningPlayer[gameState];
                             UpdateStandingAloneStatus(temp);
                             --gsPlayerStates[temp, -gsTurningPlayer[gameState] - 1];
+                            UpdatePlayerStates(temp);
                             for (ushort k = 0; k <= treePlayerCount; k++)
                             {
                                 gsTurningPlayer[temp] = (sbyte)((gsTurningPlayer[temp] % treePlayerCount) - 1);

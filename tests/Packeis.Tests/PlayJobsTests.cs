@@ -205,11 +205,30 @@ namespace Packeis.Tests
             Press(Frame.Score, 0, 0, Keys.Enter);
         }
 
+        [Fact]
+        public void TwoLocalPlayersOnTheirOwnIslandsAreCleanedUpByTheAI()
+        {
+            // Two islands of one-fish floes: rows 0-1 and rows 3-4.
+            PEPlayer[] seats = Start("Pingu", 5, cell => cell / 5 == 2 ? 0 : 1, true);
+            fixture.WaitUntil(() => Get(game.guiManager.GetFrame(Frame.Playing), "iceBarBlendStatus").Equals(1f), 30);
+            for (int i = 0; i < 8; i++)
+            {
+                PEPlayer player = seats[i % 2];
+                WaitForTurn(player);
+                PEPlayableFloe floe = fixture.Run(() => game.floeField.Array.First(f => f != null && f.PenguinOnFloe == null && (game.floeField.GetCoordinate(f).Y < 2) == (player == seats[0])));
+                Act(floe);
+                Assert.Same(floe, player.Penguins[i / 2].StandingOnFloe);
+            }
+            fixture.WaitUntil(() => { seen.AddRange(Toasts(false)); return game.guiManager.CurrentFrame == Frame.Score; }, 240);
+            Assert.Contains(game.rm.GetString("Toast_ClearingUp"), seen);
+            Press(Frame.Score, 0, 0, Keys.Enter);
+        }
+
         /// <summary>
         /// Seats the keyboard player, builds a square board with the given
         /// fish and goes to the playing frame as the field setup's Play does.
         /// </summary>
-        private PEPlayer[] Start(string name, ushort size, Func<int, int> fish)
+        private PEPlayer[] Start(string name, ushort size, Func<int, int> fish, bool twoLocal = false)
         {
             fixture.WaitUntil(() => game.artificialIntelligence.IsMemoryAllocationDone, 60);
             return fixture.Run(() =>
@@ -217,6 +236,8 @@ namespace Packeis.Tests
                 game.playerManager.Reset();
                 game.playerManager.RearrangePlayers();
                 game.playerManager.GetPlayer(PlayerIndex.One).Name = name;
+                if (twoLocal)
+                    game.playerManager.ActivePlayers[1] = new PELocalPlayer(game, "Two", PlayerIndex.Two);
                 game.playerManager.InitializePlayers();
                 sbyte[] counts = new sbyte[size * size];
                 for (int i = 0; i < counts.Length; i++)
