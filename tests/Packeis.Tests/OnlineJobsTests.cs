@@ -15,8 +15,8 @@ using Xunit;
 namespace Packeis.Tests
 {
     /// <summary>
-    /// Online play (the multiplayer lobby and PENetwork's protocol against a bare session on
-    /// loopback) and the crash viewer.
+    /// Online play: the multiplayer lobby and PENetwork's protocol against a bare session on
+    /// loopback.
     /// </summary>
     [Collection("Game")]
     public class OnlineJobsTests : IDisposable
