@@ -9,7 +9,7 @@ namespace Packeis.Tests
 {
     /// <summary>
     /// Turn order of PEPlayerManager, driven through PELogic with local players on small boards
-    /// (one fish per floe, walk animation off so moves end at once).
+    /// (one fish per floe, walk animation off so moves end at once, no automatic clean-up).
     /// </summary>
     [Collection("Game")]
     public class PlayerManagerTests : IDisposable
@@ -18,14 +18,14 @@ namespace Packeis.Tests
         private readonly GameFixture fixture;
         private readonly PEGame game;
         private readonly PESettings.Player[] savedPlayers;
-        private readonly bool savedWalkAnimation;
+        private readonly PESettings.General savedGeneral;
 
         public PlayerManagerTests(GameFixture fixture)
         {
             this.fixture = fixture;
             game = fixture.Game;
             savedPlayers = (PESettings.Player[])game.settings.players.Clone();
-            savedWalkAnimation = game.settings.general.walkAnimation;
+            savedGeneral = game.settings.general;
         }
 
         public void Dispose() => fixture.Run(() =>
@@ -42,7 +42,7 @@ namespace Packeis.Tests
             game.playerManager.Reset();
             game.playerManager.RearrangePlayers();
             game.settings.players = savedPlayers;
-            game.settings.general.walkAnimation = savedWalkAnimation;
+            game.settings.general = savedGeneral;
         });
 
         [Fact]
@@ -128,6 +128,8 @@ namespace Packeis.Tests
         private PEPlayer[] Begin(int playerCount, ushort size, Point[] floes)
         {
             game.settings.general.walkAnimation = false;
+            // The turns are set by hand here; the AI's clean-up would take over a player left alone.
+            game.settings.general.automaticCleanUp = false;
             game.logic.State = PELogic.GameState.Menu;
             game.playerManager.Reset();
             game.playerManager.RearrangePlayers();
