@@ -244,6 +244,9 @@ namespace Packeis.Tests
                     counts[i] = (sbyte)fish(i);
                 game.floeField.Initialize(size, size, counts);
                 game.floeField.LoadContent(game.Content);
+                // Board and penguins are new after this frame's updates; its draw would use the
+                // renderers' old model counts.
+                game.SuppressDraw();
                 game.guiManager.CurrentFrame = Frame.Playing;
                 return (PEPlayer[])game.playerManager.ActivePlayers.Clone();
             });

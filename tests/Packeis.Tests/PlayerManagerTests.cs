@@ -147,6 +147,9 @@ namespace Packeis.Tests
             game.floeField.BlendIn();
 
             game.playerManager.InitializePlayers();
+            // Board and penguins are new after this frame's updates; its draw would use the
+            // renderers' old model counts.
+            game.SuppressDraw();
             game.logic.State = PELogic.GameState.PlacePenguins;
             Assert.Equal(playerCount, game.playerManager.ActivePlayerCount);
             return (PEPlayer[])game.playerManager.ActivePlayers.Clone();

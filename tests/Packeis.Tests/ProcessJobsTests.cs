@@ -20,20 +20,28 @@ namespace Packeis.Tests
         [Fact]
         public void ExitInTheMainMenuSavesTheSettingsAndEndsTheProcess()
         {
-            using (Child child = new Child(AppContext.BaseDirectory))
+            // Mesa's software renderer crashes now and then (SIGSEGV, exit code 139; see the
+            // README): only then does the game get a second start.
+            for (int attempt = 0; attempt < 2; attempt++)
             {
-                // Until the main menu is up after the loading, the keys do nothing. Up four times
-                // reaches Singleplayer from any entry, Down three times Exit.
-                for (int i = 0; i < 12 && !child.Game.HasExited; i++)
+                using (Child child = new Child(AppContext.BaseDirectory))
                 {
-                    child.Keys("Escape");
-                    Thread.Sleep(1500);
-                    child.Keys("Up", "Up", "Up", "Up", "Down", "Down", "Down", "Return");
-                    child.Game.WaitForExit(10000);
+                    // Until the main menu is up after the loading, the keys do nothing. Up four
+                    // times reaches Singleplayer from any entry, Down three times Exit.
+                    for (int i = 0; i < 12 && !child.Game.HasExited; i++)
+                    {
+                        child.Keys("Escape");
+                        Thread.Sleep(1500);
+                        child.Keys("Up", "Up", "Up", "Up", "Down", "Down", "Down", "Return");
+                        child.Game.WaitForExit(10000);
+                    }
+                    Assert.True(child.Game.HasExited, "the game did not exit");
+                    if (attempt == 0 && child.Game.ExitCode == 139)
+                        continue;
+                    Assert.Equal(0, child.Game.ExitCode);
+                    Assert.Single(Directory.GetFiles(child.Storage, "Settings.xml", SearchOption.AllDirectories));
+                    return;
                 }
-                Assert.True(child.Game.HasExited, "the game did not exit");
-                Assert.Equal(0, child.Game.ExitCode);
-                Assert.Single(Directory.GetFiles(child.Storage, "Settings.xml", SearchOption.AllDirectories));
             }
         }
 
