@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace Packeis.Tests
@@ -15,6 +18,11 @@ namespace Packeis.Tests
     public class GameFixture : IDisposable
     {
         public static readonly string Storage = Directory.CreateTempSubdirectory("packeis").FullName;
+        /// <summary>
+        /// The platform's list of pressed keys, which Keyboard.GetState reads; the game's
+        /// platform sets it, so it is read once the game runs.
+        /// </summary>
+        public static List<Keys> PressedKeys => (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         private readonly ConcurrentQueue<Action> actions = new ConcurrentQueue<Action>();
         private readonly Thread thread;
         private volatile Exception failure;

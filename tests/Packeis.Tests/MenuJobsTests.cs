@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Xml.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -19,7 +18,7 @@ namespace Packeis.Tests
     [Collection("Game")]
     public class MenuJobsTests
     {
-        private static readonly List<Keys> keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        private static readonly List<Keys> keys = GameFixture.PressedKeys;
         private readonly GameFixture fixture;
         private readonly PEGame game;
 

@@ -23,7 +23,7 @@ namespace Packeis.Tests
     public class PlayJobsTests : IDisposable
     {
         private const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
-        private static readonly List<Keys> keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        private static readonly List<Keys> keys = GameFixture.PressedKeys;
         private readonly GameFixture fixture;
         private readonly PEGame game;
         private readonly PESettings.Player[] savedPlayers;
