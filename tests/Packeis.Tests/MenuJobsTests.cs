@@ -18,7 +18,6 @@ namespace Packeis.Tests
     [Collection("Game")]
     public class MenuJobsTests
     {
-        private static readonly List<Keys> keys = GameFixture.PressedKeys;
         private readonly GameFixture fixture;
         private readonly PEGame game;
 
@@ -38,9 +37,9 @@ namespace Packeis.Tests
             foreach (Keys key in sequence)
             {
                 PEGUIManager.Frame before = Frame;
-                fixture.Run(() => keys.Add(key));
+                fixture.Run(() => GameFixture.PressedKeys.Add(key));
                 fixture.Run(() => { });
-                fixture.Run(() => { keys.Remove(key); });
+                fixture.Run(() => { GameFixture.PressedKeys.Remove(key); });
                 fixture.Run(() => { });
                 if (Frame != before)
                     fixture.WaitUntil(() => !game.guiManager.GetFrame(before).Visible, 60);

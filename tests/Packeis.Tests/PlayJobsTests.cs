@@ -23,7 +23,6 @@ namespace Packeis.Tests
     public class PlayJobsTests : IDisposable
     {
         private const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
-        private static readonly List<Keys> keys = GameFixture.PressedKeys;
         private readonly GameFixture fixture;
         private readonly PEGame game;
         private readonly PESettings.Player[] savedPlayers;
@@ -46,7 +45,7 @@ namespace Packeis.Tests
 
         public void Dispose() => fixture.Run(() =>
         {
-            keys.Clear();
+            GameFixture.PressedKeys.Clear();
             game.logic.IsPaused = false;
             game.logic.State = PELogic.GameState.Menu;
             if (game.guiManager.CurrentFrame != Frame.MainMenu)
@@ -301,9 +300,9 @@ namespace Packeis.Tests
 
         private void Hold(Keys key)
         {
-            fixture.Run(() => keys.Add(key));
+            fixture.Run(() => GameFixture.PressedKeys.Add(key));
             Frames(3);
-            fixture.Run(() => keys.Remove(key));
+            fixture.Run(() => GameFixture.PressedKeys.Remove(key));
             Frames(3);
         }
 
