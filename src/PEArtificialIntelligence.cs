@@ -314,10 +314,10 @@ namespace Packeis
                                 }
                             }
                         }
-                        // The last player's state going from 4 to 3 means the final penguin has
+                        // The last player's state going from 4 to below 4 means the final penguin has
                         // been placed. Depth restarts at 1 because placement depths no longer
                         // apply to movement.
-                        if (gsPlayerStates[treePlacingAndPlayingRoot, treePlayerCount - 1] == 4 && gsPlayerStates[gsChildStates[treePlacingAndPlayingRoot, i], treePlayerCount - 1] == 3)
+                        if (gsPlayerStates[treePlacingAndPlayingRoot, treePlayerCount - 1] == 4 && gsPlayerStates[gsChildStates[treePlacingAndPlayingRoot, i], treePlayerCount - 1] < 4)
                             treePlacingAndPlayingQuality = 1;
                         winningChildState = gsChildStates[treePlacingAndPlayingRoot, i];
                         // Frees every sibling subtree but keeps the chosen child, which becomes

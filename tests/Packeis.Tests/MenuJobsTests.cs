@@ -193,7 +193,7 @@ namespace Packeis.Tests
             {
                 s.general.cameraFlight = PESettings.General.CameraFlight.Distant;
                 s.audio.musicVolume = 0.35f;
-                s.players[2].name = "Pingu";
+                s.players[2].name = "Tom";
                 s.players[2].color = new Color(1, 2, 3, 4);
                 s.instructions.show = false;
                 s.Save();
@@ -202,7 +202,7 @@ namespace Packeis.Tests
                 s.Load();
                 Assert.Equal(PESettings.General.CameraFlight.Distant, s.general.cameraFlight);
                 Assert.Equal(0.35f, s.audio.musicVolume);
-                Assert.Equal("Pingu", s.players[2].name);
+                Assert.Equal("Tom", s.players[2].name);
                 Assert.Equal(new Color(1, 2, 3, 4), s.players[2].color);
                 Assert.False(s.instructions.show);
 

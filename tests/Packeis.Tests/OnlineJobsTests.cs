@@ -38,14 +38,15 @@ namespace Packeis.Tests
             free.Start();
             Environment.SetEnvironmentVariable("PACKEIS_NET_PORT", ((IPEndPoint)free.LocalEndpoint).Port.ToString());
             free.Stop();
-            // The purchase check stays: only these tests play the full version, signed in.
-            Guide.SimulateTrialMode = false;
             Guide.ShowSignIn(1, true);
             fixture.WaitUntil(() => game.playerManager.LocalPlayers[0] is PESignedInPlayer, 30);
             // Controls take clicks only in the active window; without a window manager nothing
             // gives it the keyboard focus, so the test does, as a user's click on it would.
             fixture.Run(() => SDL_SetWindowInputFocus(game.Window.Handle));
             fixture.WaitUntil(() => game.IsActive, 30);
+            // The purchase check stays: only these tests play the full version, signed in. The
+            // trial is lifted last, as Dispose (which restores it) runs only after a setup that held.
+            Guide.SimulateTrialMode = false;
         }
 
         [DllImport("libSDL2-2.0.so.0")]

@@ -141,7 +141,7 @@ namespace Packeis.Tests
         {
             // Three rows of four one-fish floes and three fish in the corner below.
             fixture.Run(() => game.settings.general.automaticCleanUp = false);
-            PEPlayer[] seats = Start("Pingu", 4, cell => cell == 15 ? 3 : cell < 12 ? 1 : 0);
+            PEPlayer[] seats = Start("Tom", 4, cell => cell == 15 ? 3 : cell < 12 ? 1 : 0);
             PEPlayer me = seats[0];
             Assert.IsType<PEAIPlayer>(seats[1]);
             PEPlayableFloe three = fixture.Run(() => game.floeField.GetFloe(new Point(3, 3)));
@@ -196,11 +196,11 @@ namespace Packeis.Tests
             PEPlayer[] table = fixture.Run(() => (PEPlayer[])Get(game.guiManager.GetFrame(Frame.Score), "winnersList"));
             Assert.True(table[0].EatenFishesCount >= table[1].EatenFishesCount);
             bool won = me.EatenFishesCount >= seats[1].EatenFishesCount;
-            Assert.Equal(won ? 1 : 0, Statistic("Pingu", "WonGames"));
-            Assert.Equal(won ? 0 : 1, Statistic("Pingu", "LostGames"));
-            Assert.Equal(me.EatenFishesCount, Statistic("Pingu", "EatenFishes"));
-            Assert.Equal(me.VisitedFloesCount, Statistic("Pingu", "VisitedFloes"));
-            Assert.Equal(1, Statistic("Pingu", "PlayedAgainstAI"));
+            Assert.Equal(won ? 1 : 0, Statistic("Tom", "WonGames"));
+            Assert.Equal(won ? 0 : 1, Statistic("Tom", "LostGames"));
+            Assert.Equal(me.EatenFishesCount, Statistic("Tom", "EatenFishes"));
+            Assert.Equal(me.VisitedFloesCount, Statistic("Tom", "VisitedFloes"));
+            Assert.Equal(1, Statistic("Tom", "PlayedAgainstAI"));
             Press(Frame.Score, 0, 0, Keys.Enter);
         }
 
@@ -208,7 +208,7 @@ namespace Packeis.Tests
         public void TwoLocalPlayersOnTheirOwnIslandsAreCleanedUpByTheAI()
         {
             // Two islands of one-fish floes: rows 0-1 and rows 3-4.
-            PEPlayer[] seats = Start("Pingu", 5, cell => cell / 5 == 2 ? 0 : 1, true);
+            PEPlayer[] seats = Start("Tom", 5, cell => cell / 5 == 2 ? 0 : 1, true);
             fixture.WaitUntil(() => Get(game.guiManager.GetFrame(Frame.Playing), "iceBarBlendStatus").Equals(1f), 30);
             for (int i = 0; i < 8; i++)
             {

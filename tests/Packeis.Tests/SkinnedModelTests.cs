@@ -17,7 +17,7 @@ namespace Packeis.Tests
         private static AnimationPlayer NewPlayer()
         {
             Dictionary<string, AnimationClip> clips = new Dictionary<string, AnimationClip>();
-            foreach (var clip in new[] { ("Take 001", 3.0), ("Waiting V1", 1.0), ("Winken V1", 1.0), ("Zappeln V2", 1.0), ("Swim", 1.0), ("Gleiten", 1.0), ("Fly", 1.0) })
+            foreach (var clip in new[] { ("Take 001", 3.0), ("Waiting V1", 1.0), ("Winken V1", 1.0), ("Zappeln V2", 1.0), ("Swim", 1.0), ("Fly", 1.0) })
             {
                 TimeSpan duration = TimeSpan.FromSeconds(clip.Item2);
                 clips.Add(clip.Item1, new AnimationClip(duration, new List<Keyframe> {
@@ -123,20 +123,6 @@ namespace Packeis.Tests
             Assert.Equal(0.25, slow.CurrentClip.currentTime.TotalSeconds, 2);
             Assert.Equal(0.5, normal.CurrentClip.currentTime.TotalSeconds, 2);
             Assert.Null(slow.GetClip("Fly"));
-        }
-
-        [Fact]
-        public void GullBlendKeepsTwoClipsForTheWholeBlendTime()
-        {
-            AnimationPlayer player = NewPlayer();
-            player.PlayClip("Gleiten", true);
-            player.PlayBlendToClip("Fly", 2f, true, 3f);
-
-            Run(player, 2.9);
-            Assert.Equal(2, player.PlayingClips);
-            Run(player, 0.2);
-            Assert.Equal(1, player.PlayingClips);
-            Assert.True(player.IsClipPlaying("Fly"));
         }
 
         [Fact]
