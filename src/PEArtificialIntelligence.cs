@@ -163,11 +163,14 @@ namespace Packeis
             {
                 // Player state above 3 means penguins are still to be placed, stored as 3 +
                 // remaining. With 4 penguins per player and 1 placed, the state is 3 + 3 = 6.
-                // UpdatePlayerStates below leaves such values untouched.
+                // UpdatePlayerStates below leaves such values untouched and works out the others,
+                // so a player who has placed all starts from 0 (a reused state may hold more).
                 if (game.playerManager.ActivePlayers[i] == null)
                     gsPlayerStates[treePlacingAndPlayingRoot, i] = 0;
                 else if (game.playerManager.ActivePlayers[i].VisitedFloesCount < game.playerManager.PenguinsPerPlayer)
                     gsPlayerStates[treePlacingAndPlayingRoot, i] = (byte)(3 + game.playerManager.PenguinsPerPlayer - game.playerManager.ActivePlayers[i].VisitedFloesCount);
+                else
+                    gsPlayerStates[treePlacingAndPlayingRoot, i] = 0;
             }
             UpdatePlayerStates(treePlacingAndPlayingRoot);
             treePlacingAndPlayingQuality = 1;
@@ -221,9 +224,9 @@ namespace Packeis
                 // that went from fish to penguin is the destination.
                 if (threadWinningTurn >= 0 && threadRequestedQuality > 1)
                 {
-                    for (ushort y = 0; y < treeArrayWidth; y++)
+                    for (ushort y = 0; y < treeArrayHeight; y++)
                     {
-                        for (ushort x = 0; x < treeArrayHeight; x++)
+                        for (ushort x = 0; x < treeArrayWidth; x++)
                         {
                             if (gsFishCountArray[threadWinningTurn, y * treeArrayWidth + x] != gsFishCountArray[threadTreeRoot, y * treeArrayWidth + x])
                             {
@@ -655,9 +658,9 @@ namespace Packeis
             gsChildStateCount[gameState] = 0;
             if (gsPlayerStates[gameState, -gsTurningPlayer[gameState] - 1] > 0)
             {
-                for (ushort i = 0; i < treeArrayWidth; i++)
+                for (ushort i = 0; i < treeArrayHeight; i++)
                 {
-                    for (ushort j = 0; j < treeArrayHeight; j++)
+                    for (ushort j = 0; j < treeArrayWidth; j++)
                     {
                         // Only penguins whose standing-alone status is at most 3 - state may move.
                         // At state 3 only contested penguins (tens digit 0, value of at least -10)
@@ -786,7 +789,7 @@ namespace Packeis
             for (ushort p = 0; p < treeArrayWidth * treeArrayHeight; p++)
             {
                 if (gsFishCountArray[gameState, p] < 0 && gsFishCountArray[gameState, p] >= -30)
-                    gsFishCountArray[gameState, p] = (sbyte)((gsFishCountArray[gameState, p] % 10) - IsStandingAlone(gameState, (ushort)(p % treeArrayWidth), (ushort)(p / treeArrayHeight)) * 10);
+                    gsFishCountArray[gameState, p] = (sbyte)((gsFishCountArray[gameState, p] % 10) - IsStandingAlone(gameState, (ushort)(p % treeArrayWidth), (ushort)(p / treeArrayWidth)) * 10);
             }
         }
 

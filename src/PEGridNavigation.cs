@@ -524,6 +524,9 @@ namespace Packeis
 						}
 					}
 				}
+				// The remembered cell holds the value, so it becomes known again.
+				else
+					this.isGridPositionUnknown = false;
 			}
 		}
 
@@ -564,6 +567,9 @@ namespace Packeis
 						}
 					}
 				}
+				// The remembered cell holds the value, so it becomes known again.
+				else
+					this.isGridPositionUnknown = false;
 			}
 		}
 

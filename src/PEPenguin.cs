@@ -190,6 +190,7 @@ namespace Packeis
                     {
                         this.position = this.standingOnFloe.Position + this.disposition;
                         Vector3 xzDirection = this.walkingToFloe.Position - this.Position;
+                        xzDirection.Y = 0;
                         // Asin of the normalized X only covers -π/2..π/2. When the target lies
                         // toward negative Z, the angle is mirrored into the other half. For
                         // example, direction (1, 0, -1) gives asin(0.707) = π/4, which becomes π -

@@ -234,9 +234,9 @@ namespace Packeis
 				
 				if (value == false)
 				{
-					// reset to default values
+					// reset to default values, through the property so the fish hidden while sinking show again
 					this.position.Y = 0;
-					this.isVisible = true;
+					this.IsVisible = true;
 
 				}
 				

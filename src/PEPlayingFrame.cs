@@ -343,7 +343,7 @@ namespace Packeis
             {
                 for (uint gridX = 0; gridX < game.floeField.Width; gridX++)
                 {
-                    fieldGridNavigation.SetControllable(gridX, gridY, null, game.floeField.Array[(int)gridY * game.floeField.Height + (int)gridX]);
+                    fieldGridNavigation.SetControllable(gridX, gridY, null, game.floeField.Array[(int)gridY * game.floeField.Width + (int)gridX]);
                 }
             }
             // Keys and gamepad start from the middle cell, e.g. cell (3, 3) on a 7 by 7 field.
@@ -559,17 +559,17 @@ namespace Packeis
 
             // check buttons
             menuToolTip.IsVisible = menuButton.Contains(mousePosition) ||
-                                    (game.playerManager.TurningPlayer.PlayerIndex != null && game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.LeftShoulder == ButtonState.Pressed);
+                                    (game.playerManager.TurningPlayer != null && game.playerManager.TurningPlayer.PlayerIndex != null && game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.LeftShoulder == ButtonState.Pressed);
             perspectiveToolTip.IsVisible = perspectiveButton.Contains(mousePosition) ||
-                                           (game.playerManager.TurningPlayer.PlayerIndex != null && game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.LeftShoulder == ButtonState.Pressed);
+                                           (game.playerManager.TurningPlayer != null && game.playerManager.TurningPlayer.PlayerIndex != null && game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.LeftShoulder == ButtonState.Pressed);
             chatToolTip.IsVisible = chatCheckBox.IsVisible &&
                                     (chatCheckBox.Contains(mousePosition) ||
-                                     (game.playerManager.TurningPlayer.PlayerIndex != null && game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.LeftShoulder == ButtonState.Pressed));
+                                     (game.playerManager.TurningPlayer != null && game.playerManager.TurningPlayer.PlayerIndex != null && game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.LeftShoulder == ButtonState.Pressed));
             soundToolTip.IsVisible = soundCheckBox.Contains(mousePosition) ||
-                                     (game.playerManager.TurningPlayer.PlayerIndex != null && game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.LeftShoulder == ButtonState.Pressed);
+                                     (game.playerManager.TurningPlayer != null && game.playerManager.TurningPlayer.PlayerIndex != null && game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.LeftShoulder == ButtonState.Pressed);
 
             // if left shoulder button from gamepad pressed
-            if (game.playerManager.TurningPlayer.PlayerIndex != null && game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.LeftShoulder == ButtonState.Pressed)
+            if (game.playerManager.TurningPlayer != null && game.playerManager.TurningPlayer.PlayerIndex != null && game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.LeftShoulder == ButtonState.Pressed)
             {
                 // While the shoulder is held, X, A, Y and B press menu, perspective, chat and
                 // sound. The previous state keeps each button hovered on its release frame so
@@ -588,7 +588,7 @@ namespace Packeis
                 menuButton.Update(gameTime, mousePosition, game.guiManager.CurrentUIButtonStates.select);
 
                 // update perspective button
-                if (game.playerManager.TurningPlayer.PlayerIndex != null && (game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.RightStick == ButtonState.Pressed || game.guiManager.PreviousGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.RightStick == ButtonState.Pressed))
+                if (game.playerManager.TurningPlayer != null && game.playerManager.TurningPlayer.PlayerIndex != null && (game.guiManager.CurrentGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.RightStick == ButtonState.Pressed || game.guiManager.PreviousGamePadStates[(int)game.playerManager.TurningPlayer.PlayerIndex].Buttons.RightStick == ButtonState.Pressed))
                 {
                     // A right-stick click drives the perspective button and replaces mouse input
                     // for it in that frame.
@@ -626,7 +626,7 @@ namespace Packeis
             }
 
             // if perspective change key pressed
-            if (perspectiveButton.IsPressedAndReleased && !game.logic.IsPaused)
+            if (perspectiveButton.IsPressedAndReleased && !game.logic.IsPaused && game.playerManager.TurningPlayer != null)
             {
                 game.soundSystem.Play("Button");
 

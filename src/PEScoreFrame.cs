@@ -166,6 +166,8 @@ namespace Packeis
             }
             foreach (PEPlayer wl in winnersList)
             {
+                if (wl.Penguins == null)
+                    continue;
                 foreach (PEPenguin p in wl.Penguins)
                 {
                     // Detaches each penguin from its game floe so it no longer follows it.

@@ -135,9 +135,9 @@ namespace Packeis
                     if (dragButton.Position.Y > destinationRectangle.Bottom - downButton.Size.Y - dragButton.Size.Y)
                         dragButton.SetPosition(dragButton.Position.X, destinationRectangle.Bottom - downButton.Size.Y - dragButton.Size.Y);
 
-                    // Same mapping as the horizontal case, but measured from the block's centre.
+                    // Same mapping as the horizontal case.
                     if(scrollRange > 1)
-                        scrollValue = (ushort)((scrollRange - 1) * (dragButton.Position.Y + dragButton.Size.Y / 2 - destinationRectangle.Top - upButton.Size.Y) /
+                        scrollValue = (ushort)((scrollRange - 1) * (dragButton.Position.Y - destinationRectangle.Top - upButton.Size.Y) /
                             (destinationRectangle.Height - upButton.Size.Y - downButton.Size.Y - dragButton.Size.Y));
                 }
             }

@@ -49,6 +49,8 @@ namespace Packeis
                     this.textColor.A = (byte)(MathHelper.SmoothStep(0.0f, 255.0f, blendStatus / 0.15f));
                 else if (this.blendStatus > 0.6f)
                     this.textColor.A = (byte)(MathHelper.SmoothStep(255.0f, 0.0f, (blendStatus - 0.6f) / 0.4f));
+                else
+                    this.textColor.A = 255;
                 this.textPosition.Y = MathHelper.SmoothStep(0, -this.Size.Y * 4, this.blendStatus);
             }
             else { this.blendStatus = 1.0f; this.isVisible = false; }

@@ -129,6 +129,20 @@ namespace Packeis.Tests
         });
 
         [Fact]
+        public void ASunkenFloeSetAfloatAgainShowsItsFishAgain() => fixture.Run(() =>
+        {
+            PEPlayableFloe floe = NewField(PEFloeField.FieldShape.Original).GetFloe(new Point(1, 1));
+            floe.LoadContent(game.Content);
+            floe.IsVisible = true;
+            floe.IsSunken = true;
+            Assert.DoesNotContain(floe.FishesOnFloe, f => f != null && f.IsVisible);
+
+            floe.IsSunken = false;
+            Assert.True(floe.IsVisible);
+            Assert.All(Array.FindAll(floe.FishesOnFloe, f => f != null), f => Assert.True(f.IsVisible));
+        });
+
+        [Fact]
         public void GetFloeAndGetCoordinateAtTheEdges() => fixture.Run(() =>
         {
             PEFloeField field = NewField(PEFloeField.FieldShape.Original);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -131,6 +132,48 @@ namespace Packeis.Tests
                 game.statistics.PlayerStatistics.Clear();
                 game.statistics.PlayerStatistics.AddRange(saved);
                 game.statistics.Save();
+            }
+        });
+
+        [Fact]
+        public void ACellThePointerLeftIsTakenAgainThroughItsControlOrItsFloe() => fixture.Run(() =>
+        {
+            // The main menu's own first two cells, in a grid of their own.
+            PEFrame menu = game.guiManager.GetFrame(PEGUIManager.Frame.MainMenu);
+            PEGridNavigation cells = (PEGridNavigation)typeof(PEMainMenuFrame).GetField("gridNavigation", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(menu);
+            PEGridNavigation grid = new PEGridNavigation(game, 1, 2);
+            for (uint y = 0; y < 2; y++)
+                grid.SetControllable(0, y, cells.GetControllable(0, y), cells.GetIntersectable(0, y));
+            grid.HoveredPosition = new Point(0, 1);
+
+            // The pointer moves off (unknown position) and back onto the remembered cell.
+            grid.HoveredControllable = null;
+            grid.HoveredControllable = cells.GetControllable(0, 1);
+            Assert.Same(cells.GetControllable(0, 1), grid.HoveredControllable);
+            grid.HoveredIntersectable = null;
+            grid.HoveredIntersectable = cells.GetIntersectable(0, 1);
+            Assert.Same(cells.GetIntersectable(0, 1), grid.HoveredIntersectable);
+            Assert.Equal(new Point(0, 1), grid.HoveredPosition);
+        });
+
+        [Fact]
+        public void DraggingTheLobbyScrollbarsBlockToItsEndsGivesTheFirstAndLastValue() => fixture.Run(() =>
+        {
+            // The lobby's list bar: 25 wide; with 100 positions its block is held at arrow length.
+            PEScrollbar bar = new PEScrollbar(game, false);
+            bar.LoadContent(game.Content);
+            bar.Rectangle = new Rectangle(100, 100, 25, 300);
+            bar.ScrollRange = 100;
+            bar.ScrollValue = 50;
+            PEControllable block = (PEControllable)typeof(PEScrollbar).GetField("dragButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bar);
+            foreach (var (y, value) in new[] { (5000, 99), (-5000, 0) })
+            {
+                Point grab = block.Rectangle.Center;
+                bar.Update(new GameTime(), grab, ButtonState.Released);
+                bar.Update(new GameTime(), grab, ButtonState.Pressed);
+                bar.Update(new GameTime(), new Point(grab.X, y), ButtonState.Pressed);
+                Assert.Equal(value, bar.ScrollValue);
+                bar.Update(new GameTime(), new Point(grab.X, y), ButtonState.Released);
             }
         });
 

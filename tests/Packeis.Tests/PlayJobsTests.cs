@@ -223,6 +223,34 @@ namespace Packeis.Tests
             Press(Frame.Score, 0, 0, Keys.Enter);
         }
 
+        [Fact]
+        public void ThePlayingFrameRunsWhileNobodyHasTheTurnAndTheScoreScreenTakesASeatWithoutPenguins()
+        {
+            PEPlayer[] seats = Start("Tom", 5, cell => 1);
+            fixture.Run(() =>
+            {
+                FieldInfo turning = typeof(PEPlayerManager).GetField("turningPlayer", Flags);
+                turning.SetValue(game.playerManager, null);
+                try
+                {
+                    game.guiManager.GetFrame(Frame.Playing).Update(new GameTime(TimeSpan.FromHours(1), TimeSpan.FromMilliseconds(16)));
+                }
+                finally
+                {
+                    turning.SetValue(game.playerManager, seats[0]);
+                }
+            });
+
+            // A seat taken after the penguins were handed out has none.
+            fixture.Run(() =>
+            {
+                game.playerManager.ActivePlayers[1] = new PELocalPlayer(game, "Two", PlayerIndex.Two);
+                game.guiManager.CurrentFrame = Frame.Score;
+            });
+            Press(Frame.Score, 0, 0, Keys.Enter);
+            fixture.WaitUntil(() => game.guiManager.CurrentFrame == Frame.MainMenu, 30);
+        }
+
         /// <summary>
         /// Seats the keyboard player, builds a square board with the given
         /// fish and goes to the playing frame as the field setup's Play does.

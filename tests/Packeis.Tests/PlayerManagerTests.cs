@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Xna.Framework;
@@ -119,6 +121,30 @@ namespace Packeis.Tests
             }
             Assert.Equal(PELogic.GameState.Menu, game.logic.State);
             Assert.Equal(PEGUIManager.Frame.Score, game.guiManager.CurrentFrame);
+        });
+
+        [Fact]
+        public void TheAIRebuiltOnceAllArePlacedHasNobodyStillPlacing() => fixture.Run(() =>
+        {
+            Begin(2, 4, Rows(4, 0, 4));
+            for (int i = 0; i < 8; i++)
+                Place(new Point(i % 4, i / 4));
+            WaitForAI();
+
+            // The states Initialize may reuse (the free ones and the root it frees) still hold
+            // what earlier trees left there, here a placing state (3 + 4).
+            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            FieldInfo rootField = typeof(PEArtificialIntelligence).GetField("treePlacingAndPlayingRoot", flags);
+            byte[,] states = (byte[,])typeof(PEArtificialIntelligence).GetField("gsPlayerStates", flags).GetValue(game.artificialIntelligence);
+            List<int> free = (List<int>)typeof(PEArtificialIntelligence).GetField("recyclerGameState", flags).GetValue(game.artificialIntelligence);
+            lock (free)
+                foreach (int state in free.Append((int)rootField.GetValue(game.artificialIntelligence)))
+                    states[state, 0] = states[state, 1] = 7;
+            game.artificialIntelligence.Initialize();
+
+            int root = (int)rootField.GetValue(game.artificialIntelligence);
+            Assert.InRange(states[root, 0], 0, 3);
+            Assert.InRange(states[root, 1], 0, 3);
         });
 
         /// <summary>
