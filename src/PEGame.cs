@@ -379,7 +379,9 @@ namespace Packeis
             }
             catch (Exception ex)
             {
+                // No Update follows the exit, so the error goes on to Program's crash viewer.
                 this.exception = ex;
+                throw;
             }
         }
 
@@ -389,8 +391,8 @@ namespace Packeis
         /// <param name="gameTime"></param>
         protected override void Update(GameTime gameTime)
         {
-            // Exceptions caught in device event handlers and in OnExiting are held here and
-            // rethrown on the game thread so they are not lost.
+            // Exceptions caught in device event handlers are held here and rethrown on the game
+            // thread so they are not lost.
             if (this.exception != null)
             {
                 // FEHLER

@@ -59,7 +59,7 @@ namespace Packeis
             public Thread parentThread;
         }
 
-        private bool isBusy;
+        private volatile bool isBusy;
         private bool isVoiceChatMuted;
         private bool floeFieldIsInitialized;
 
@@ -103,8 +103,8 @@ namespace Packeis
         /// </summary>
         public void Update(GameTime gameTime)
         {
-            //Make sure session exists
-            if (session == null) { return; }
+            //Make sure session exists and is not still being joined or created
+            if (session == null || isBusy) { return; }
 
             //Update network session
             session.Update();
@@ -178,11 +178,12 @@ namespace Packeis
                 astate.parentThread = Thread.CurrentThread;
                 // Searches for player matches with up to 4 local gamers; the results arrive in
                 // SessionsFound on another thread.
-                NetworkSession.BeginFind(NetworkSessionType.PlayerMatch, 4, null, new AsyncCallback(SessionsFound), astate);
                 isBusy = true;
+                NetworkSession.BeginFind(NetworkSessionType.PlayerMatch, 4, null, new AsyncCallback(SessionsFound), astate);
             }
             catch (Exception)
             {
+                isBusy = false;
                 PEGame.Debug("FindSessions failed!");
                 return false;
             }
@@ -207,11 +208,12 @@ namespace Packeis
                 AsyncState astate = new AsyncState();
                 astate.joinSession = true;
                 astate.parentThread = Thread.CurrentThread;
-                NetworkSession.BeginJoin(availableSession, new AsyncCallback(SessionJoinedOrCreated), astate);
                 isBusy = true;
+                NetworkSession.BeginJoin(availableSession, new AsyncCallback(SessionJoinedOrCreated), astate);
             }
             catch (Exception)
             {
+                isBusy = false;
                 PEGame.Debug("JoinSession failed!");
                 return false;
             }
@@ -248,11 +250,12 @@ namespace Packeis
                 astate.joinSession = false;
                 astate.parentThread = Thread.CurrentThread;
                 // At most 4 local gamers and 2 gamers in the session, with no private slots.
-                NetworkSession.BeginCreate(NetworkSessionType.PlayerMatch, 4, 2, 0, sessionProperties, new AsyncCallback(SessionJoinedOrCreated), astate);
                 isBusy = true;
+                NetworkSession.BeginCreate(NetworkSessionType.PlayerMatch, 4, 2, 0, sessionProperties, new AsyncCallback(SessionJoinedOrCreated), astate);
             }
             catch (Exception)
             {
+                isBusy = false;
                 PEGame.Debug("CreateSession failed!");
                 return false;
             }
@@ -748,8 +751,7 @@ namespace Packeis
         {
             try
             {
-                isBusy = false;
-                if (ar.AsyncState == null) { return; }
+                if (ar.AsyncState == null) { isBusy = false; return; }
 
                 int enumLength = PEGame.GetEnumValues(typeof(PEFloeField.FieldShape)).Length;
                 try
@@ -772,6 +774,8 @@ namespace Packeis
                 {
                     PEGame.Debug("SessionsFound failed!");
                 }
+                // Only now, with the list filled, may the game thread read it.
+                isBusy = false;
             }
             catch(Exception exception)
             {
@@ -781,14 +785,13 @@ namespace Packeis
 
         /// <summary>
         /// Runs on the callback thread; the events hooked here are later raised from session.Update
-        /// on the game thread.
+        /// on the game thread, which waits until isBusy is cleared.
         /// </summary>
         private void SessionJoinedOrCreated(IAsyncResult ar)
         {
             try
             {
-                isBusy = false;
-                if (ar.AsyncState == null) { return; }
+                if (ar.AsyncState == null) { isBusy = false; return; }
 
                 try
                 {
@@ -823,6 +826,8 @@ namespace Packeis
                 {
                     PEGame.Debug("SessionJoinedOrCreated failed!");
                 }
+                // Only now, with its events hooked, may the game thread update the session.
+                isBusy = false;
             }
             catch(Exception exception)
             {

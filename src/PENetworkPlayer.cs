@@ -142,7 +142,8 @@ namespace Packeis
 				try
 				{
 					this.gamerProfile = this.networkGamer.EndGetProfile(ar);
-					this.gamerPicture = Texture2D.FromStream(this.game.GraphicsDevice, this.gamerProfile.GetGamerPicture());
+					using (System.IO.Stream picture = this.gamerProfile.GetGamerPicture())
+						this.gamerPicture = Texture2D.FromStream(this.game.GraphicsDevice, picture);
 				}
 				catch (Exception)
 				{
@@ -161,10 +162,19 @@ namespace Packeis
 			set
 			{
 				// A live gamer is never replaced; a new value is only taken while the slot is
-				// empty, disposed or left.
+				// empty, disposed or left, and is linked and named as in the constructor.
 				if (this.networkGamer == null || this.networkGamer.IsDisposed ||
 					this.networkGamer.HasLeftSession)
+				{
 					this.networkGamer = value;
+					if (this.networkGamer != null)
+					{
+						this.networkGamer.Tag = this;
+						this.name = this.networkGamer.Gamertag;
+						this.gamerPicture = this.game.Content.Load<Texture2D>("Textures/GUI/Thumbnail_NetworkConnected");
+						this.networkGamer.BeginGetProfile(ProfileLoadingCompleted, null);
+					}
+				}
 				
 				if (this.networkGamer == null)
 					this.gamerPicture = this.game.Content.Load<Texture2D>("Textures/GUI/Thumbnail_NetworkDisconnected");

@@ -250,7 +250,8 @@ namespace Packeis
 				{
 					gamerProfile = signedInGamer.EndGetProfile(ar);
 
-					gamerPicture = Texture2D.FromStream(game.GraphicsDevice, gamerProfile.GetGamerPicture());
+					using (System.IO.Stream picture = gamerProfile.GetGamerPicture())
+						gamerPicture = Texture2D.FromStream(game.GraphicsDevice, picture);
 					AvatarDescription.BeginGetFromGamer(signedInGamer, AvatarLoadingCompleted, System.Threading.Thread.CurrentThread);
 				}
 				catch (Exception)

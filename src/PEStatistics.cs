@@ -72,7 +72,8 @@ namespace Packeis
                 // list stays empty.
                 try
                 {
-                    document = XDocument.Load(game.settings.StorageContainer.OpenFile("Statistics.xml", FileMode.Open));
+                    using (Stream stream = game.settings.StorageContainer.OpenFile("Statistics.xml", FileMode.Open))
+                        document = XDocument.Load(stream);
                     statisticsRootElement = document.Element("Statistics");
                 }
                 catch (Exception) { PEGame.Debug("Could not read Statistics.xml!"); }
@@ -150,7 +151,8 @@ namespace Packeis
             // exactly the current list; write errors are only logged.
             try
             {
-                document.Save(game.settings.StorageContainer.OpenFile("Statistics.xml", FileMode.Create));
+                using (Stream stream = game.settings.StorageContainer.OpenFile("Statistics.xml", FileMode.Create))
+                    document.Save(stream);
             }
             catch (Exception) { PEGame.Debug("Could not write Statistics.xml!"); }
         }

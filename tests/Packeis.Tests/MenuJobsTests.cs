@@ -114,9 +114,11 @@ namespace Packeis.Tests
                 game.statistics.AddGame("kiwi", true, 1, 1, PEGame.PlayerColor_Red, false);
                 game.statistics.Save();
                 Assert.True(File.Exists(file));
+                Assert.False(IsOpen(file), "Save left Statistics.xml open");
 
                 game.statistics.PlayerStatistics.Clear();
                 game.statistics.Load();
+                Assert.False(IsOpen(file), "Load left Statistics.xml open");
                 PEStatistics.PlayerStatistic tux = game.statistics.PlayerStatistics.Single(p => p.playerName == "Kiwi");
                 Assert.Equal(new[] { 1, 1, 1, 15, 25, 2, 1, 2 }, new[] { tux.wonGames, tux.lostGames, tux.abortedGames, tux.eatenFishes, tux.visitedFloes, tux.playedAgainstAI, tux.playedAgainstRealPlayer, tux.playedWithBlueColor });
                 Assert.Equal(1, game.statistics.PlayerStatistics.Single(p => p.playerName == "kiwi").wonGames);
@@ -134,6 +136,14 @@ namespace Packeis.Tests
                 game.statistics.Save();
             }
         });
+
+        /// <summary>
+        /// Whether this process holds the file open (its descriptors are the links in /proc/self/fd).
+        /// </summary>
+        private static bool IsOpen(string file)
+        {
+            return new DirectoryInfo("/proc/self/fd").GetFileSystemInfos().Any(fd => fd.LinkTarget == file);
+        }
 
         [Fact]
         public void ACellThePointerLeftIsTakenAgainThroughItsControlOrItsFloe() => fixture.Run(() =>

@@ -120,6 +120,18 @@ namespace Packeis.Tests
             Assert.Equal(fish, game.floeField.GetFishCountArray());
             Assert.Equal(NetworkSessionState.Playing, game.network.Session.SessionState);
             Assert.Equal(4, game.playerManager.PenguinsPerPlayer);
+
+            // An empty seat that takes a gamer is linked to the gamer and named after them.
+            fixture.Run(() =>
+            {
+                NetworkGamer host = game.network.Session.RemoteGamers[0];
+                object seat = host.Tag;
+                PENetworkPlayer empty = new PENetworkPlayer(game, null);
+                empty.NetworkGamer = host;
+                Assert.Same(empty, host.Tag);
+                Assert.Equal(host.Gamertag, empty.Name);
+                host.Tag = seat;
+            });
         }
 
         [Fact]
