@@ -388,6 +388,8 @@ namespace Packeis
 			set
 			{
 				this.avatarAnimationPreset = value;
+				if (this.avatarAnimation != null)
+					this.avatarAnimation.Dispose();
 				this.avatarAnimation = null;
 
 				this.isAvatarAnimationIdle = false;

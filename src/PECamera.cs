@@ -529,7 +529,7 @@ namespace Packeis {
                 // The basis is rebuilt from world Up, so the camera never rolls. A direction
                 // pointing straight up or down would give a zero Right vector.
                 cameraOrientation.Forward = Vector3.Normalize(value);
-                cameraOrientation.Right = Vector3.Cross(cameraOrientation.Forward, Vector3.Up);
+                cameraOrientation.Right = Vector3.Normalize(Vector3.Cross(cameraOrientation.Forward, Vector3.Up));
                 cameraOrientation.Up = Vector3.Cross(cameraOrientation.Right, cameraOrientation.Forward);
             }
         }

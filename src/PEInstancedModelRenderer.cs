@@ -124,6 +124,9 @@ namespace Packeis
                 // forces the next Update to rebuild the containers, and the null binding makes it
                 // create new dynamic buffers.
                 instancedDrawCount = 0;
+                if (transformVertexBufferBinding != null)
+                    foreach (VertexBufferBinding vertexBufferBinding in transformVertexBufferBinding)
+                        vertexBufferBinding.VertexBuffer.Dispose();
                 transformVertexBufferBinding = null;
             }
             catch (Exception exception)

@@ -96,15 +96,17 @@ namespace Packeis
                 this.RandomizeNextMove();
             }
 
-            // Speed eases toward the target speed in proportion to elapsed milliseconds.
-            this.movingSpeed += ((nextMovingSpeed - movingSpeed) * (float)gameTime.ElapsedGameTime.TotalMilliseconds * 0.1f);
+            // Speed eases toward the target speed in proportion to elapsed milliseconds, at most
+            // the whole gap.
+            this.movingSpeed += ((nextMovingSpeed - movingSpeed) * MathHelper.Min((float)gameTime.ElapsedGameTime.TotalMilliseconds * 0.1f, 1.0f));
 
             this.rotation += (this.nextRotation - this.rotation) *
                 (rotationScale + 0.001f) * (float)gameTime.ElapsedGameTime.TotalMilliseconds * rotationSpeed;
 
-            // The model faces Vector3.Left, so that axis is rotated into the swim direction.
+            // The model faces Vector3.Left, so that axis is rotated into the swim direction; for
+            // it the pitch (rotation.X, up when positive) turns about Z, in the roll slot.
             this.position += Vector3.Transform(Vector3.Left, Matrix.CreateFromYawPitchRoll(rotation.Y, 
-                rotation.X, rotation.Z)) * (float)gameTime.ElapsedGameTime.TotalMilliseconds * movingSpeed;
+                rotation.Z, -rotation.X)) * (float)gameTime.ElapsedGameTime.TotalMilliseconds * movingSpeed;
 
             this.UpdateTransformMatrix();
 

@@ -141,7 +141,7 @@ namespace Packeis
             if (this.game.settings.video.waterReflections)
             {
                 cameraTarget = cameraPosition + this.game.camera.Direction;
-                Matrix reflectionMatrix = Matrix.CreateReflection(new Plane(Vector3.Up, this.waterHeight));
+                Matrix reflectionMatrix = Matrix.CreateReflection(new Plane(Vector3.Up, -this.waterHeight));
                 reflectionCameraPosition = Vector3.Transform(cameraPosition, reflectionMatrix);
                 reflectionCameraTarget = Vector3.Transform(cameraTarget, reflectionMatrix);
                 Vector3 up = Vector3.Transform(this.game.camera.Up, reflectionMatrix);

@@ -93,14 +93,15 @@ namespace Packeis
                 RandomizeNextMove();
             }
 
-            // Speed closes 0.1 of the gap per millisecond, so it reaches the target within about
-            // 10 ms.
-            this.movingSpeed += (this.nextMovingSpeed - this.movingSpeed) * (float)gameTime.ElapsedGameTime.TotalMilliseconds * 0.1f;
+            // Speed closes 0.1 of the gap per millisecond, at most the whole gap, so it reaches
+            // the target within 10 ms.
+            this.movingSpeed += (this.nextMovingSpeed - this.movingSpeed) * MathHelper.Min((float)gameTime.ElapsedGameTime.TotalMilliseconds * 0.1f, 1.0f);
             // The 0.001 keeps the turn moving at the start, where the sine term is still 0.
             this.rotation += (this.nextRotation - this.rotation) * (test + 0.001f) * (float)gameTime.ElapsedGameTime.TotalMilliseconds * this.rotationSpeed;
 
-            // The model faces local -X, so it moves along Left turned by its current rotation.
-            this.position += Vector3.Transform(Vector3.Left, Matrix.CreateFromYawPitchRoll(this.rotation.Y, this.rotation.X, this.rotation.Z)) * (float)gameTime.ElapsedGameTime.TotalMilliseconds * this.movingSpeed;
+            // The model faces local -X, so it moves along Left turned by its current rotation;
+            // for it the pitch (rotation.X, up when positive) turns about Z, in the roll slot.
+            this.position += Vector3.Transform(Vector3.Left, Matrix.CreateFromYawPitchRoll(this.rotation.Y, this.rotation.Z, -this.rotation.X)) * (float)gameTime.ElapsedGameTime.TotalMilliseconds * this.movingSpeed;
 
             this.UpdateTransformMatrix();
 
