@@ -23,6 +23,19 @@ namespace Packeis.Tests
         /// platform sets it, so it is read once the game runs.
         /// </summary>
         public static List<Keys> PressedKeys => (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        /// <summary>
+        /// A field of the object's class or of one of its base classes, whatever its access.
+        /// </summary>
+        public static FieldInfo Field(object o, string name)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo field = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                if (field != null)
+                    return field;
+            }
+            throw new MissingFieldException(o.GetType().Name, name);
+        }
         private readonly ConcurrentQueue<Action> actions = new ConcurrentQueue<Action>();
         private readonly Thread thread;
         private volatile Exception failure;

@@ -412,13 +412,7 @@ namespace Packeis.Tests
 
         private static object Get(object o, string name)
         {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo field = t.GetField(name, Flags | BindingFlags.DeclaredOnly);
-                if (field != null)
-                    return field.GetValue(o);
-            }
-            throw new MissingFieldException(o.GetType().Name, name);
+            return GameFixture.Field(o, name).GetValue(o);
         }
     }
 }

@@ -1,9 +1,9 @@
 using System;
-using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Packeis;
 using Xunit;
+using static Packeis.Tests.GameFixture;
 
 namespace Packeis.Tests
 {
@@ -13,7 +13,6 @@ namespace Packeis.Tests
     [Collection("Game")]
     public class SceneryTests
     {
-        private const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
         private readonly GameFixture fixture;
         private readonly PEGame game;
 
@@ -63,17 +62,6 @@ namespace Packeis.Tests
                     Assert.Equal(seen.Y / seen.W, reflected.Y / reflected.W, 3);
                 }
             });
-        }
-
-        private static FieldInfo Field(object o, string name)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo field = t.GetField(name, Flags | BindingFlags.DeclaredOnly);
-                if (field != null)
-                    return field;
-            }
-            throw new MissingFieldException(o.GetType().Name, name);
         }
     }
 }
