@@ -58,8 +58,8 @@ namespace Packeis.Tests
                 foreach (Vector3 point in new[] { new Vector3(0, -5, 0), new Vector3(300, -5, -200) })
                 {
                     Vector4 seen = Vector4.Transform(point, camera), reflected = Vector4.Transform(point, mirrored);
-                    Assert.Equal(seen.W, reflected.W, 2);
-                    Assert.Equal(seen.Y / seen.W, reflected.Y / reflected.W, 3);
+                    Assert.Equal(seen.W, reflected.W, 0.01f);
+                    Assert.Equal(seen.Y / seen.W, reflected.Y / reflected.W, 0.001f);
                 }
             });
         }
