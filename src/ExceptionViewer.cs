@@ -31,20 +31,20 @@ namespace Packeis
         /// <param name="exception">The Exception which is to be shown</param>
         public ExceptionViewer(GamerServicesComponent gamerServices, bool gamerServicesIsInitialized, Exception exception)
         {
-            string messageDefault = "No exception given!";
+            string message = "No exception given!";
             new GraphicsDeviceManager(this);
             this.gamerServices = gamerServices;
             this.gamerServicesIsInitialized = gamerServicesIsInitialized;
 
             if(exception != null)
-                messageDefault = exception.ToString();
+                message = exception.ToString();
 
             // Example: a 600 character text gives (600 + 254) / 255 = 3 pages of 255, 255 and 90
             // characters.
-            messages = new string[(messageDefault.Length + 254) / 255];
+            messages = new string[(message.Length + 254) / 255];
 
             for (int i = 0; i < messages.Length; i++)
-                messages[i] = messageDefault.Substring(i * 255, Math.Min(255, messageDefault.Length - i * 255));
+                messages[i] = message.Substring(i * 255, Math.Min(255, message.Length - i * 255));
         }
         #endregion
 

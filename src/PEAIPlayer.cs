@@ -21,7 +21,7 @@ namespace Packeis
         /// Values above 3 are accepted and treated as very hard; the same value is passed straight
         /// to the turn request.
         /// </summary>
-        private ushort difficulty = 2;  //the difficulty of the artificial intelligence (1: easy, 2: medium, 3: hard, >3: very hard)
+        private ushort difficulty = DifficultyType.Medium;  //the difficulty of the artificial intelligence (1: easy, 2: medium, 3: hard, >3: very hard)
         #endregion
 
         #region CONSTRUCTORS
@@ -60,14 +60,14 @@ namespace Packeis
             if (placedPenguinCount >= penguins.Length)
                 return null;
 
-            Point target, position;
+            Point penguinPosition, destinationFloePosition;
             // The placing request always uses level 1, not the configured difficulty; a negative
-            // target.X marks a placement, and any other answer is treated as no turn.
-            if (game.artificialIntelligence.RequestTurn(1, out target, out position) && target.X < 0 )
+            // penguin position marks a placement, and any other answer is treated as no turn.
+            if (game.artificialIntelligence.RequestTurn(1, out penguinPosition, out destinationFloePosition) && penguinPosition.X < 0 )
             {
                 // The counter is incremented after indexing, so the returned penguin is the one
                 // just placed.
-                penguins[placedPenguinCount++].StandingOnFloe = game.floeField.GetFloe(position);
+                penguins[placedPenguinCount++].StandingOnFloe = game.floeField.GetFloe(destinationFloePosition);
                 return penguins[placedPenguinCount - 1];
             }
 
@@ -95,14 +95,14 @@ namespace Packeis
             if (placedPenguinCount < penguins.Length)
                 return null;
 
-            Point target, position;
-            if (game.artificialIntelligence.RequestTurn(difficulty, out target, out position))
+            Point penguinPosition, destinationFloePosition;
+            if (game.artificialIntelligence.RequestTurn(difficulty, out penguinPosition, out destinationFloePosition))
             {
-                // The target is the floe the moving penguin currently stands on, and the position
-                // is where it walks; an empty target floe yields null.
-                PEPenguin penguin = game.floeField.GetFloe(target).PenguinOnFloe;
+                // The penguin position is the floe the moving penguin currently stands on, and the
+                // destination is where it walks; an empty origin floe yields null.
+                PEPenguin penguin = game.floeField.GetFloe(penguinPosition).PenguinOnFloe;
                 if (penguin != null)
-                    penguin.WalkingToFloe = game.floeField.GetFloe(position);
+                    penguin.WalkingToFloe = game.floeField.GetFloe(destinationFloePosition);
                 return penguin;
             }
 

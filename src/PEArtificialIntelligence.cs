@@ -621,9 +621,9 @@ namespace Packeis
             {
                 for (uint i = 0; i < gsChildStateCount[gameState]; i++)
                 {
-                    short temp = AlphaBeta(gsChildStates[gameState, i], (ushort)(depth - 1), alpha, beta);
-                    if (temp > alpha)
-                        alpha = temp;
+                    short score = AlphaBeta(gsChildStates[gameState, i], (ushort)(depth - 1), alpha, beta);
+                    if (score > alpha)
+                        alpha = score;
                     if (alpha >= beta)
                         return alpha;
                 }
@@ -633,9 +633,9 @@ namespace Packeis
             {
                 for (uint i = 0; i < gsChildStateCount[gameState]; i++)
                 {
-                    short temp = AlphaBeta(gsChildStates[gameState, i], (ushort)(depth - 1), alpha, beta);
-                    if (temp < beta)
-                        beta = temp;
+                    short score = AlphaBeta(gsChildStates[gameState, i], (ushort)(depth - 1), alpha, beta);
+                    if (score < beta)
+                        beta = score;
                     if (alpha >= beta)
                         return beta;
                 }
@@ -681,9 +681,9 @@ namespace Packeis
                                     // penguin.
                                     while (this.MovePosition(ref tempX, ref tempY, k) && (cellValue = gsFishCountArray[gameState, tempY * treeArrayWidth + tempX]) > 0)//destination cell must not be empty
                                     {
-                                        Int32 temp;
-                                        gsChildStates[gameState, gsChildStateCount[gameState]] = (temp = GetGameState(gameState));
-                                        if (temp < 0)
+                                        Int32 childState;
+                                        gsChildStates[gameState, gsChildStateCount[gameState]] = (childState = GetGameState(gameState));
+                                        if (childState < 0)
                                         {
                                             while (gsChildStateCount[gameState] > 0)
                                                 Recycle(gsChildStates[gameState, --gsChildStateCount[gameState]], -1);
@@ -691,11 +691,11 @@ namespace Packeis
                                         }
                                         // The mover scores the fish on the destination floe, and
                                         // the vacated floe becomes water.
-                                        gsScores[temp, -gsTurningPlayer[gameState] - 1] += (ushort)cellValue;
-                                        gsFishCountArray[temp, tempY * treeArrayWidth + tempX] = gsFishCountArray[temp, i * treeArrayWidth + j];
-                                        gsFishCountArray[temp, i * treeArrayWidth + j] = 0;
-                                        UpdateStandingAloneStatus(temp);
-                                        UpdatePlayerStates(temp);
+                                        gsScores[childState, -gsTurningPlayer[gameState] - 1] += (ushort)cellValue;
+                                        gsFishCountArray[childState, tempY * treeArrayWidth + tempX] = gsFishCountArray[childState, i * treeArrayWidth + j];
+                                        gsFishCountArray[childState, i * treeArrayWidth + j] = 0;
+                                        UpdateStandingAloneStatus(childState);
+                                        UpdatePlayerStates(childState);
                                         // Play passes on only when the mover was contested. A
                                         // player in the standing-alone phase keeps the turn.
                                         if (gsPlayerStates[gameState, -gsTurningPlayer[gameState] - 1] == 3)
@@ -707,8 +707,8 @@ namespace Packeis
                                                 // more (contested or still placing) are the ones
                                                 // given the turn. The loop is bounded at n + 1
                                                 // steps.
-                                                gsTurningPlayer[temp] = (sbyte)((gsTurningPlayer[temp] % treePlayerCount) - 1);
-                                                if (gsPlayerStates[temp, -gsTurningPlayer[temp] - 1] >= 3)
+                                                gsTurningPlayer[childState] = (sbyte)((gsTurningPlayer[childState] % treePlayerCount) - 1);
+                                                if (gsPlayerStates[childState, -gsTurningPlayer[childState] - 1] >= 3)
                                                     break;
                                             }
                                         }
@@ -719,23 +719,23 @@ namespace Packeis
                         }
                         else if (gsFishCountArray[gameState, i * treeArrayWidth + j] == 1)
                         {
-                            Int32 temp;
-                            gsChildStates[gameState, gsChildStateCount[gameState]] = (temp = GetGameState(gameState));
-                            if (temp < 0)
+                            Int32 childState;
+                            gsChildStates[gameState, gsChildStateCount[gameState]] = (childState = GetGameState(gameState));
+                            if (childState < 0)
                             {
                                 while (gsChildStateCount[gameState] > 0)
                                     Recycle(gsChildStates[gameState, --gsChildStateCount[gameState]], -1);
                                 return;
                             }
-                            gsScores[temp, -gsTurningPlayer[gameState] - 1] += (ushort)gsFishCountArray[gameState, i * treeArrayWidth + j];
-                            gsFishCountArray[temp, i * treeArrayWidth + j] = gsTurningPlayer[gameState];
-                            UpdateStandingAloneStatus(temp);
-                            --gsPlayerStates[temp, -gsTurningPlayer[gameState] - 1];
-                            UpdatePlayerStates(temp);
+                            gsScores[childState, -gsTurningPlayer[gameState] - 1] += (ushort)gsFishCountArray[gameState, i * treeArrayWidth + j];
+                            gsFishCountArray[childState, i * treeArrayWidth + j] = gsTurningPlayer[gameState];
+                            UpdateStandingAloneStatus(childState);
+                            --gsPlayerStates[childState, -gsTurningPlayer[gameState] - 1];
+                            UpdatePlayerStates(childState);
                             for (ushort k = 0; k <= treePlayerCount; k++)
                             {
-                                gsTurningPlayer[temp] = (sbyte)((gsTurningPlayer[temp] % treePlayerCount) - 1);
-                                if (gsPlayerStates[temp, -gsTurningPlayer[temp] - 1] >= 3)
+                                gsTurningPlayer[childState] = (sbyte)((gsTurningPlayer[childState] % treePlayerCount) - 1);
+                                if (gsPlayerStates[childState, -gsTurningPlayer[childState] - 1] >= 3)
                                     break;
                             }
                             ++gsChildStateCount[gameState];
@@ -869,10 +869,10 @@ namespace Packeis
         private ushort GetOwnedFloeScore(Int32 gameState, ushort x, ushort y)
         {
             ushort returnValue;
-            byte foo = 0;
+            byte friendlyPenguinsCounter = 0;
             sbyte[] fishCountArray = GetFishCountArray();
             Buffer.BlockCopy(gsFishCountArray, gameState * 10 * 10, fishCountArray, 0, this.treeArrayWidth * this.treeArrayHeight);
-            returnValue = GetOwnedFloeScore(fishCountArray, x, y, 0, ref foo);
+            returnValue = GetOwnedFloeScore(fishCountArray, x, y, 0, ref friendlyPenguinsCounter);
             Recycle(fishCountArray);
             return returnValue;
         }

@@ -280,7 +280,7 @@ namespace Packeis
         {
             base.Initialize();
 
-            // Get GamerServices got initialized.
+            // Check whether GamerServices got initialized.
             if (gamerServices != null)
             {
                 gamerServicesIsInitialized = true;
@@ -498,9 +498,9 @@ namespace Packeis
 
             // Graphics changes are applied here and the frame is skipped, since the render targets
             // are rebuilt by the resulting device reset.
-            if (settings.graphicsApplyNeccessary)
+            if (settings.graphicsApplyNecessary)
             {
-                settings.graphicsApplyNeccessary = false;
+                settings.graphicsApplyNecessary = false;
                 graphics.ApplyChanges();
 
                 return;

@@ -245,7 +245,7 @@ namespace Packeis
                 NetworkSessionProperties sessionProperties = new NetworkSessionProperties();
                 // Property 0 is 1 in the lobby and 0 while playing; SessionsFound lists only
                 // sessions where it is 1, and property 1 must be a valid FieldShape.
-                sessionProperties[0] = (int)1; //Lobby phase
+                sessionProperties[0] = 1; //Lobby phase
                 sessionProperties[1] = (int)game.floeField.Shape;
                 astate.joinSession = false;
                 astate.parentThread = Thread.CurrentThread;
@@ -924,7 +924,7 @@ namespace Packeis
                     }
                 }
 
-                //No gameCoundowns have to be stopped, neither the host nor the clients have started the game and no penguins have to to be updated
+                //No game countdowns have to be stopped, neither the host nor the clients have started the game and no penguins have to to be updated
                 //In case the local gamer leaves the penguins and the playerlist will be updated above or none of these is necessary
                 else
                 {

@@ -27,7 +27,7 @@ namespace Packeis
         private System.IFormatProvider xmlCulture;
         private bool isInitialized;
 
-        public bool graphicsApplyNeccessary;
+        public bool graphicsApplyNecessary;
 
         public General general;
         public Video video;
@@ -75,7 +75,7 @@ namespace Packeis
         /// <summary>Holds all settings for video and graphic.</summary>
         public struct Video
         {
-            /// <summary>Specifies if the game shoulb be started full screen.</summary>
+            /// <summary>Specifies if the game should be started full screen.</summary>
             public bool fullscreen;
 
             /// <summary>Specifies the width of the backbuffer.</summary>

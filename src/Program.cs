@@ -16,19 +16,19 @@ namespace Packeis
         /// </summary>
         static void Main(string[] args)
         {
-            PEGame pEGame = null;
+            PEGame game = null;
 
             try
             {
-                pEGame = new PEGame();
-                pEGame.Run();
+                game = new PEGame();
+                game.Run();
             }
             catch (Exception ex)
             {
                 // The game's graphics device is released before the viewer, a second Game, creates
                 // its own.
-                if (pEGame != null && pEGame.GraphicsDevice != null && !pEGame.GraphicsDevice.IsDisposed)
-                    pEGame.GraphicsDevice.Dispose();
+                if (game != null && game.GraphicsDevice != null && !game.GraphicsDevice.IsDisposed)
+                    game.GraphicsDevice.Dispose();
 
                 // Hands over the game's GamerServices component and its initialized flag so the
                 // viewer does not build a second one.
