@@ -277,7 +277,7 @@ namespace Packeis
 			{
 				// Negative sizes are silently ignored.
 				if (value.X >= 0 && value.Y >= 0)
-					SetSize((int)value.X, (int)value.Y);
+					SetSize(value.X, value.Y);
 			}
 		}
 
@@ -321,9 +321,9 @@ namespace Packeis
 		{
 			get
 			{
-				bool tmp = pressedAndReleased;
+				bool wasPressedAndReleased = pressedAndReleased;
 				pressedAndReleased = false;
-				return tmp;
+				return wasPressedAndReleased;
 			}
 		}
 	}

@@ -141,21 +141,21 @@ namespace Packeis
 					// between odd and even rows.
 					bool floesIntersectedInOldPosHasYCoordOdd = floesIntersectedInOldPos != null && this.game.floeField.GetCoordinate(floesIntersectedInOldPos).Y % 2 == 1;
 
-					// illegalDirection is the unit step of the key press; the two deltas are the
+					// moveDirection is the unit step of the key press; the two deltas are the
 					// sideways offsets tried on both sides of it, delta1 first.
-					Point directionDelta1, directionDelta2, illegalDirection;
+					Point directionDelta1, directionDelta2, moveDirection;
 
 					// ←
 					if (this.gridPosition.X < oldPos.X)
 					{
-						illegalDirection = new Point(-1, 0);
+						moveDirection = new Point(-1, 0);
 						directionDelta1 = new Point(0, 1);
 						directionDelta2 = new Point(0, -1);
 					}
 					// →
 					else if (this.gridPosition.X > oldPos.X)
 					{
-						illegalDirection = new Point(1, 0);
+						moveDirection = new Point(1, 0);
 						directionDelta1 = new Point(0, 1);
 						directionDelta2 = new Point(0, -1);
 					}
@@ -165,7 +165,7 @@ namespace Packeis
 						// For vertical moves the first side tried depends on the old floe's row
 						// parity: an even row tries left first, an odd row or no floe tries right
 						// first.
-						illegalDirection = new Point(0, -1);
+						moveDirection = new Point(0, -1);
 						if (floesIntersectedInOldPos != null && !floesIntersectedInOldPosHasYCoordOdd)
 						{
 							directionDelta1 = new Point(-1, 0);
@@ -180,7 +180,7 @@ namespace Packeis
 					// ↓
 					else // this.gridPosition.Y > oldPos.Y
 					{
-						illegalDirection = new Point(0, 1);
+						moveDirection = new Point(0, 1);
 						if (floesIntersectedInOldPos != null && !floesIntersectedInOldPosHasYCoordOdd)
 						{
 							directionDelta1 = new Point(-1, 0);
@@ -195,109 +195,109 @@ namespace Packeis
 
 					// Here true means keep searching; each successful probe sets it false and
 					// later probes are skipped.
-					bool cancelFloeSearch = true;
+					bool keepSearching = true;
 
 					// A valid floe at the old position allows trying its direct neighbours first
 					if (floesIntersectedInOldPos != null)
 					{
-						if (illegalDirection.X != 0)
+						if (moveDirection.X != 0)
 						{
 							// Moving left from an odd row or right from an even row tries the
 							// cells directly above and below the old position before anything
 							// ahead.
-							if ((illegalDirection.X == -1 && floesIntersectedInOldPosHasYCoordOdd == true) || (illegalDirection.X == 1 && floesIntersectedInOldPosHasYCoordOdd == false))
+							if ((moveDirection.X == -1 && floesIntersectedInOldPosHasYCoordOdd == true) || (moveDirection.X == 1 && floesIntersectedInOldPosHasYCoordOdd == false))
 							{
 								// Try the cells beside the old position
-								if (cancelFloeSearch)
+								if (keepSearching)
 								{
 									this.gridPosition = new Point(oldPos.X + directionDelta1.X, oldPos.Y + directionDelta1.Y);
 									if (this.gridPosition.X >= 0 && this.gridPosition.X < this.grid.GetLength(0) && this.gridPosition.Y >= 0 && this.gridPosition.Y < this.grid.GetLength(1) && this.IsEntryValid(this.grid[this.gridPosition.X, this.gridPosition.Y]))
-										cancelFloeSearch = false;
+										keepSearching = false;
 								}
-								if (cancelFloeSearch)
+								if (keepSearching)
 								{
 									this.gridPosition = new Point(oldPos.X + directionDelta2.X, oldPos.Y + directionDelta2.Y);
 									if (this.gridPosition.X >= 0 && this.gridPosition.X < this.grid.GetLength(0) && this.gridPosition.Y >= 0 && this.gridPosition.Y < this.grid.GetLength(1) && this.IsEntryValid(this.grid[this.gridPosition.X, this.gridPosition.Y]))
-										cancelFloeSearch = false;
+										keepSearching = false;
 								}
 							}
 							else
 							{
 								// Try the cells diagonally ahead of the old position
-								if (cancelFloeSearch)
+								if (keepSearching)
 								{
 									// Otherwise the cells one step ahead and one row up or down
 									// are tried, e.g. old (2,3) moving right tries (3,4) and then
 									// (3,2).
-									this.gridPosition = new Point(oldPos.X + illegalDirection.X + directionDelta1.X, oldPos.Y + illegalDirection.Y + directionDelta1.Y);
+									this.gridPosition = new Point(oldPos.X + moveDirection.X + directionDelta1.X, oldPos.Y + moveDirection.Y + directionDelta1.Y);
 									if (this.gridPosition.X >= 0 && this.gridPosition.X < this.grid.GetLength(0) && this.gridPosition.Y >= 0 && this.gridPosition.Y < this.grid.GetLength(1) && this.IsEntryValid(this.grid[this.gridPosition.X, this.gridPosition.Y]))
-										cancelFloeSearch = false;
+										keepSearching = false;
 								}
-								if (cancelFloeSearch)
+								if (keepSearching)
 								{
-									this.gridPosition = new Point(oldPos.X + illegalDirection.X + directionDelta2.X, oldPos.Y + illegalDirection.Y + directionDelta2.Y);
+									this.gridPosition = new Point(oldPos.X + moveDirection.X + directionDelta2.X, oldPos.Y + moveDirection.Y + directionDelta2.Y);
 									if (this.gridPosition.X >= 0 && this.gridPosition.X < this.grid.GetLength(0) && this.gridPosition.Y >= 0 && this.gridPosition.Y < this.grid.GetLength(1) && this.IsEntryValid(this.grid[this.gridPosition.X, this.gridPosition.Y]))
-										cancelFloeSearch = false;
+										keepSearching = false;
 								}
 							}
 						}
-						else if (cancelFloeSearch)
+						else if (keepSearching)
 						{
 							// For up and down only the cell ahead and one to the delta1 side is
 							// tried before the wider search.
-							this.gridPosition = new Point(oldPos.X + illegalDirection.X + directionDelta1.X, oldPos.Y + illegalDirection.Y + directionDelta1.Y);
+							this.gridPosition = new Point(oldPos.X + moveDirection.X + directionDelta1.X, oldPos.Y + moveDirection.Y + directionDelta1.Y);
 							if (this.gridPosition.X >= 0 && this.gridPosition.X < this.grid.GetLength(0) && this.gridPosition.Y >= 0 && this.gridPosition.Y < this.grid.GetLength(1) && this.IsEntryValid(this.grid[this.gridPosition.X, this.gridPosition.Y]))
-								cancelFloeSearch = false;
+								keepSearching = false;
 						}
 					}
 
 
-					// Each ring dir widens the search. With a floe at the old cell it walks from
-					// dir steps straight ahead towards dir sideways at distance one; without a
-					// floe it starts at 1 step ahead with dir-1 sideways and ends dir steps ahead
-					// with none. E.g. no floe, dir 2: (1 ahead, 1 aside), then (2 ahead, 0 aside).
-					for (int dir = 1; cancelFloeSearch; dir++)
+					// Each ring widens the search. With a floe at the old cell it walks from
+					// ring steps straight ahead towards ring sideways at distance one; without a
+					// floe it starts at 1 step ahead with ring-1 sideways and ends ring steps ahead
+					// with none. E.g. no floe, ring 2: (1 ahead, 1 aside), then (2 ahead, 0 aside).
+					for (int ring = 1; keepSearching; ring++)
 					{
 						// The loop only goes on while some probe in this ring was in bounds and
 						// invalid; a ring that lies wholly outside the grid leaves this false and
 						// ends the search.
-						cancelFloeSearch = false;
-						int sub1 = floesIntersectedInOldPos != null ? dir : 1;
-						int sub2 = floesIntersectedInOldPos != null ? 0 : dir - 1;
-						while (floesIntersectedInOldPos != null ? sub1 > 0 : sub1 <= dir)
+						keepSearching = false;
+						int stepsAhead = floesIntersectedInOldPos != null ? ring : 1;
+						int stepsAside = floesIntersectedInOldPos != null ? 0 : ring - 1;
+						while (floesIntersectedInOldPos != null ? stepsAhead > 0 : stepsAhead <= ring)
 						{
-							this.gridPosition = new Point(oldPos.X + illegalDirection.X * sub1 + directionDelta1.X * sub2, oldPos.Y + illegalDirection.Y * sub1 + directionDelta1.Y * sub2);
+							this.gridPosition = new Point(oldPos.X + moveDirection.X * stepsAhead + directionDelta1.X * stepsAside, oldPos.Y + moveDirection.Y * stepsAhead + directionDelta1.Y * stepsAside);
 							if (this.gridPosition.X >= 0 && this.gridPosition.X < this.grid.GetLength(0) && this.gridPosition.Y >= 0 && this.gridPosition.Y < this.grid.GetLength(1))
 							{
 								if (this.IsEntryValid(this.grid[this.gridPosition.X, this.gridPosition.Y]))
 								{
-									cancelFloeSearch = false;
+									keepSearching = false;
 									break;
 								}
 								else
 								{
 									// An in-bounds but invalid cell asks for one more ring, even
 									// when another probe in the ring fell outside.
-									cancelFloeSearch = true;
+									keepSearching = true;
 								}
 							}
 
-							this.gridPosition = new Point(oldPos.X + illegalDirection.X * sub1 + directionDelta2.X * sub2, oldPos.Y + illegalDirection.Y * sub1 + directionDelta2.Y * sub2);
+							this.gridPosition = new Point(oldPos.X + moveDirection.X * stepsAhead + directionDelta2.X * stepsAside, oldPos.Y + moveDirection.Y * stepsAhead + directionDelta2.Y * stepsAside);
 							if (this.gridPosition.X >= 0 && this.gridPosition.X < this.grid.GetLength(0) && this.gridPosition.Y >= 0 && this.gridPosition.Y < this.grid.GetLength(1))
 							{
 								if (this.IsEntryValid(this.grid[this.gridPosition.X, this.gridPosition.Y]))
 								{
-									cancelFloeSearch = false;
+									keepSearching = false;
 									break;
 								}
 								else
 								{
-									cancelFloeSearch = true;
+									keepSearching = true;
 								}
 							}
 
-							sub1 += floesIntersectedInOldPos != null ? -1 : 1;
-							sub2 += floesIntersectedInOldPos != null ? 1 : -1;
+							stepsAhead += floesIntersectedInOldPos != null ? -1 : 1;
+							stepsAside += floesIntersectedInOldPos != null ? 1 : -1;
 						}
 					}
 

@@ -167,9 +167,9 @@ namespace Packeis
 				}
 				else if(!this.penguinsBeckoned) // beckon all penguins for clarity for whom the turn is chosen
 				{
-					foreach (PEPenguin player in this.penguins)
-						if (player.IsAbleToMakeATurn)
-							player.DoBeckon();
+					foreach (PEPenguin penguin in this.penguins)
+						if (penguin.IsAbleToMakeATurn)
+							penguin.DoBeckon();
 
 					this.penguinsBeckoned = true;
 				}

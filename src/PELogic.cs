@@ -274,18 +274,18 @@ namespace Packeis {
                 return false;
 
             PEPlayableFloe currentFloe;
-            PEPlayableFloe.Direction m;
+            PEPlayableFloe.Direction direction;
 
             // Check whether direction is straight
-            m = sourceFloe.GetDirectionTo(destinationFloe);
-            // The first neighbour in direction m is the start of the scan; the source floe itself
+            direction = sourceFloe.GetDirectionTo(destinationFloe);
+            // The first neighbour in this direction is the start of the scan; the source floe itself
             // is never part of the path.
-            currentFloe = sourceFloe.NeighbourFloes[(int)m];
+            currentFloe = sourceFloe.NeighbourFloes[(int)direction];
             // The scan stops at the field edge, at any floe holding a penguin, at a sunken floe,
             // or on reaching the destination. A move is legal only if the destination is reached
             // before any of the other stop conditions.
             while (currentFloe != null && currentFloe.PenguinOnFloe == null && currentFloe != destinationFloe && !currentFloe.IsSunken) {
-                currentFloe = currentFloe.NeighbourFloes[(int)m];
+                currentFloe = currentFloe.NeighbourFloes[(int)direction];
             }
 
             // Check whether the path could be calculated
@@ -294,12 +294,12 @@ namespace Packeis {
                 // previous walkPath untouched. The second walk cannot run off the field because
                 // the first walk already reached the destination along the same direction.
                 walkPath.Clear();
-                currentFloe = sourceFloe.NeighbourFloes[(int)m];
+                currentFloe = sourceFloe.NeighbourFloes[(int)direction];
                 // The path includes every intermediate floe and ends with the destination itself,
                 // so for a destination three steps away walkPath holds three floes.
                 walkPath.Add(currentFloe);
                 while (currentFloe != destinationFloe) {
-                    currentFloe = currentFloe.NeighbourFloes[(int)m];
+                    currentFloe = currentFloe.NeighbourFloes[(int)direction];
                     walkPath.Add(currentFloe);
                 }
                 return true;

@@ -86,7 +86,7 @@ namespace Packeis
             // dropped from the renderer, so calling this twice never leaves stale models behind.
             RemovePenguins();
 
-            penguins = new PEPenguin[(int)penguinCount];
+            penguins = new PEPenguin[penguinCount];
 
             // The loop counter is a ushort like penguinCount, so the comparison cannot overflow
             // for any count the parameter can hold.
