@@ -80,7 +80,7 @@ namespace Packeis
 			if(this.textFont != null && this.text != null && this.text.Length > 0) {
 				// This centres the scaled text inside the button. For example, a 180x45 button
 				// with text measuring 100x20 at scale 1 gives (40, 12.5).
-				this.textPosition = (new Vector2((float)this.destinationRectangle.Width, (float)this.destinationRectangle.Height) - this.textFont.MeasureString(this.text) * this.textFontScale) / 2.0f;
+				this.textPosition = (new Vector2(this.destinationRectangle.Width, this.destinationRectangle.Height) - this.textFont.MeasureString(this.text) * this.textFontScale) / 2.0f;
 				// Two extra pixels move the text down from the exact centre.
 				this.textPosition.Y += 2;
 			}

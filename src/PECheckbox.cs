@@ -18,7 +18,7 @@ namespace Packeis
     public class PECheckBox : PEControllable
     {
         private Texture2D tickNormalTexture;
-        private Texture2D tickHoveredTexrure;
+        private Texture2D tickHoveredTexture;
         private Texture2D tickPressedTexture;
         private string tickNormalTextureName;
         private string tickHoveredTextureName;
@@ -56,7 +56,7 @@ namespace Packeis
             }
             if (tickHoveredTextureName != null && tickHoveredTextureName.Length > 0)
             {
-                this.tickHoveredTexrure = contentManager.Load<Texture2D>(tickHoveredTextureName);
+                this.tickHoveredTexture = contentManager.Load<Texture2D>(tickHoveredTextureName);
             }
             if (tickPressedTextureName != null && tickPressedTextureName.Length > 0)
             {
@@ -124,9 +124,9 @@ namespace Packeis
                     }
                     break;
                 case PEControllableState.Hovered:
-                    if (tickHoveredTexrure != null)
+                    if (tickHoveredTexture != null)
                     {
-                        game.guiManager.spriteBatch.Draw(tickHoveredTexrure, new Rectangle((int)((destinationRectangle.X + textPosition.X - destinationRectangle.Height) * scale.X), (int)(destinationRectangle.Y * scale.Y), (int)(destinationRectangle.Height * scale.X), (int)(destinationRectangle.Height * scale.Y)), Color.White);
+                        game.guiManager.spriteBatch.Draw(tickHoveredTexture, new Rectangle((int)((destinationRectangle.X + textPosition.X - destinationRectangle.Height) * scale.X), (int)(destinationRectangle.Y * scale.Y), (int)(destinationRectangle.Height * scale.X), (int)(destinationRectangle.Height * scale.Y)), Color.White);
                     }
                     break;
                 case PEControllableState.Pressed:

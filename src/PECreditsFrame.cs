@@ -88,7 +88,7 @@ namespace Packeis
             strandedFishes = new PEStrandedFish[13];
             // Fish are split across one instanced renderer per fish type. The FishType value is
             // used directly as the index, so every type must map to 0 or 1.
-            strandedFishesRenderer = new PEInstancedModelRenderer[2];
+            strandedFishesRenderer = new PEInstancedModelRenderer[PEStrandedFish.FishTypeCount];
             for (int index = 0; index < strandedFishesRenderer.Length; index++)
             {
                 strandedFishesRenderer[index] = new PEInstancedModelRenderer(game);
@@ -97,7 +97,7 @@ namespace Packeis
             {
                 strandedFishes[index] = new PEStrandedFish(game);
                 strandedFishes[index].IsVisible = false;
-                strandedFishesRenderer[(int)strandedFishes[index].FishType].Models.Add(strandedFishes[index]);
+                strandedFishesRenderer[strandedFishes[index].FishType].Models.Add(strandedFishes[index]);
             }
             // Same yaw reset as for the penguins, then a fixed yaw of 1.2 * π/2 = 0.6π is set for
             // this one fish.

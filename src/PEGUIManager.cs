@@ -298,8 +298,8 @@ namespace Packeis
 				// The ray is rebuilt only when the mouse state changes. It runs from the near
 				// plane to the far plane at the pointer position.
 				if(this.currentMouseState != this.previousMouseState) {
-					Vector3 closeClick = this.game.GraphicsDevice.Viewport.Unproject(new Vector3((float)this.currentMouseState.X, (float)this.currentMouseState.Y, 0.0f), this.game.camera.Projection, this.game.camera.View, Matrix.Identity);
-					Vector3 farClick = this.game.GraphicsDevice.Viewport.Unproject(new Vector3((float)this.currentMouseState.X, (float)this.currentMouseState.Y, 1.0f), this.game.camera.Projection, this.game.camera.View, Matrix.Identity);
+					Vector3 closeClick = this.game.GraphicsDevice.Viewport.Unproject(new Vector3(this.currentMouseState.X, this.currentMouseState.Y, 0.0f), this.game.camera.Projection, this.game.camera.View, Matrix.Identity);
+					Vector3 farClick = this.game.GraphicsDevice.Viewport.Unproject(new Vector3(this.currentMouseState.X, this.currentMouseState.Y, 1.0f), this.game.camera.Projection, this.game.camera.View, Matrix.Identity);
 					this.mouseRay = new Ray(closeClick, Vector3.Normalize(farClick - closeClick));
 				}
 				
@@ -351,10 +351,9 @@ namespace Packeis
 				}
 				
 				// 3. check gamepads
-				int length = this.currentGamePadStates.Length;
 				// A gamepad whose state did not change leaves the merged buttons untouched, so an
 				// idle pad cannot release buttons held on another device.
-				for(int i = 0; i < length; i++) {
+				for(int i = 0; i < this.currentGamePadStates.Length; i++) {
 					if(this.currentGamePadStates[i] != this.previousGamePadStates[i]) {
 						// The stick counts as a direction once it is pushed at least halfway; the
 						// same 0.5 threshold turns the triggers into previous and next.
@@ -397,7 +396,7 @@ namespace Packeis
 			// be detected.
 			this.GetFrame(this.currentFrame).Update(gameTime);
 			
-			// do the update two more times if the frame-method changed something
+			// do the update once more if the frame-method changed something
 			if(last != this.currentFrame)
 				this.GetFrame(this.currentFrame).Update(gameTime);
 			else if(this.lastFrame != Frame.None) {
@@ -650,7 +649,7 @@ namespace Packeis
 		}
 		
 		/// <summary>
-		/// retuns the last player index from which an input event was noticed (and not from keyboard or mouse), PlayerIndex.One when the last input was from the keyboard or mouse
+		/// returns the last player index from which an input event was noticed (and not from keyboard or mouse), PlayerIndex.One when the last input was from the keyboard or mouse
 		/// </summary>
 		public PlayerIndex LastActingPlayerIndex
 		{

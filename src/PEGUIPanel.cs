@@ -19,7 +19,7 @@ namespace Packeis
         private Point panelSize;
         private Vector2 panelResolutionScale;
         private Plane intersectionPlane;
-        private RenderTarget2D orignialRenderTarget;
+        private RenderTarget2D originalRenderTarget;
         private BlendState originalBlendState;
         private DepthStencilState originalDepthStencilState;
         private RasterizerState originalRasterizerState;
@@ -172,12 +172,12 @@ namespace Packeis
             RenderTargetBinding[] rtb = game.GraphicsDevice.GetRenderTargets();
             if (rtb.Length > 0)
             {
-                orignialRenderTarget = (RenderTarget2D)rtb[0].RenderTarget;
+                originalRenderTarget = (RenderTarget2D)rtb[0].RenderTarget;
             }
 
             else
             {
-                orignialRenderTarget = null;
+                originalRenderTarget = null;
             }
 
             originalBlendState = game.GraphicsDevice.BlendState;
@@ -205,7 +205,7 @@ namespace Packeis
             game.GraphicsDevice.RasterizerState = originalRasterizerState;
             game.GraphicsDevice.DepthStencilState = originalDepthStencilState;
             game.GraphicsDevice.BlendState = originalBlendState;
-            game.GraphicsDevice.SetRenderTarget(orignialRenderTarget);
+            game.GraphicsDevice.SetRenderTarget(originalRenderTarget);
             isDrawing = false;
         }
 

@@ -62,7 +62,7 @@ namespace Packeis
 		{
 			// Create the five stranded fish instances
 			this.strandedFishes = new PEStrandedFish[5];
-			// The fish start hidden; visibility is presumably handled by their own BlendIn and
+			// The fish start hidden; visibility is handled by their own BlendIn and
 			// BlendOut.
 			for (int i = 0; i < this.strandedFishes.Length; i++)
 			{
@@ -220,7 +220,7 @@ namespace Packeis
 			// The caption is centred on the panel at 0.55 scale, so its measured width is scaled
 			// by 0.55 before halving.
 			this.game.guiManager.spriteBatch.DrawString(standardFont, caption, new Vector2(this.bigFloe.GUIPanel.Size.X / 2 - this.standardFont.MeasureString(caption).X * 0.55f / 2.0f, 5.0f) * guiScale, PEGame.FontColor_Caption, 0.0f, Vector2.Zero, guiScale * 0.55f, SpriteEffects.None, 0.0f);
-			this.game.guiManager.spriteBatch.DrawString(systemFont, caption = game.rm.GetString("Instructions_Text"), new Vector2(30.0f, 70.0f) * guiScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, guiScale * 0.35f, SpriteEffects.None, 0.0f);
+			this.game.guiManager.spriteBatch.DrawString(systemFont, game.rm.GetString("Instructions_Text"), new Vector2(30.0f, 70.0f) * guiScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, guiScale * 0.35f, SpriteEffects.None, 0.0f);
 			this.neverShowAgainCheckBox.Draw(guiScale);
 			// The check box must be drawn before EndDrawTexture so it lands on the big floe
 			// texture.

@@ -133,7 +133,7 @@ namespace Packeis
             // Update assigns positions by these exact indices, so resizing this array means
             // changing those lines too.
             strandedFishes = new PEStrandedFish[9 + 1 + 1 + 2];
-            strandedFishesRenderer = new PEInstancedModelRenderer[2];
+            strandedFishesRenderer = new PEInstancedModelRenderer[PEStrandedFish.FishTypeCount];
             for (int i = 0; i < strandedFishesRenderer.Length; i++)
             {
                 strandedFishesRenderer[i] = new PEInstancedModelRenderer(game);
@@ -142,10 +142,10 @@ namespace Packeis
             {
                 strandedFishes[i] = new PEStrandedFish(game);
                 strandedFishes[i].IsVisible = false;
-                // Each fish goes into the renderer chosen by its FishType, so FishType cast to int
+                // Each fish goes into the renderer chosen by its FishType, so FishType
                 // must stay within 0..1. The renderers draw the fish; Draw never draws single
                 // fish.
-                strandedFishesRenderer[(int)strandedFishes[i].FishType].Models.Add(strandedFishes[i]);
+                strandedFishesRenderer[strandedFishes[i].FishType].Models.Add(strandedFishes[i]);
             }
 
 
@@ -218,9 +218,9 @@ namespace Packeis
             }
 
             // Fish models load through their renderers, since the renderers own them.
-            foreach (PEInstancedModelRenderer strandedFishesRenderer in strandedFishesRenderer)
+            foreach (PEInstancedModelRenderer fishRenderer in strandedFishesRenderer)
             {
-                strandedFishesRenderer.LoadContent(contentManager);
+                fishRenderer.LoadContent(contentManager);
             }
             
             creditsButtonFloe.LoadContent(contentManager);
@@ -363,9 +363,9 @@ namespace Packeis
             exitButtonFloe.Update(gameTime);
             strandedFishes[11].Position = exitButtonFloe.Position + new Vector3(-30, 2, -30);
             strandedFishes[12].Position = exitButtonFloe.Position + new Vector3(20, 2, 30);
-            foreach (PEInstancedModelRenderer strandedFishesRenderer in strandedFishesRenderer)
+            foreach (PEInstancedModelRenderer fishRenderer in strandedFishesRenderer)
             {
-                strandedFishesRenderer.Update(gameTime);
+                fishRenderer.Update(gameTime);
             }
 
 
@@ -508,9 +508,9 @@ namespace Packeis
                 penguin.Draw(renderType, ref viewProjectionMatrix, ref cameraPosition, clipPlaneHeight);
             }
             
-            foreach (PEInstancedModelRenderer strandedFishesRenderer in strandedFishesRenderer)
+            foreach (PEInstancedModelRenderer fishRenderer in strandedFishesRenderer)
             {
-                strandedFishesRenderer.Draw(renderType, ref viewProjectionMatrix, ref cameraPosition, clipPlaneHeight);
+                fishRenderer.Draw(renderType, ref viewProjectionMatrix, ref cameraPosition, clipPlaneHeight);
             }
 
             if (avatar != null)

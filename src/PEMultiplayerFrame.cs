@@ -138,7 +138,7 @@ namespace Packeis
                 while (game.network.AvailableSessions.Count > joinButtons.Count)
                 {
                     joinButtons.Add(new PEButton(game, game.rm.GetString("Multiplayer_Join"), "Fonts/Standard", 0.35f));
-                    joinButtons[joinButtons.Count - 1].Size = new Point(115, (int)availableSessionsEntryHeight);
+                    joinButtons[joinButtons.Count - 1].Size = new Point(115, availableSessionsEntryHeight);
                     // Join buttons are created here, after LoadContent has already run, so each
                     // one loads its own content from game.Content.
                     joinButtons[joinButtons.Count - 1].LoadContent(game.Content);
@@ -240,7 +240,7 @@ namespace Packeis
             #endregion
 
             // Create, refresh and back are all ignored while the network is busy, although they
-            // still highlight in cyan to show that.
+            // still highlight dimmed to show that.
             if (createButton.IsPressedAndReleased && !game.network.IsBusy)
             {
                 game.soundSystem.Play("Button");

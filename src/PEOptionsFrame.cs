@@ -960,7 +960,7 @@ namespace Packeis
 
             // The caption is centred horizontally and placed 160 above the panel's vertical
             // centre.
-            Point centerY = new Point(mediumFloe.GUIPanel.Size.X / 2,
+            Point captionPosition = new Point(mediumFloe.GUIPanel.Size.X / 2,
                 mediumFloe.GUIPanel.Size.Y / 2 - 160);
 
             int labelDistance = 20;
@@ -978,7 +978,7 @@ namespace Packeis
                     // The caption is drawn at 0.55 scale, so its measured width is scaled the same
                     // way before halving it for centring.
                     game.guiManager.spriteBatch.DrawString(standardFont, tmpString,
-                        new Vector2(centerY.X - standardFont.MeasureString(tmpString).X * 0.55f / 2, centerY.Y) * resolutionFactor,
+                        new Vector2(captionPosition.X - standardFont.MeasureString(tmpString).X * 0.55f / 2, captionPosition.Y) * resolutionFactor,
                         PEGame.FontColor_Caption, 0, Vector2.Zero, resolutionFactor * 0.55f, SpriteEffects.None, 0);
 
                     tmpString = game.rm.GetString("Options_General_StandardView");
@@ -1039,7 +1039,7 @@ namespace Packeis
                 case OptionsTopics.Video:
                     tmpString = game.rm.GetString("Options_Video");
                     game.guiManager.spriteBatch.DrawString(standardFont, tmpString,
-                        new Vector2(centerY.X - standardFont.MeasureString(tmpString).X * 0.55f / 2, centerY.Y) * resolutionFactor,
+                        new Vector2(captionPosition.X - standardFont.MeasureString(tmpString).X * 0.55f / 2, captionPosition.Y) * resolutionFactor,
                         PEGame.FontColor_Caption, 0, Vector2.Zero, resolutionFactor * 0.55f, SpriteEffects.None, 0);
 
                     tmpString = game.rm.GetString("Options_Video_Blooming");
@@ -1052,7 +1052,7 @@ namespace Packeis
                 case OptionsTopics.Audio:
                     tmpString = game.rm.GetString("Options_Audio");
                     game.guiManager.spriteBatch.DrawString(standardFont, tmpString,
-                        new Vector2(centerY.X - standardFont.MeasureString(tmpString).X * 0.55f / 2, centerY.Y) * resolutionFactor,
+                        new Vector2(captionPosition.X - standardFont.MeasureString(tmpString).X * 0.55f / 2, captionPosition.Y) * resolutionFactor,
                         PEGame.FontColor_Caption, 0, Vector2.Zero, resolutionFactor * 0.55f, SpriteEffects.None, 0);
 
                     tmpString = game.rm.GetString("Options_Audio_Main");

@@ -119,8 +119,8 @@ namespace Packeis
                 // Columns are 75 apart, matching the avatar x (-129 + i * 75) and the gamer
                 // picture x (-132 + i * 75). Slot 2, for example, sits at centre + 43.
                 players[i].playerReadyCheckBox.Position = new Point(
-                    (int)(mediumFloe.GUIPanel.Size.X / 2 - 107 + i * 75),
-                    (int)(mediumFloe.GUIPanel.Size.Y / 2 - 65));
+                    mediumFloe.GUIPanel.Size.X / 2 - 107 + i * 75,
+                    mediumFloe.GUIPanel.Size.Y / 2 - 65);
                 players[i].playerReadyCheckBox.Size = new Point(30, 30);
                 players[i].playerReadyCheckBox.IsVisible = false;
 
@@ -128,23 +128,23 @@ namespace Packeis
                 // The type, name and colour widgets of a slot share one row, and rows are 44
                 // apart: row 3 is at centre - 37 + 132 = centre + 95.
                 players[i].playerTypeButton.Position = new Point(
-                    (int)(mediumFloe.GUIPanel.Size.X / 2 - 192),
-                    (int)(mediumFloe.GUIPanel.Size.Y / 2 - 37 + i * 44));
+                    mediumFloe.GUIPanel.Size.X / 2 - 192,
+                    mediumFloe.GUIPanel.Size.Y / 2 - 37 + i * 44);
                 players[i].playerTypeButton.Size = new Point(119, 35);
                 players[i].playerTypeButton.IsVisible = false;
 
                 players[i].playerNameEditField = new PEEditField(game, "", 0.35f,
                     game.rm.GetString("PlayerSetup_PlayerName_KeyboardTitle"), game.rm.GetString("PlayerSetup_PlayerName_KeyboardDescription"));
                 players[i].playerNameEditField.Position = new Point(
-                    (int)(mediumFloe.GUIPanel.Size.X / 2 - 73),
-                    (int)(mediumFloe.GUIPanel.Size.Y / 2 - 37 + i * 44));
+                    mediumFloe.GUIPanel.Size.X / 2 - 73,
+                    mediumFloe.GUIPanel.Size.Y / 2 - 37 + i * 44);
                 players[i].playerNameEditField.Size = new Point(190, 35);
                 players[i].playerNameEditField.IsVisible = false;
 
                 players[i].playerColorButton = new PEButton(game, "", "Fonts/Standard", 0.35f);
                 players[i].playerColorButton.Position = new Point(
-                    (int)(mediumFloe.GUIPanel.Size.X / 2 + 118),
-                    (int)(mediumFloe.GUIPanel.Size.Y / 2 - 37 + i * 44));
+                    mediumFloe.GUIPanel.Size.X / 2 + 118,
+                    mediumFloe.GUIPanel.Size.Y / 2 - 37 + i * 44);
                 players[i].playerColorButton.Size = new Point(75, 35);
                 players[i].playerColorButton.IsVisible = false;
             }
@@ -363,7 +363,7 @@ namespace Packeis
                                     && !(game.playerManager.ActivePlayers[index] is PELocalPlayer)
                                     && (!(game.playerManager.ActivePlayers[index] is PENetworkPlayer)
                                         || (game.playerManager.ActivePlayers[index] as PENetworkPlayer).NetworkGamer == null
-                                        || ((Gamer)(game.playerManager.ActivePlayers[index] as PENetworkPlayer).NetworkGamer).IsDisposed
+                                        || (game.playerManager.ActivePlayers[index] as PENetworkPlayer).NetworkGamer.IsDisposed
                                         || (game.playerManager.ActivePlayers[index] as PENetworkPlayer).NetworkGamer.HasLeftSession)))
                                 {
                                     // Online, joining also needs room in the session (the host may
@@ -786,8 +786,8 @@ namespace Packeis
         {
             // Retrieve positions and scale
             Point center = new Point(
-                (int)(mediumFloe.GUIPanel.Size.X / 2),
-                (int)(mediumFloe.GUIPanel.Size.Y / 2));
+                mediumFloe.GUIPanel.Size.X / 2,
+                mediumFloe.GUIPanel.Size.Y / 2);
 
             // Medium floe
             Vector2 scale;

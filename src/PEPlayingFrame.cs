@@ -248,8 +248,8 @@ namespace Packeis
             soundToolTip = new PEToolTip(game, game.rm.GetString("Playing_ToolTip_Sound"), "Fonts/Standard");
 
             questionGridNavigation = new PEGridNavigation(game, 2, 1);
-            questionGridNavigation.SetControllable((uint)0, (uint)0, questionYesButton, questionYesButtonFloe);
-            questionGridNavigation.SetControllable((uint)1, (uint)0, questionNoButton, questionNoButtonFloe);
+            questionGridNavigation.SetControllable(0, 0, questionYesButton, questionYesButtonFloe);
+            questionGridNavigation.SetControllable(1, 0, questionNoButton, questionNoButtonFloe);
             // The No button starts hovered, so a stray select press on the question resumes the
             // game instead of quitting.
             questionGridNavigation.HoveredPosition = new Point(1, 0);
@@ -700,7 +700,7 @@ namespace Packeis
                 // in the statistics.
                 foreach (PEPlayer activePlayer in game.playerManager.ActivePlayers) if (activePlayer != null && !(activePlayer is PEAIPlayer)) playerCount++;
 
-                // incrase statistics for every local player
+                // increase statistics for every local player
                 foreach (PEPlayer activePlayer in game.playerManager.ActivePlayers)
                     if (activePlayer != null)
                         if (activePlayer is PELocalPlayer)
@@ -730,7 +730,7 @@ namespace Packeis
         public override void DrawTextures()
         {
             // draw question YES/NO text into floe
-            Point guiPanelSize = new Point(questionTextFloe.GUIPanel.Size.X / 2, questionTextFloe.GUIPanel.Size.Y / 2);
+            Point guiPanelCenter = new Point(questionTextFloe.GUIPanel.Size.X / 2, questionTextFloe.GUIPanel.Size.Y / 2);
             Vector2 guiPanelScale;
             // A zero scale means the panel cannot be drawn this frame. The text, EndDrawTexture
             // and button panels are then all skipped.
@@ -738,7 +738,7 @@ namespace Packeis
             {
                 // The text is centered on the panel at font scale 0.35: half the panel size minus
                 // half the scaled text size, times the panel scale.
-                game.guiManager.spriteBatch.DrawString(standardFont, game.rm.GetString("Playing_ExitQuestion_Text"), (new Vector2(guiPanelSize.X, guiPanelSize.Y) - standardFont.MeasureString(game.rm.GetString("Playing_ExitQuestion_Text")) * 0.35f / 2.0f) * guiPanelScale, PEGame.FontColor_Caption, 0.0f, Vector2.Zero, guiPanelScale * 0.35f, SpriteEffects.None, 0.0f);
+                game.guiManager.spriteBatch.DrawString(standardFont, game.rm.GetString("Playing_ExitQuestion_Text"), (new Vector2(guiPanelCenter.X, guiPanelCenter.Y) - standardFont.MeasureString(game.rm.GetString("Playing_ExitQuestion_Text")) * 0.35f / 2.0f) * guiPanelScale, PEGame.FontColor_Caption, 0.0f, Vector2.Zero, guiPanelScale * 0.35f, SpriteEffects.None, 0.0f);
 
                 questionTextFloe.GUIPanel.EndDrawTexture();
 

@@ -32,7 +32,7 @@ namespace Packeis
             {
                 penguins[i] = new PEPenguin(game, null, Color.White);
                 penguins[i].IsVisible = false;
-                // Clears the yaw the same way, so the per-penguin turns added below start from
+                // Clears the yaw, so the per-penguin turns added below start from
                 // zero.
                 penguins[i].Rotation *= Vector3.Right + Vector3.Backward;
                 penguins[i].DoCheer();
@@ -49,8 +49,8 @@ namespace Packeis
             // One penguin eats while the rest cheer.
             penguins[3].DoEat();
             strandedFishes = new PEStrandedFish[13];
-            strandedFishesRenderer = new PEInstancedModelRenderer[2];
-            for (int i = 0; i < 2; ++i)
+            strandedFishesRenderer = new PEInstancedModelRenderer[PEStrandedFish.FishTypeCount];
+            for (int i = 0; i < strandedFishesRenderer.Length; ++i)
             {
                 strandedFishesRenderer[i] = new PEInstancedModelRenderer(game);
             }
@@ -58,9 +58,9 @@ namespace Packeis
             {
                 strandedFishes[i] = new PEStrandedFish(game);
                 strandedFishes[i].IsVisible = false;
-                // FishType is cast straight to an index into the two renderers, so only fish types
+                // FishType is used straight as an index into the two renderers, so only fish types
                 // 0 and 1 can be batched here.
-                strandedFishesRenderer[(int)strandedFishes[i].FishType].Models.Add(strandedFishes[i]);
+                strandedFishesRenderer[strandedFishes[i].FishType].Models.Add(strandedFishes[i]);
             }
             // Fish 9 has its yaw cleared and then turned to 6/5 of pi/2, which is 108 degrees.
             strandedFishes[9].Rotation *= Vector3.Right + Vector3.Backward;
@@ -82,9 +82,9 @@ namespace Packeis
             base.LoadContent(contentManager);
             standardFont = contentManager.Load<SpriteFont>("Fonts/Standard");
             penguinsRenderer.LoadContent(contentManager);
-            foreach (PEInstancedModelRenderer strandedFishesRenderer in strandedFishesRenderer)
+            foreach (PEInstancedModelRenderer fishRenderer in strandedFishesRenderer)
             {
-                strandedFishesRenderer.LoadContent(contentManager);
+                fishRenderer.LoadContent(contentManager);
             }
             bigFloe.LoadContent(contentManager);
             nextButtonFloe.LoadContent(contentManager);
@@ -207,9 +207,9 @@ namespace Packeis
             strandedFishes[10].Position = bigFloe.Position + new Vector3(-130.0f, 2.0f, 200.0f);
             strandedFishes[11].Position = bigFloe.Position + new Vector3(-260.0f, 2.0f, 50.0f);
             strandedFishes[12].Position = bigFloe.Position + new Vector3(30.0f, 2.0f, 220.0f);
-            foreach (PEInstancedModelRenderer strandedFishesRenderer in strandedFishesRenderer)
+            foreach (PEInstancedModelRenderer fishRenderer in strandedFishesRenderer)
             {
-                strandedFishesRenderer.Update(gameTime);
+                fishRenderer.Update(gameTime);
             }
             nextButtonFloe.Update(gameTime);
             if (avatars != null)
@@ -285,11 +285,11 @@ namespace Packeis
                 // The player manager is reset here, but winnersList keeps its own references, so
                 // the round's penguins can still be faded out below.
                 game.playerManager.Reset();
-                foreach (PEPlayer winners in winnersList)
+                foreach (PEPlayer winner in winnersList)
                 {
-                    if (winners.Penguins != null)
+                    if (winner.Penguins != null)
                     {
-                        foreach (PEPenguin p in winners.Penguins)
+                        foreach (PEPenguin p in winner.Penguins)
                         {
                             // They are made visible first so that BlendOut fades them from view
                             // and does not act on models that are already hidden.
@@ -313,9 +313,9 @@ namespace Packeis
         {
             base.Draw(renderType, ref viewProjectionMatrix, ref cameraPosition, clipPlaneHeight);
             penguinsRenderer.Draw(renderType, ref viewProjectionMatrix, ref cameraPosition, clipPlaneHeight);
-            foreach (PEInstancedModelRenderer strandedFishesRenderer in strandedFishesRenderer)
+            foreach (PEInstancedModelRenderer fishRenderer in strandedFishesRenderer)
             {
-                strandedFishesRenderer.Draw(renderType, ref viewProjectionMatrix, ref cameraPosition, clipPlaneHeight);
+                fishRenderer.Draw(renderType, ref viewProjectionMatrix, ref cameraPosition, clipPlaneHeight);
             }
             foreach (PEAvatar avatar in avatars)
             {
@@ -342,7 +342,7 @@ namespace Packeis
         {
             string measureString;
             Vector2 textScale;
-            ushort winnerIndex = 1;
+            ushort placeNumber = 1;
             // A zero scale means the panel texture is not being drawn this frame. Returning before
             // any sprite calls also means EndDrawTexture is never called without a matching begin.
             if ((textScale = bigFloe.GUIPanel.BeginDrawTexture()) == Vector2.Zero)
@@ -352,16 +352,16 @@ namespace Packeis
             // Centers the caption: x = panel width / 2 - (text width * 0.55) / 2, where 0.55 is
             // the caption's scale. Positions are in panel units and multiplied by textScale.
             game.guiManager.spriteBatch.DrawString(standardFont, measureString=game.rm.GetString("Score"), new Vector2(bigFloe.GUIPanel.Size.X/2 - standardFont.MeasureString(measureString).X*0.55f/2.0f, 40)*textScale, PEGame.FontColor_Caption, 0.0f, Vector2.Zero, textScale*0.55f, SpriteEffects.None, 0.0f);
-            game.guiManager.spriteBatch.DrawString(standardFont, measureString=game.rm.GetString("Score_Place"), new Vector2(10, 105)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
-            game.guiManager.spriteBatch.DrawString(standardFont, measureString=game.rm.GetString("Score_Name"), new Vector2(120, 105)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
-            game.guiManager.spriteBatch.DrawString(standardFont, measureString=game.rm.GetString("Score_Fishes"), new Vector2(290, 105)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
-            game.guiManager.spriteBatch.DrawString(standardFont, measureString=game.rm.GetString("Score_Floes"), new Vector2(355, 105)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
+            game.guiManager.spriteBatch.DrawString(standardFont, game.rm.GetString("Score_Place"), new Vector2(10, 105)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
+            game.guiManager.spriteBatch.DrawString(standardFont, game.rm.GetString("Score_Name"), new Vector2(120, 105)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
+            game.guiManager.spriteBatch.DrawString(standardFont, game.rm.GetString("Score_Fishes"), new Vector2(290, 105)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
+            game.guiManager.spriteBatch.DrawString(standardFont, game.rm.GetString("Score_Floes"), new Vector2(355, 105)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
             for (int i = 0; i < winnersList.Length; ++i)
             {
                 // The place number is centered under the "Place" header by lining up the two
                 // half-widths at scale 0.35. Rows start at y = 155 and are 50 apart.
-                game.guiManager.spriteBatch.DrawString(standardFont, measureString=string.Format("{0}.", winnerIndex), new Vector2(10 + standardFont.MeasureString(game.rm.GetString("Score_Place")).X*0.35f/2.0f - standardFont.MeasureString(measureString).X*0.35f/2.0f, 155 + i*50)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
-                game.guiManager.spriteBatch.DrawString(standardFont, measureString=winnersList[i].Name, new Vector2(120, 155 + i*50)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
+                game.guiManager.spriteBatch.DrawString(standardFont, measureString=string.Format("{0}.", placeNumber), new Vector2(10 + standardFont.MeasureString(game.rm.GetString("Score_Place")).X*0.35f/2.0f - standardFont.MeasureString(measureString).X*0.35f/2.0f, 155 + i*50)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
+                game.guiManager.spriteBatch.DrawString(standardFont, winnersList[i].Name, new Vector2(120, 155 + i*50)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
                 // The counts are centered under their headers in the same way, so the numbers stay
                 // aligned whatever the header strings are.
                 game.guiManager.spriteBatch.DrawString(standardFont, measureString=string.Format("{0}", winnersList[i].EatenFishesCount), new Vector2(290 + standardFont.MeasureString(game.rm.GetString("Score_Fishes")).X*0.35f/2.0f - standardFont.MeasureString(measureString).X*0.35f/2.0f, 155 + i*50)*textScale, PEGame.FontColor_Standard, 0.0f, Vector2.Zero, textScale*0.35f, SpriteEffects.None, 0.0f);
@@ -380,7 +380,7 @@ namespace Packeis
                     // winnersList already being sorted by ComparePlayersByScore.
                     if (winnersList[i].EatenFishesCount != winnersList[i + 1].EatenFishesCount || winnersList[i].VisitedFloesCount != winnersList[i + 1].VisitedFloesCount)
                     {
-                        ++winnerIndex;
+                        ++placeNumber;
                     }
                 }
             }
@@ -403,11 +403,11 @@ namespace Packeis
             }
             bigFloe.BlendIn();
             nextButtonFloe.BlendIn();
-            foreach (PEPlayer winners in winnersList)
+            foreach (PEPlayer winner in winnersList)
             {
-                if (winners.Penguins != null)
+                if (winner.Penguins != null)
                 {
-                    foreach (PEPenguin p in winners.Penguins)
+                    foreach (PEPenguin p in winner.Penguins)
                     {
                         p.BlendIn();
                     }
@@ -435,11 +435,11 @@ namespace Packeis
             }
             bigFloe.BlendOut();
             nextButtonFloe.BlendOut();
-            foreach (PEPlayer winners in winnersList)
+            foreach (PEPlayer winner in winnersList)
             {
-                if (winners.Penguins != null)
+                if (winner.Penguins != null)
                 {
-                    foreach (PEPenguin p in winners.Penguins)
+                    foreach (PEPenguin p in winner.Penguins)
                     {
                         p.BlendOut();
                     }
@@ -475,26 +475,26 @@ namespace Packeis
             }
             else
             {
-                ushort xFishes = x.EatenFishesCount;
-                ushort yFishes = y.EatenFishesCount;
+                ushort xCount = x.EatenFishesCount;
+                ushort yCount = y.EatenFishesCount;
                 // The counts are compared explicitly and not subtracted, so no ushort difference
                 // has to be turned into an int sign.
-                if (xFishes < yFishes)
+                if (xCount < yCount)
                 {
                     return 1;
                 }
-                if (xFishes > yFishes)
+                if (xCount > yCount)
                 {
                     return -1;
                 }
-                // The fish locals are reused here to hold the floe counts for the tie-break.
-                xFishes = x.VisitedFloesCount;
-                yFishes = y.VisitedFloesCount;
-                if (xFishes < yFishes)
+                // The same locals then hold the floe counts for the tie-break.
+                xCount = x.VisitedFloesCount;
+                yCount = y.VisitedFloesCount;
+                if (xCount < yCount)
                 {
                     return 1;
                 }
-                if (xFishes > yFishes)
+                if (xCount > yCount)
                 {
                     return -1;
                 }

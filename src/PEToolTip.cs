@@ -77,7 +77,7 @@ namespace Packeis
                 }
                 // Centres the text vertically; with the 85% height the offset is negative, e.g.
                 // (34 - 40) / 2 = -3, and the 2 pixels added next move it to -1.
-                this.textPosition = new Vector2(5f,(((float)this.destinationRectangle.Height)-(float)textSize.Y)/2);
+                this.textPosition = new Vector2(5f,(this.destinationRectangle.Height-textSize.Y)/2);
                 textPosition.Y += 2;
             }
         }
