@@ -191,7 +191,7 @@ namespace Packeis
 		#region Implementation of PEModel
 
 		public override void LoadContent(ContentManager contentManager)
-		{ } // must be oerridden to avoid crash
+		{ } // must be overridden to avoid crash
 
 		public override void Update(GameTime gameTime)
 		{

@@ -153,15 +153,13 @@ namespace Packeis {
                 if (game.playerManager.TurningPlayer.FavoriteView == PESettings.General.StandardView.Orthogonal) {
                     Sight = CameraSight.Orthogonal;
                 } else {
-                    int temp = game.randomizer.Next(2);
-                    switch (temp) {
+                    switch (game.randomizer.Next(2)) {
                         case 0: Sight = CameraSight.Overview; break;
                         case 1: Sight = CameraSight.MiddleOverviewChase; break;
                     }
                 }
             } else if (walkDistance <= 3 || game.settings.general.cameraFlight == PESettings.General.CameraFlight.Distant) {
-                int temp = game.randomizer.Next(3);
-                switch (temp) {
+                switch (game.randomizer.Next(3)) {
                     case 0: Sight = CameraSight.LeftOverviewChase; break;
                     case 1: Sight = CameraSight.MiddleOverviewChase; break;
                     case 2: Sight = CameraSight.RightOverviewChase; break;
@@ -169,8 +167,7 @@ namespace Packeis {
             } else {
                 // Only longer walks under the remaining flight setting use the close chases that
                 // follow the penguin's walk.
-                int temp = game.randomizer.Next(3);
-                switch (temp) {
+                switch (game.randomizer.Next(3)) {
                     case 0: Sight = CameraSight.LeftWalkToChase; break;
                     case 1: Sight = CameraSight.RightWalkToChase; break;
                     case 2: Sight = CameraSight.PenguinChase; break;
@@ -316,7 +313,7 @@ namespace Packeis {
                 SetSight();
             }
 
-            Vector3 temp = Vector3.Zero;
+            Vector3 positionDisplacement = Vector3.Zero;
             Vector3 cross2D = Vector3.Zero;
             Vector3 directionDisplacement = Vector3.Zero;
             Vector3 offset = Vector3.Zero;
@@ -396,7 +393,7 @@ namespace Packeis {
                 // Only Overview moves the position with the stick, by up to 400 sideways and 300
                 // vertically. All other sights only tilt the look direction.
                 if (Sight == CameraSight.Overview) {
-                    temp = -Left * viewDisplacement.X * 400f + Up * viewDisplacement.Y * 300f;
+                    positionDisplacement = -Left * viewDisplacement.X * 400f + Up * viewDisplacement.Y * 300f;
                     directionDisplacement = Left * viewDisplacement.X * 0.5f + Up * -viewDisplacement.Y * 0.3f;
                 } else {
                     directionDisplacement = -Left * viewDisplacement.X * 0.3f + Up * viewDisplacement.Y * 0.3f;
@@ -414,11 +411,11 @@ namespace Packeis {
                 // direction does not weight the blend toward a long look vector.
                 blendToDirection.Normalize();
                 floatTemp = MathHelper.SmoothStep(0f, 1f, blendStatus);
-                Position = Vector3.SmoothStep(blendFromPosition, blendToPosition + temp, floatTemp);
+                Position = Vector3.SmoothStep(blendFromPosition, blendToPosition + positionDisplacement, floatTemp);
                 Direction = Vector3.SmoothStep(blendFromDirection, blendToDirection + directionDisplacement, floatTemp);
                 FieldOfView = MathHelper.SmoothStep(blendFromFieldOfView, blendToFieldOfView, floatTemp);
             } else {
-                Position = blendToPosition + temp;
+                Position = blendToPosition + positionDisplacement;
                 Direction = blendToDirection + directionDisplacement;
             }
         }

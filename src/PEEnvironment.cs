@@ -30,7 +30,7 @@ namespace Packeis
 		base(game)
 		{
 			this.gullsRenderer = new PEInstancedModelRenderer(game);
-			this.swimmingFishesRenderer = new PEInstancedModelRenderer[2];
+			this.swimmingFishesRenderer = new PEInstancedModelRenderer[PESwimmingFish.FishTypeCount];
 			for (int i = 0; i < this.swimmingFishesRenderer.Length; ++i)
 				this.swimmingFishesRenderer[i] = new PEInstancedModelRenderer(game);
 			this.whalesRenderer = new PEInstancedModelRenderer(game);

@@ -155,8 +155,7 @@ namespace Packeis
 
 		public override void LoadContent(ContentManager contentManager)
 		{
-			// Arrow_Big, Character and MiniPlayable are the shapes that share a model with no
-			// other shape. Character has no case, so model stays as it was before this call.
+			// Character has no case, so model stays as it was before this call.
 			switch (floeShape)
 			{
 				case PEFloe.FloeShape.Big:
@@ -246,7 +245,7 @@ namespace Packeis
 			// The period of the sine is 1000 / bumpingSpeed ms per radian. With speed 2, one full
 			// bob takes about 2π * 500 ms, roughly 3.1 s, and the amplitude is ±1.5 units. Y is
 			// overwritten, not added to.
-			position.Y = (float)System.Math.Sin((double)(bumpingState / (1000f / bumpingSpeed))) * 1.5f;
+			position.Y = (float)System.Math.Sin(bumpingState / (1000f / bumpingSpeed)) * 1.5f;
 
 			UpdateTransformMatrix();
 		}

@@ -31,7 +31,7 @@ namespace Packeis
 			rotation		= nextRotation;
 			
 			// Grössen-Chaos füllt das Leben mit Halligalli
-			scale 			= (float) game.randomizer.Next(15, 30) / 10f;
+			scale 			= game.randomizer.Next(15, 30) / 10f;
 			
 			UpdateTransformMatrix();
 			
@@ -151,12 +151,12 @@ namespace Packeis
 					nextRotation.Y *= -1;
 				
 				// Oben-/Rechts-/Links-/Unten-Korrektur
-				nextRotation.Y	+= (float) MathHelper.PiOver2;
+				nextRotation.Y	+= MathHelper.PiOver2;
 				nextRotation.X	*= -1;
 			}
 			
 			// Drehgeschwindigkeit leicht variieren
-			rotationSpeed = (float) (game.randomizer.Next(85, 115)) / 100000f;
+			rotationSpeed = game.randomizer.Next(85, 115) / 100000f;
 			
 			// Distanz und Maximaldistanz der Drehung ermitteln; aktuelle Rotation ggf. der Ziel-Rotation annähern
 			nextRotationDistance = nextRotation.Y - rotation.Y;

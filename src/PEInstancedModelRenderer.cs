@@ -318,10 +318,10 @@ namespace Packeis
         /// <summary>
         /// Draws all the models with specified camera matrix.
         /// </summary>
-        /// <param name="renderType">Sets, which drawing method should be used, using default shaders, shadow shaders, reflaction shaders or refraction shaders.</param>
+        /// <param name="renderType">Sets, which drawing method should be used, using default shaders, shadow shaders, reflection shaders or refraction shaders.</param>
         /// <param name="viewProjectionMatrix">Matrix produced by multiplying viewMatrix and projectionMatrix. Shaders use this Matrix to project vertices.</param>
         /// <param name="cameraPosition">Position of camera. Shaders use this vector to calculate specularity.</param>
-        /// <param name="clipPlaneHeight">Used when some parts of Models should become invisible. Aplies for ModelMaterials only (refraction shader).</param>
+        /// <param name="clipPlaneHeight">Used when some parts of Models should become invisible. Applies for ModelMaterials only (refraction shader).</param>
         public void Draw(PEModel.RenderType renderType, ref Matrix viewProjectionMatrix, ref Vector3 cameraPosition, float clipPlaneHeight)
         {
             // The pass flags of the first model decide for the whole list whether it takes part in
@@ -377,7 +377,7 @@ namespace Packeis
         /// </summary>
         /// <param name="viewProjectionMatrix">Matrix produced by multiplying viewMatrix and projectionMatrix. Shaders use this Matrix to project vertices.</param>
         /// <param name="cameraPosition">Position of camera. Shaders use this vector to calculate specularity.</param>
-        /// <param name="clipPlaneHeight">Used when some parts of Models should become invisible. Aplies for ModelMaterials only (refraction shader).</param>
+        /// <param name="clipPlaneHeight">Used when some parts of Models should become invisible. Applies for ModelMaterials only (refraction shader).</param>
         private void DrawHardwareInstancedModels(ref Matrix viewProjectionMatrix, ref Vector3 cameraPosition, float clipPlaneHeight)
         {
             if (meshPart == null || modelVertexBufferBinding.VertexBuffer == null || transformVertexBufferBinding == null)
@@ -481,7 +481,7 @@ namespace Packeis
         /// </summary>
         /// <param name="viewProjectionMatrix">Matrix produced by multiplying viewMatrix and projectionMatrix. Shaders use this Matrix to project vertices.</param>
         /// <param name="cameraPosition">Position of camera. Shaders use this vector to calculate specularity.</param>
-        /// <param name="clipPlaneHeight">Used when some parts of Models should become invisible. Aplies for ModelMaterials only (refraction shader).</param>
+        /// <param name="clipPlaneHeight">Used when some parts of Models should become invisible. Applies for ModelMaterials only (refraction shader).</param>
         private void DrawStaticModels(ref Matrix viewProjectionMatrix, ref Vector3 cameraPosition, float clipPlaneHeight)
         {
             if (meshPart == null)
@@ -535,7 +535,7 @@ namespace Packeis
         /// </summary>
         /// <param name="viewProjectionMatrix">Matrix produced by multiplying viewMatrix and projectionMatrix. Shaders use this Matrix to project vertices.</param>
         /// <param name="cameraPosition">Position of camera. Shaders use this vector to calculate specularity.</param>
-        /// <param name="clipPlaneHeight">Used when some parts of Models should become invisible. Aplies for ModelMaterials only (refraction shader).</param>
+        /// <param name="clipPlaneHeight">Used when some parts of Models should become invisible. Applies for ModelMaterials only (refraction shader).</param>
         private void DrawSkinnedModels(ref Matrix viewProjectionMatrix, ref Vector3 cameraPosition, float clipPlaneHeight)
         {
             if (meshPart == null)

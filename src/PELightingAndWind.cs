@@ -67,8 +67,7 @@ namespace Packeis
             try
             {
                 if(shadowMapRenderTarget != null) shadowMapRenderTarget.Dispose();
-                // A 2048x2048 single-channel float target with its own 24-bit depth buffer. Its
-                // size must match the half-texel constants in UpdateShadowViewProjectionMatrices.
+                // A 2048x2048 single-channel float target with its own 24-bit depth buffer.
                 shadowMapRenderTarget = new RenderTarget2D(game.GraphicsDevice, shadowMapWidth, shadowMapHeight, false, SurfaceFormat.Single, DepthFormat.Depth24);
                 // Single-format surfaces cannot be linearly filtered in XNA, so sampler slot 2,
                 // where the shadow map is sampled, is set to point filtering.
@@ -114,16 +113,16 @@ namespace Packeis
             // Opaque blending so the written depth values are stored as they are and not mixed
             // with the cleared background.
             game.GraphicsDevice.BlendState = BlendState.Opaque;
-            Vector3 clipPlaneHeight = new Vector3(0, 0, 0);
+            Vector3 cameraPosition = new Vector3(0, 0, 0);
 
             //Draw environment
-            game.environment.Draw(PEModel.RenderType.Shadow, ref shadowViewProjectionMatrix, ref clipPlaneHeight, 22000f);
+            game.environment.Draw(PEModel.RenderType.Shadow, ref shadowViewProjectionMatrix, ref cameraPosition, 22000f);
 
             //Draw 3D animations above environment
-            game.floeField.Draw(PEModel.RenderType.Shadow, ref shadowViewProjectionMatrix, ref clipPlaneHeight, 22000f);
+            game.floeField.Draw(PEModel.RenderType.Shadow, ref shadowViewProjectionMatrix, ref cameraPosition, 22000f);
             // All three passes use the same light-space matrix, so everything in the shadow map
             // shares one projection.
-            game.guiManager.Draw(PEModel.RenderType.Shadow, ref shadowViewProjectionMatrix, ref clipPlaneHeight, 22000f);
+            game.guiManager.Draw(PEModel.RenderType.Shadow, ref shadowViewProjectionMatrix, ref cameraPosition, 22000f);
 
             //Restore old render target and blend state
             if (oldRenderTargets.Length > 0) game.GraphicsDevice.SetRenderTarget((RenderTarget2D)oldRenderTargets[0].RenderTarget);
@@ -144,10 +143,9 @@ namespace Packeis
                 Matrix.CreateOrthographic(590f, 1010f, -850.0f, 400.0f);
 
             //Half-texel offset (avoids nasty Z-fighting since the shadow map is often upsampled by graphics cards)
-            const float offsetX = 0.5f / 2048.0f;
-            // 0.5 / 2048 ≈ 0.000244, half a texel of the 2048-pixel map. This must change together
-            // with shadowMapWidth and shadowMapHeight.
-            const float offsetY = 0.5f / 2048.0f;
+            const float offsetX = 0.5f / shadowMapWidth;
+            // 0.5 / 2048 ≈ 0.000244, half a texel of the 2048-pixel map.
+            const float offsetY = 0.5f / shadowMapHeight;
             // Maps clip space [-1,1] to texture space [0,1], flipping Y because texture rows run
             // downward, and subtracts 0.001 from depth as a comparison bias. For example, clip x =
             // -1 maps to u = 0.000244.

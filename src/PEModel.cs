@@ -82,7 +82,7 @@ namespace Packeis
         protected Color ambientColor = PEGame.AmbientColor_Standard;//the model's materials ambience color factor
         protected Color highlightedAmbientColor;                    //the highlighted ambient color calculated out of ambientColor
         protected float specularIntensity;                          //the specular intensity of the texture
-        protected float specularPower = 32f;                        //the brighness of the specular light on the model
+        protected float specularPower = 32f;                        //the brightness of the specular light on the model
         protected bool applyGlowingEdgeEffect;                      //if the glowing edge effect should be applied to the model
         protected HighlightType highlight;                          //the current highlight effect
 

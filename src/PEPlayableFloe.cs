@@ -21,7 +21,7 @@ namespace Packeis
 		
 		bool sunken = false;
 
-		BoundingBox boudingBox;
+		BoundingBox boundingBox;
 		PEPenguin penguinOnFloe = null;
 		
 		
@@ -139,8 +139,8 @@ namespace Packeis
 			
 			// The pick box is 60x60 wide and reaches 10 below the floe position, and it moves with
 			// the bobbing.
-			this.boudingBox.Min = position - new Vector3(30, 10, 30);
-			this.boudingBox.Max = position + new Vector3(30, 0, 30);
+			this.boundingBox.Min = position - new Vector3(30, 10, 30);
+			this.boundingBox.Max = position + new Vector3(30, 0, 30);
 		}
 
 		/// <summary>
@@ -182,10 +182,10 @@ namespace Packeis
 		public float Intersected(Ray ray)
 		{
 			float val = -1;
-			float? tmp = this.boudingBox.Intersects(ray);
+			float? distance = this.boundingBox.Intersects(ray);
 			
-			if (tmp != null)
-				val = (float)tmp;
+			if (distance != null)
+				val = (float)distance;
 			
 			return val;
 		}

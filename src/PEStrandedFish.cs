@@ -49,7 +49,7 @@ namespace Packeis
 			this.isReflected = false;
 
 			// Scale runs from 2.00 to 2.99 in steps of 0.01.
-			this.scale = 2.0f + (float)(game.randomizer.Next(100) / 100.0f);
+			this.scale = 2.0f + game.randomizer.Next(100) / 100.0f;
 
 			this.rotation.X = -(float)(Math.PI / 2.0f);
 			this.rotation.Y = MathHelper.ToRadians(game.randomizer.Next(360));
@@ -57,8 +57,8 @@ namespace Packeis
             
 			this.UpdateTransformMatrix();
 
-			// Next(2) picks 0 or 1, matching FishTypeCount and the two cases in LoadContent.
-			this.fishType = (short)game.randomizer.Next(2);
+			// Picks 0 or 1, matching the two cases in LoadContent.
+			this.fishType = (short)game.randomizer.Next(FishTypeCount);
 
 			this.specularPower = 5.0f;
 			this.specularIntensity = 0.7f;

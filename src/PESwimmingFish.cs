@@ -48,8 +48,8 @@ namespace Packeis
             this.scale = game.randomizer.Next(15, 30) / 10.0f;
             this.UpdateTransformMatrix();
 
-            // Picks 0 or 1; LoadContent has one model per value, matching FishTypeCount.
-            this.fishType = (short)game.randomizer.Next(2);
+            // Picks 0 or 1; LoadContent has one model per value.
+            this.fishType = (short)game.randomizer.Next(FishTypeCount);
         }
 
         public override void LoadContent(ContentManager contentManager)
@@ -88,7 +88,7 @@ namespace Packeis
             // rotationScale follows a sine over the turn progress: close to 0 at the start of a
             // turn and 1 at the end.
             float difRotationDistance = Math.Abs(this.nextRotation.Y - this.rotation.Y),
-                rotationScale = (float)Math.Sin(((float)(nextRotationDistance - difRotationDistance) * (float)(Math.PI / 2)) /
+                rotationScale = (float)Math.Sin(((nextRotationDistance - difRotationDistance) * (float)(Math.PI / 2)) /
                     (nextRotationDistance == 0 ? 1 : nextRotationDistance));
 
             if (difRotationDistance < 0.001f)
@@ -147,8 +147,8 @@ namespace Packeis
             // Inside the box the fish picks a small random pitch of up to ±0.1π and any yaw in ±π.
             if (PESwimmingFish.movementArea.Contains(position) == ContainmentType.Contains)
             {
-                this.nextRotation.X = (float)(this.game.randomizer.Next(101) - 50) / 1000f * (float)Math.PI * 2;
-                this.nextRotation.Y = (float)(this.game.randomizer.Next(1001) - 500) / 1000f * (float)Math.PI * 2;
+                this.nextRotation.X = (this.game.randomizer.Next(101) - 50) / 1000f * (float)Math.PI * 2;
+                this.nextRotation.Y = (this.game.randomizer.Next(1001) - 500) / 1000f * (float)Math.PI * 2;
             }
             else
             {
@@ -170,8 +170,8 @@ namespace Packeis
                 this.nextRotation.Y += (float)Math.PI;
             }
 
-            this.rotationSpeed = (float)this.game.randomizer.Next(100, 130) / 100000.0f;
-            this.nextMovingSpeed = (float)this.game.randomizer.Next(5, 15) / 100.0f;
+            this.rotationSpeed = this.game.randomizer.Next(100, 130) / 100000.0f;
+            this.nextMovingSpeed = this.game.randomizer.Next(5, 15) / 100.0f;
 
             nextRotationDistance = nextRotation.Y - rotation.Y;
 

@@ -86,7 +86,7 @@ namespace Packeis
 
             // The turn eases along a sine curve of progress; the 1f guards against division by
             // zero when no turn was planned.
-            float test = (float)Math.Sin((this.nextRotationDistance - rotationDistance) * MathHelper.PiOver2 / (this.nextRotationDistance == 0f ? 1f : this.nextRotationDistance));
+            float rotationScale = (float)Math.Sin((this.nextRotationDistance - rotationDistance) * MathHelper.PiOver2 / (this.nextRotationDistance == 0f ? 1f : this.nextRotationDistance));
 
             if (rotationDistance < 0.001f)
             {
@@ -97,7 +97,7 @@ namespace Packeis
             // the target within 10 ms.
             this.movingSpeed += (this.nextMovingSpeed - this.movingSpeed) * MathHelper.Min((float)gameTime.ElapsedGameTime.TotalMilliseconds * 0.1f, 1.0f);
             // The 0.001 keeps the turn moving at the start, where the sine term is still 0.
-            this.rotation += (this.nextRotation - this.rotation) * (test + 0.001f) * (float)gameTime.ElapsedGameTime.TotalMilliseconds * this.rotationSpeed;
+            this.rotation += (this.nextRotation - this.rotation) * (rotationScale + 0.001f) * (float)gameTime.ElapsedGameTime.TotalMilliseconds * this.rotationSpeed;
 
             // The model faces local -X, so it moves along Left turned by its current rotation;
             // for it the pitch (rotation.X, up when positive) turns about Z, in the roll slot.
@@ -136,23 +136,23 @@ namespace Packeis
             }
             else
             {
-                Vector3 sub = movementArea.Min + (movementArea.Max - movementArea.Min) / 2.0f - this.position;
-                sub.Normalize();
+                Vector3 direction = movementArea.Min + (movementArea.Max - movementArea.Min) / 2.0f - this.position;
+                direction.Normalize();
 
                 // Pitch and yaw are worked out from the normalized direction to the centre.
-                this.nextRotation.X = (float)Math.Asin(sub.Y);
+                this.nextRotation.X = (float)Math.Asin(direction.Y);
 
                 // Avoids dividing by a zero cosine at a pitch of +-90 degrees.
                 if (this.nextRotation.X % (MathHelper.PiOver2) != 0f)
                 {
-                    this.nextRotation.Y = (float)Math.Acos(sub.X / Math.Cos(this.nextRotation.X));
+                    this.nextRotation.Y = (float)Math.Acos(direction.X / Math.Cos(this.nextRotation.X));
                 }
                 else
                 {
-                    this.nextRotation.Y = (float)Math.Acos(sub.X / 1.0);
+                    this.nextRotation.Y = (float)Math.Acos(direction.X / 1.0);
                 }
 
-                if (sub.Z > 0)
+                if (direction.Z > 0)
                 {
                     this.nextRotation.Y *= -1f;
                 }
