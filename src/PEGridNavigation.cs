@@ -134,12 +134,12 @@ namespace Packeis
 					// Only a visible, unsunken playable floe at the old cell switches the search
 					// to the floe-field rules below; menu controls and panels use the plain
 					// rectangular search.
-					PEPlayableFloe floesIntersectedInOldPos = this.IsEntryValid(this.grid[oldPos.X, oldPos.Y]) && this.grid[oldPos.X, oldPos.Y].intersectable != null && this.grid[oldPos.X, oldPos.Y].intersectable is PEPlayableFloe ? this.grid[oldPos.X, oldPos.Y].intersectable as PEPlayableFloe : null;
+					PEPlayableFloe oldFloe = this.IsEntryValid(this.grid[oldPos.X, oldPos.Y]) && this.grid[oldPos.X, oldPos.Y].intersectable != null && this.grid[oldPos.X, oldPos.Y].intersectable is PEPlayableFloe ? this.grid[oldPos.X, oldPos.Y].intersectable as PEPlayableFloe : null;
 
 					// Floe rows are read from the floe field, not from the grid; the row parity
 					// decides which way an offset row leans, so the neighbour tried first differs
 					// between odd and even rows.
-					bool floesIntersectedInOldPosHasYCoordOdd = floesIntersectedInOldPos != null && this.game.floeField.GetCoordinate(floesIntersectedInOldPos).Y % 2 == 1;
+					bool oldFloeHasYCoordOdd = oldFloe != null && this.game.floeField.GetCoordinate(oldFloe).Y % 2 == 1;
 
 					// moveDirection is the unit step of the key press; the two deltas are the
 					// sideways offsets tried on both sides of it, delta1 first.
@@ -166,7 +166,7 @@ namespace Packeis
 						// parity: an even row tries left first, an odd row or no floe tries right
 						// first.
 						moveDirection = new Point(0, -1);
-						if (floesIntersectedInOldPos != null && !floesIntersectedInOldPosHasYCoordOdd)
+						if (oldFloe != null && !oldFloeHasYCoordOdd)
 						{
 							directionDelta1 = new Point(-1, 0);
 							directionDelta2 = new Point(1, 0);
@@ -181,7 +181,7 @@ namespace Packeis
 					else // this.gridPosition.Y > oldPos.Y
 					{
 						moveDirection = new Point(0, 1);
-						if (floesIntersectedInOldPos != null && !floesIntersectedInOldPosHasYCoordOdd)
+						if (oldFloe != null && !oldFloeHasYCoordOdd)
 						{
 							directionDelta1 = new Point(-1, 0);
 							directionDelta2 = new Point(1, 0);
@@ -198,14 +198,14 @@ namespace Packeis
 					bool keepSearching = true;
 
 					// A valid floe at the old position allows trying its direct neighbours first
-					if (floesIntersectedInOldPos != null)
+					if (oldFloe != null)
 					{
 						if (moveDirection.X != 0)
 						{
 							// Moving left from an odd row or right from an even row tries the
 							// cells directly above and below the old position before anything
 							// ahead.
-							if ((moveDirection.X == -1 && floesIntersectedInOldPosHasYCoordOdd == true) || (moveDirection.X == 1 && floesIntersectedInOldPosHasYCoordOdd == false))
+							if ((moveDirection.X == -1 && oldFloeHasYCoordOdd == true) || (moveDirection.X == 1 && oldFloeHasYCoordOdd == false))
 							{
 								// Try the cells beside the old position
 								if (keepSearching)
@@ -262,9 +262,9 @@ namespace Packeis
 						// invalid; a ring that lies wholly outside the grid leaves this false and
 						// ends the search.
 						keepSearching = false;
-						int stepsAhead = floesIntersectedInOldPos != null ? ring : 1;
-						int stepsAside = floesIntersectedInOldPos != null ? 0 : ring - 1;
-						while (floesIntersectedInOldPos != null ? stepsAhead > 0 : stepsAhead <= ring)
+						int stepsAhead = oldFloe != null ? ring : 1;
+						int stepsAside = oldFloe != null ? 0 : ring - 1;
+						while (oldFloe != null ? stepsAhead > 0 : stepsAhead <= ring)
 						{
 							this.gridPosition = new Point(oldPos.X + moveDirection.X * stepsAhead + directionDelta1.X * stepsAside, oldPos.Y + moveDirection.Y * stepsAhead + directionDelta1.Y * stepsAside);
 							if (this.gridPosition.X >= 0 && this.gridPosition.X < this.grid.GetLength(0) && this.gridPosition.Y >= 0 && this.gridPosition.Y < this.grid.GetLength(1))
@@ -296,8 +296,8 @@ namespace Packeis
 								}
 							}
 
-							stepsAhead += floesIntersectedInOldPos != null ? -1 : 1;
-							stepsAside += floesIntersectedInOldPos != null ? 1 : -1;
+							stepsAhead += oldFloe != null ? -1 : 1;
+							stepsAside += oldFloe != null ? 1 : -1;
 						}
 					}
 

@@ -164,11 +164,11 @@ namespace Packeis
                     avatars[i].LoadContent(game.Content);
                 }
             }
-            foreach (PEPlayer wl in winnersList)
+            foreach (PEPlayer winner in winnersList)
             {
-                if (wl.Penguins == null)
+                if (winner.Penguins == null)
                     continue;
-                foreach (PEPenguin p in wl.Penguins)
+                foreach (PEPenguin p in winner.Penguins)
                 {
                     // Detaches each penguin from its game floe so it no longer follows it.
                     // Multiplying by (1, 0, 1) zeroes the Y part of the rotation, so every penguin
@@ -324,11 +324,11 @@ namespace Packeis
                     avatar.Draw(renderType, ref viewProjectionMatrix, ref cameraPosition, clipPlaneHeight);
                 }
             }
-            foreach (PEPlayer wl in winnersList)
+            foreach (PEPlayer winner in winnersList)
             {
-                if (wl.Penguins != null)
+                if (winner.Penguins != null)
                 {
-                    foreach (PEPenguin p in wl.Penguins)
+                    foreach (PEPenguin p in winner.Penguins)
                     {
                         p.Draw(renderType, ref viewProjectionMatrix, ref cameraPosition, clipPlaneHeight);
                     }
