@@ -56,29 +56,36 @@ namespace Packeis.Tests
                 File.Copy(file, copy);
             }
             File.Delete(Path.Combine(directory, "Content", "Textures", "CompanyLogo.xnb"));
-            using (Child child = new Child(directory))
-            {
-                // The first page's default button is Next page; a middle page has Next page,
-                // Previous page and Exit, Previous in the middle; the last page's default is Exit.
-                Match first = child.NextBox();
-                Assert.NotNull(first);
-                child.Tool("xdotool", "windowfocus " + first.Groups[1].Value + " key Return");
-                Match middle = child.NextBox();
-                Assert.NotNull(middle);
-                int width = int.Parse(middle.Groups[2].Value), height = int.Parse(middle.Groups[3].Value);
-                int x = int.Parse(middle.Groups[4].Value), y = int.Parse(middle.Groups[5].Value);
-                child.Tool("xdotool", "mousemove " + (x + width / 2) + " " + (y + height - 26) + " click 1");
-                Match again = child.NextBox();
-                Assert.NotNull(again);
-                Assert.Equal(first.Groups[2].Value + "x" + first.Groups[3].Value, again.Groups[2].Value + "x" + again.Groups[3].Value);
+            for (int attempt = 0; attempt < 2; attempt++)
+                using (Child child = new Child(directory))
+                {
+                    // The first page's default button is Next page; a middle page has Next page,
+                    // Previous page and Exit, Previous in the middle; the last page's default is Exit.
+                    Match first = child.NextBox();
+                    // Now and then the viewer runs on with no window on its X server and shows no
+                    // box (seen here 6 times in about 660 starts; cause not found): only then does it
+                    // get a second start.
+                    if (attempt == 0 && first == null && !child.Game.HasExited)
+                        continue;
+                    Assert.NotNull(first);
+                    child.Tool("xdotool", "windowfocus " + first.Groups[1].Value + " key Return");
+                    Match middle = child.NextBox();
+                    Assert.NotNull(middle);
+                    int width = int.Parse(middle.Groups[2].Value), height = int.Parse(middle.Groups[3].Value);
+                    int x = int.Parse(middle.Groups[4].Value), y = int.Parse(middle.Groups[5].Value);
+                    child.Tool("xdotool", "mousemove " + (x + width / 2) + " " + (y + height - 26) + " click 1");
+                    Match again = child.NextBox();
+                    Assert.NotNull(again);
+                    Assert.Equal(first.Groups[2].Value + "x" + first.Groups[3].Value, again.Groups[2].Value + "x" + again.Groups[3].Value);
 
-                int pages = 0;
-                for (Match box = again; box != null; box = child.NextBox(), pages++)
-                    child.Tool("xdotool", "windowfocus " + box.Groups[1].Value + " key Return");
-                Assert.True(pages >= 3, pages + " pages");
-                Assert.True(child.Game.WaitForExit(30000), "the viewer did not exit");
-                Assert.Equal(0, child.Game.ExitCode);
-            }
+                    int pages = 0;
+                    for (Match box = again; box != null; box = child.NextBox(), pages++)
+                        child.Tool("xdotool", "windowfocus " + box.Groups[1].Value + " key Return");
+                    Assert.True(pages >= 3, pages + " pages");
+                    Assert.True(child.Game.WaitForExit(30000), "the viewer did not exit");
+                    Assert.Equal(0, child.Game.ExitCode);
+                    return;
+                }
         }
 
         /// <summary>
@@ -126,7 +133,7 @@ namespace Packeis.Tests
             }
 
             /// <summary>
-            /// Waits for a crash message box not seen before and marks it: id, width, height, x, y.
+            /// Waits for a shown crash message box not seen before and marks it: id, width, height, x, y.
             /// Null once the process has ended.
             /// </summary>
             public Match NextBox()
@@ -134,7 +141,9 @@ namespace Packeis.Tests
                 for (int i = 0; i < 1200 && !Game.HasExited; i++)
                 {
                     Match box = Regex.Match(Tool("xwininfo", "-root -tree"), @"(0x[0-9a-f]+) ""Game crashed! :'\(""[^\n]*?(\d+)x(\d+)\+(\d+)\+(\d+)");
-                    if (box.Success && !Tool("xprop", "-id " + box.Groups[1].Value + " PACKEIS_SEEN").Contains("PACKEIS_SEEN("))
+                    // A box is listed before it is mapped; a key sent to it then is lost.
+                    if (box.Success && Tool("xwininfo", "-id " + box.Groups[1].Value).Contains("IsViewable")
+                        && !Tool("xprop", "-id " + box.Groups[1].Value + " PACKEIS_SEEN").Contains("PACKEIS_SEEN("))
                     {
                         Tool("xprop", "-id " + box.Groups[1].Value + " -f PACKEIS_SEEN 8s -set PACKEIS_SEEN 1");
                         return box;
